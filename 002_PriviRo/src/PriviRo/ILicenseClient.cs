@@ -1,0 +1,25 @@
+using System.Threading.Tasks;
+
+namespace PriviRo
+{
+    /// <summary>
+    /// License 服务客户端接口
+    /// </summary>
+    public interface ILicenseClient
+    {
+        /// <summary>
+        /// 使用授权码激活
+        /// </summary>
+        Task<ActivationResponse> ActivateAsync(string key);
+
+        /// <summary>
+        /// 刷新授权令牌
+        /// </summary>
+        Task<RefreshTokenResponse> RefreshAsync(string token);
+
+        /// <summary>
+        /// 解绑授权
+        /// </summary>
+        Task<bool> UnbindAsync(string token);
+    }
+}
