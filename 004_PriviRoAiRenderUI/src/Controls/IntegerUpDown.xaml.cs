@@ -65,6 +65,12 @@ public partial class IntegerUpDown
 
     private int _lastValidValue;
 
+    public IntegerUpDown()
+    {
+        this.InitializeComponent();
+        this.Loaded += this.IntegerUpDownLoaded;
+    }
+
     /// <summary>
     /// 当用户输入越界值，控件自动纠正时触发。
     /// </summary>

@@ -1,6 +1,9 @@
+using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using PriviRo.AiRender.UI.ViewModels;
@@ -146,6 +149,38 @@ namespace PriviRo.AiRender.UI.Controls
             // Explicit still receives it; with no binding this does nothing.
             this.GetBindingExpression(SelectedItemProperty)?.UpdateSource();
             PickerButton.IsChecked = false;
+        }
+
+        /// <summary>
+        /// Groups the options by category in category order; a group keeps its expanded state
+        /// across rebuilds, and the selected option's group is opened.
+        /// </summary>
+        private void RebuildGroups()
+        {
+            var expandedKeys = new HashSet<string>(_groups.Where(group => group.IsExpanded).Select(group => group.Key), StringComparer.Ordinal);
+            _groups.Clear();
+            var options = ItemsSource?.OfType<PromptTemplateOptionViewModel>() ?? Enumerable.Empty<PromptTemplateOptionViewModel>();
+            foreach (var category in options.GroupBy(option => option.GroupKey, StringComparer.Ordinal).OrderBy(category => category.First().GroupOrder))
+            {
+                var group = new PromptTemplateGroupViewModel(
+                    category.First().GroupName,
+                    category.Select(option => new PromptTemplateLeafViewModel(option)).ToArray());
+                group.IsExpanded = expandedKeys.Contains(group.Key);
+                _groups.Add(group);
+            }
+
+            RefreshSelection();
+        }
+
+        private void RefreshSelection()
+        {
+            foreach (var group in _groups)
+            {
+                if (group.Leaves.Any(leaf => ReferenceEquals(leaf.Option, SelectedItem)))
+                {
+                    group.IsExpanded = true;
+                }
+            }
         }
     }
 }

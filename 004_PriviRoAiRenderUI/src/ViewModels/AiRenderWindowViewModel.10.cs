@@ -10,17 +10,8 @@ using PriviRo.AiRender.Core.Capabilities;
 using PriviRo.AiRender.Core.Capture;
 using PriviRo.AiRender.Core.Configuration;
 using PriviRo.AiRender.Core.Generation;
-using PriviRo.AiRender.Core.Jobs;
-using PriviRo.AiRender.Core.Jobs.Video;
-using PriviRo.AiRender.Core.Json;
-using PriviRo.AiRender.Core.Providers;
-using PriviRo.AiRender.Core.Providers.Google;
-using PriviRo.AiRender.Core.Providers.OpenAi;
-using PriviRo.AiRender.Core.Providers.Seedance;
-using PriviRo.AiRender.Core.Video;
 using PriviRo.AiRender.UI.Controls;
 using PriviRo.AiRender.UI.Services;
-using PriviRo.AiRender.UI.ViewModels.Submission;
 
 namespace PriviRo.AiRender.UI.ViewModels
 {
@@ -33,9 +24,9 @@ namespace PriviRo.AiRender.UI.ViewModels
                 StatusMessage = "正在捕获 Seedance 首帧…";
                 PixelSize size = VideoOutputSizeResolver.Resolve(SelectedVideoResolution, SelectedVideoAspectRatio);
                 ViewportCapturePackage package = await _captureService.CaptureAsync(
-                    new CaptureRequest(size)
+                    new CaptureRequest
                     {
-                        DrawGrid = false, DrawAxes = false, DrawGridAxes = false,
+                        PixelSize = size, DrawGrid = false, DrawAxes = false, DrawGridAxes = false,
                         TransparentBackground = false, ScaleScreenItems = true
                     },
                     CancellationToken.None).ConfigureAwait(true);

@@ -11,13 +11,7 @@ using System.Windows.Input;
 
 using PriviRo.AiRender.Core.Configuration;
 using PriviRo.AiRender.Core.Generation;
-using PriviRo.AiRender.Core.Models;
-using PriviRo.AiRender.Core.Rhino;
-using PriviRo.AiRender.Core.Security;
-using PriviRo.AiRender.Core.Storage;
-using PriviRo.AiRender.Core.Volcengine;
 using PriviRo.AiRender.UI.Commands;
-using PriviRo.AiRender.UI.Markdown;
 
 namespace PriviRo.AiRender.UI.ViewModels;
 
@@ -40,14 +34,14 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
         _isInitialized = true;
         // Cache cleanup is fire-and-forget and is not awaited, so it neither delays restoring the
         // workspace nor raises into the catch below.
-        _ = CleanupExpiredCaptureCacheAsync();
+        _ = ClearCacheAsync();
 
         try
         {
             // Stored settings always pass through the migration before any field is read, so older
             // settings files are upgraded before the workspace reads them.
             AiRenderSettings settings = AiRenderSettingsMigration.Upgrade(
-                await _settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(false));
+                await _settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(true));
             ApplyModelIds(
                 settings.VolcengineArk.CachedImageModelIds,
                 settings.VolcengineArk.ModelId);
@@ -60,7 +54,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
             // The stored image model is matched by exact ordinal id; if it no longer appears in
             // the cached list, the current selection is left as it was.
             ImageModelOption? storedImageModel = AvailableModels.FirstOrDefault(
-                model => string.Equals(model.ModelId, settings.ImageWorkspace.ModelId, StringComparison.Ordinal));
+                model => string.Equals(model.ModelId, settings.ImageWorkspace.LastSelectedModelId, StringComparison.Ordinal));
             if (storedImageModel is not null)
             {
                 SelectedModel = storedImageModel;
@@ -91,7 +85,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
             // Falls back to the first cached video model when the stored id is missing; it is null
             // only when the cache is empty.
             SelectedVideoModel = AvailableVideoModels.FirstOrDefault(
-                model => string.Equals(model.ModelId, settings.VideoWorkspace.ModelId, StringComparison.Ordinal))
+                model => string.Equals(model.ModelId, settings.VideoWorkspace.LastSelectedModelId, StringComparison.Ordinal))
                 ?? AvailableVideoModels.FirstOrDefault();
             ApplyVideoCapabilities(SelectedVideoModel?.ModelId, null);
             VideoModelConnectionStatus = AvailableVideoModels.Count > 0
@@ -102,7 +96,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
             // whatever order the coordinator returns them.
             IReadOnlyList<GenerationTaskRecord> records = await _taskCoordinator
                 .LoadRecentTasksAsync(100, CancellationToken.None)
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
             foreach (GenerationTaskRecord record in records)
             {
                 TaskCardViewModel card = new(record.TaskId);
@@ -125,7 +119,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
                 {
                     // Each resumable task is started without awaiting, so one slow or failing job
                     // does not hold up the others. All of them share the recovery token.
-                    _ = RecoverVideoTaskAsync(record, _recoveryCancellation.Token);
+                    _ = ResumeVideoTaskAsync(record, _recoveryCancellation.Token);
                 }
             }
         }
@@ -185,7 +179,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
             try
             {
                 AiRenderSettings settings = AiRenderSettingsMigration.Upgrade(
-                    await _settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(false));
+                    await _settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(true));
                 VideoGenerationRequest request = new()
                 {
                     ProviderId = settings.VolcengineArk.ProviderId,
@@ -206,6 +200,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
                 {
                     TaskCardViewModel? card = Tasks.FirstOrDefault(
                         item => string.Equals(item.TaskId, progress.TaskId, StringComparison.Ordinal));
+                    card ??= AddTaskCard(progress.TaskId, isVideo: true);
                     card?.ApplyProgress(progress);
                     if (SelectedTask is not null
                         && string.Equals(SelectedTask.TaskId, progress.TaskId, StringComparison.Ordinal))
@@ -220,20 +215,21 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
                         request,
                         taskProgress,
                         _generationCancellation.Token)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
                 TaskCardViewModel? createdCard = Tasks.FirstOrDefault(
                     candidate => string.Equals(
                         candidate.TaskId,
                         completed.TaskId,
                         StringComparison.Ordinal));
                 createdCard?.ApplyRecord(completed);
+                if (completed.State == GenerationTaskState.Completed) ShowCompletedTask(createdCard);
                 // Preferences are saved only after the coordinator returns; a run that throws
                 // leaves the stored preferences unchanged.
                 ApplyWorkspacePreferences(settings);
-                await _settingsStore.SaveAsync(settings, CancellationToken.None).ConfigureAwait(false);
+                await _settingsStore.SaveAsync(settings, CancellationToken.None).ConfigureAwait(true);
                 // The status shows the first 8 characters of the task id, so the id is expected to
                 // be at least 8 characters long.
-                StatusMessage = completed.State == GenerationTaskState.Succeeded
+                StatusMessage = completed.State == GenerationTaskState.Completed
                     ? $"Seedance 视频生成完成，任务 {completed.TaskId.Substring(0, 8)}，已载入预览。"
                     : completed.FailureMessage ?? "Seedance 视频任务未完成。";
                 if (completed.State == GenerationTaskState.Failed)

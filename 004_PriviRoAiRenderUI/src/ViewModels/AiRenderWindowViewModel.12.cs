@@ -5,10 +5,6 @@ using System.Threading.Tasks;
 using PriviRo.AiRender.UI.Commands;
 using PriviRo.AiRender.Core.Configuration;
 using PriviRo.AiRender.Core.Generation;
-using PriviRo.AiRender.Core.GrasshopperBridge;
-using PriviRo.AiRender.Core.History;
-using PriviRo.AiRender.Core.Providers.Volcengine;
-using PriviRo.AiRender.UI.Windows;
 
 namespace PriviRo.AiRender.UI.ViewModels;
 
@@ -118,14 +114,14 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
             // to any card, but the status line still updates.
             var card = Tasks.FirstOrDefault(task => task.TaskId == completed.TaskId);
             card?.ApplyRecord(completed);
-            if (completed.State == TaskState.Completed)
+            if (completed.State == GenerationTaskState.Completed)
             {
                 // Substring(0, 8) expects a task id of at least 8 characters.
                 StatusMessage = $"视频任务 {completed.TaskId.Substring(0, 8)} 已恢复完成。";
                 StatusForeground = SuccessStatusBrush;
                 if (ReferenceEquals(SelectedTask, card) && card is not null) ShowTaskResult(card);
             }
-            else if (completed.State == TaskState.Failed)
+            else if (completed.State == GenerationTaskState.Failed)
             {
                 StatusMessage = completed.FailureMessage ?? "远程视频任务恢复失败。";
                 StatusForeground = ErrorStatusBrush;

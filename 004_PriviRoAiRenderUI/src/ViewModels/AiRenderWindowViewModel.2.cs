@@ -1,9 +1,7 @@
-using PriviRo.AiRender.Core.Services;
-using PriviRo.AiRender.Core.Models;
+using PriviRo.AiRender.Core.Generation;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System;
-using PriviRo.AiRender.Core.Utilities;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -11,12 +9,12 @@ namespace PriviRo.AiRender.UI.ViewModels
 {
     public sealed partial class AiRenderWindowViewModel : ViewModelBase
     {
-        public ObservableCollection<ReferenceImageItem> ReferenceImages => cl;
-        public IReadOnlyList<string> AvailableAspectRatios => cm;
-        public IReadOnlyList<string> AvailableResolutions => cn;
-        public ObservableCollection<string> AvailableVideoAspectRatios => co;
-        public ObservableCollection<string> AvailableVideoResolutions => cp;
-        public ObservableCollection<int> AvailableVideoDurations => cq;
+        public ObservableCollection<ReferenceImageItem> ReferenceImages => _referenceImages;
+        public IReadOnlyList<string> AvailableAspectRatios => _availableAspectRatios;
+        public IReadOnlyList<string> AvailableResolutions => _availableResolutions;
+        public ObservableCollection<string> AvailableVideoAspectRatios => _availableVideoAspectRatios;
+        public ObservableCollection<string> AvailableVideoResolutions => _availableVideoResolutions;
+        public ObservableCollection<int> AvailableVideoDurations => _availableVideoDurations;
 
         /// <summary>
         /// Switching workspace saves the outgoing template's id only when its media type matches
@@ -31,14 +29,14 @@ namespace PriviRo.AiRender.UI.ViewModels
                 {
                     if (value)
                     {
-                        if (SelectedPromptTemplate?.Definition.ParsedMediaType == AiMediaType.Image)
+                        if (SelectedPromptTemplate?.Definition.ParsedMediaType == GenerationMediaType.Image)
                         {
                             _rememberedImageTemplateId = SelectedPromptTemplate.Id;
                         }
                     }
                     else
                     {
-                        if (SelectedPromptTemplate?.Definition.ParsedMediaType == AiMediaType.Video)
+                        if (SelectedPromptTemplate?.Definition.ParsedMediaType == GenerationMediaType.Video)
                         {
                             _rememberedVideoTemplateId = SelectedPromptTemplate.Id;
                         }
@@ -118,9 +116,9 @@ namespace PriviRo.AiRender.UI.ViewModels
             get => _selectedVideoDurationSeconds;
             set
             {
-                // Clamps to the 5–15 second range, e.g. 3 becomes 5 and 20 becomes 15, so the
+                // Clamps to the 4–15 second range, e.g. 3 becomes 4 and 20 becomes 15, so the
                 // saved per-model value is always in range.
-                var safeValue = Math.Max(5, Math.Min(15, value));
+                var safeValue = Math.Max(4, Math.Min(15, value));
                 if (SetProperty(ref _selectedVideoDurationSeconds, safeValue))
                 {
                     // Only user edits are stored per model; values set while a catalog is applied

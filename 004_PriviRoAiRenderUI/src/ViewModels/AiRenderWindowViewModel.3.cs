@@ -113,10 +113,10 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
     }
 
     /// <summary>获取提示词模板选项。</summary>
-    public ObservableCollection<PromptTemplateOptionViewModel> PromptTemplates => cr;
+    public ObservableCollection<PromptTemplateOptionViewModel> PromptTemplates => _promptTemplates;
 
     /// <summary>获取当前模板的占位变量状态。</summary>
-    public ObservableCollection<PromptTemplateVariableViewModel> PromptTemplateVariables => cs;
+    public ObservableCollection<PromptTemplateVariableViewModel> PromptTemplateVariables => _templateVariables;
 
     /// <summary>获取或设置当前选中的模板。</summary>
     public PromptTemplateOptionViewModel? SelectedPromptTemplate
@@ -131,7 +131,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
                 !_isChangingPromptTemplateInternally &&
                 value is not null)
             {
-                ApplyPromptTemplate(value, preserveVariableValues: true);
+                ApplyPromptTemplate(value, captureSnapshot: true);
             }
         }
     }

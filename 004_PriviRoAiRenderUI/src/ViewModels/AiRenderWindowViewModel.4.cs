@@ -1,8 +1,6 @@
 using System.IO;
 using System.Windows;
 using PriviRo.AiRender.Core.Abstractions;
-using PriviRo.AiRender.Core.Engine;
-using PriviRo.AiRender.Core.Models;
 using PriviRo.AiRender.UI.Commands;
 
 namespace PriviRo.AiRender.UI.ViewModels

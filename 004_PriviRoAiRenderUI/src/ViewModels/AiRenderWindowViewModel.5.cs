@@ -40,8 +40,8 @@ namespace PriviRo.AiRender.UI.ViewModels
 
         public Func<MaskExportPackage>? MaskExporter
         {
-            get => ct;
-            set => ct = value;
+            get => _maskExportPackageProvider;
+            set => _maskExportPackageProvider = value;
         }
 
         public string FlowSummaryPrefix

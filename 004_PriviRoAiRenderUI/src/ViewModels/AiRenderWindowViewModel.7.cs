@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Effects;
 using PriviRo.AiRender.Core.Configuration;
-using PriviRo.AiRender.Core.History;
 using PriviRo.AiRender.Core.Generation;
 using PriviRo.AiRender.UI.Commands;
 
@@ -43,7 +42,7 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
         StatusMessage = $"结果已另存为 {Path.GetFileName(normalizedDestination)}。";
     }
 
-    public async Task DeleteTaskAsync(TaskCardViewModel task)
+    public async Task RemoveTaskCardAsync(TaskCardViewModel task)
     {
         if (task is null)
         {
@@ -64,11 +63,11 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
 
         // Only cards with a TaskId were persisted; cards without one exist only in the list and
         // need no stored deletion.
-        if (task.TaskId is int taskId)
+        if (task.TaskId is string taskId)
         {
             try
             {
-                await _videoTaskCoordinator.DeleteTaskAsync(taskId);
+                await _taskCoordinator.DeleteTaskAsync(taskId, task.CreatedAtUtc, System.Threading.CancellationToken.None);
             }
             catch
             {

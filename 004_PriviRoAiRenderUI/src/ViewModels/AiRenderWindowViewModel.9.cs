@@ -1,12 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Windows.Threading;
 using PriviRo.AiRender.Core;
 using PriviRo.AiRender.Core.Capabilities;
 using PriviRo.AiRender.Core.Capture;
 using PriviRo.AiRender.Core.Configuration;
-using PriviRo.AiRender.Core.ImageGeneration;
-using PriviRo.AiRender.Core.Prompting;
-using PriviRo.AiRender.Core.VideoGeneration;
 using PriviRo.AiRender.UI.Commands;
 using PriviRo.AiRender.UI.Services;
 

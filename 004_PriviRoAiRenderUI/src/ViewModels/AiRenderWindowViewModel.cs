@@ -38,7 +38,7 @@ namespace PriviRo.AiRender.UI.ViewModels
         /// <summary>
         /// 输出设置服务。
         /// </summary>
-        private static readonly CaptureSizeResolver SizeResolver = new();
+        private static readonly CaptureSizeResolver SizeResolver = new(BuiltInImageCapabilities.Seedream);
 
         private readonly IViewportCaptureService _captureService;
         private readonly GenerationTaskCoordinator _taskCoordinator;
@@ -280,7 +280,7 @@ namespace PriviRo.AiRender.UI.ViewModels
                 CanCaptureVideoFirstFrame);
 
             _generateVideoCommand = new AsyncCommand(
-                GenerateVideoAsync,
+                RunVideoAsync,
                 CanGenerateVideo);
 
             // Cancel is enabled only while _isGenerating is true, so the view must raise a

@@ -24,7 +24,7 @@ public sealed class ApiSettingsViewModel : ViewModelBase
     /// <summary>
     /// Defaults stand in until LoadAsync replaces them with the stored and upgraded settings.
     /// </summary>
-    private AiRenderSettings _settings = new();
+    private AiRenderSettings _settings = new() { VolcengineArk = ProviderConnectionSettings.CreateVolcengineDefault() };
     private string _baseUrl = string.Empty;
     private string _modelId = string.Empty;
     private string _credentialStatus = "正在读取设置…";
@@ -123,7 +123,7 @@ public sealed class ApiSettingsViewModel : ViewModelBase
     public async Task LoadAsync()
     {
         _settings = AiRenderSettingsMigration.Upgrade(await _settingsStore.LoadAsync(CancellationToken.None).ConfigureAwait(false));
-        BaseUrl = "https://ark.cn-beijing.volces.com/api/v3";
+        BaseUrl = _settings.VolcengineArk.BaseUrl;
         ModelId = _settings.VolcengineArk.ModelId ?? string.Empty;
         // The success text appears only when the last validated model equals the current ID
         // exactly and a validation time exists. Otherwise it falls back to the pending message.
@@ -153,7 +153,7 @@ public sealed class ApiSettingsViewModel : ViewModelBase
         }
 
         _settings.VolcengineArk.Region = "cn-beijing";
-        _settings.VolcengineArk.BaseUrl = "https://ark.cn-beijing.volces.com/api/v3";
+        _settings.VolcengineArk.BaseUrl = BaseUrl.Trim();
         _settings.VolcengineArk.ModelId = ModelId?.Trim() ?? string.Empty;
         // Any change to the model ID, including a change of letter case only, drops the record of
         // a successful generation. That record belonged to the old model.

@@ -37,13 +37,22 @@ public partial class AiRenderWindow : Window
     /// <summary>
     /// 初始化侧边工具栏与全屏工作台。
     /// </summary>
-    public AiRenderWindow()
+    /// <param name="viewModel">打开窗口的一方提供的视图模型，同时作为绑定数据源。</param>
+    public AiRenderWindow(AiRenderWindowViewModel viewModel)
     {
+        _viewModel = viewModel ?? throw new ArgumentNullException(nameof(viewModel));
         InitializeComponent();
+        DataContext = _viewModel;
         _videoPositionTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250), IsEnabled = false };
         _videoPositionTimer.Tick += VideoPositionTimerTick;
         SetVideoPlayingState(false);
         MaskEditorControl.SetSelectionVisible(true);
+        MaskEditorControl.MaskChanged += MaskEditorMaskChanged;
+        GenerationCountControl.ValueCorrected += GenerationCountValueCorrected;
+        _viewModel.MaskExporter = MaskEditorControl.ExportPackage;
+        _viewModel.PropertyChanged += ViewModelPropertyChanged;
+        Loaded += OnLoaded;
+        Closing += OnClosing;
     }
 
     /// <summary>
@@ -249,7 +258,7 @@ public partial class AiRenderWindow : Window
     {
         // Unsubscribing first means initialization runs only once, even if Loaded is raised again.
         Loaded -= OnLoaded;
-        await _viewModel.InitializeAsync();
+        await _viewModel.InitializeWorkspaceAsync();
     }
 
     /// <summary>

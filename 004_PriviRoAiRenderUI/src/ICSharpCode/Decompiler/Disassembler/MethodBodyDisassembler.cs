@@ -56,6 +56,12 @@ namespace ICSharpCode.Decompiler.Disassembler
         /// </summary>
         ushort ordinal;
 
+        public InlineVarInst(int offset, OpCode opCode, ushort ordinal)
+            : base(offset, opCode)
+        {
+            this.ordinal = ordinal;
+        }
+
         public ushort Ordinal
         {
             get
