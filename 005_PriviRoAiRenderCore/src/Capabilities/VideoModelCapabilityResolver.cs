@@ -15,7 +15,7 @@ public static class VideoModelCapabilityResolver
         "9:16"
     };
 
-    private static readonly int[] PreferredDurations = { -1 };
+    private static readonly int[] PreferredDurations = { 4, 5, 6, 7, 8, 9, 10, 11, 12, 13, 14, 15 };
 
     /// <summary>
     /// Matching is a case-insensitive substring test, and a null id falls through to the

@@ -1,24 +1,6 @@
 namespace PriviRo.AiRender.Core.Configuration;
 
 /// <summary>
-/// Outcome of designer-triggered provider credential testing <see cref="IAiProviderConnectionTester"/>.
-/// </summary>
-public enum ProviderConnectionTestOutcome
-{
-    /// <summary>Credentials authenticated; capability roster validation was advisory only.</summary>
-    CredentialsVerified = 0,
-
-    /// <summary>The provider rejected the supplied credentials.</summary>
-    AuthenticationFailed = 1,
-
-    /// <summary>Transient HTTP response, timeout, or transport issue; retry later.</summary>
-    TransientFailure = 2,
-
-    /// <summary>Resolver input, URI construction, or unsupported credential mode.</summary>
-    ConfigurationInvalid = 3,
-}
-
-/// <summary>
 /// Immutable tester outcome suitable for UI rendering (sanitized strings only).
 /// </summary>
 public sealed class ProviderConnectionTestResult
@@ -49,8 +31,8 @@ public sealed class ProviderConnectionTestResult
     public int? HttpStatusCode { get; }
 
     /// <summary>When true, callers should not persist success metadata flags.</summary>
-    public bool IsError => Outcome != ProviderConnectionTestOutcome.CredentialsVerified;
+    public bool IsError => Outcome > ProviderConnectionTestOutcome.EndpointReachable;
 
     /// <summary>True when the credentials were verified by the provider.</summary>
-    public bool IsCredentialVerified => Outcome == ProviderConnectionTestOutcome.CredentialsVerified;
+    public bool IsCredentialVerified => Outcome == ProviderConnectionTestOutcome.CredentialVerified;
 }

@@ -7,7 +7,7 @@ public sealed class ImageWorkspaceSettings
 
     public string LastSelectedModelId { get; set; } = "kling-v3-omni-text-to-image";
 
-    public string AspectRatio { get; set; } = "自动";
+    public string AspectRatio { get; set; } = "维持比例";
 
     public string Resolution { get; set; } = "2K";
 

@@ -32,4 +32,7 @@ public sealed class ProviderImageModelCatalogResult
 
     /// <summary>Image-capable models in deterministic display order; empty on failure.</summary>
     public IReadOnlyList<ProviderImageModel> Models { get; init; } = System.Array.Empty<ProviderImageModel>();
+
+    /// <summary>Short name of the service that produced the list, e.g. "Ark".</summary>
+    public string Provider { get; init; } = string.Empty;
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PriviRo.AiRender.Core.Common;
 
 namespace PriviRo.AiRender.Core.Configuration
 {
@@ -131,6 +130,20 @@ namespace PriviRo.AiRender.Core.Configuration
                 ModelId = string.Empty,
                 CredentialReferenceId = "volcengine-ark-cn/default"
             };
+        }
+
+        /// <summary>
+        /// The key probe is the /ping endpoint under BaseUrl; a BaseUrl that is not an absolute
+        /// HTTPS address throws UriFormatException, since the key is sent to it.
+        /// </summary>
+        public Uri BuildConnectionTestUri()
+        {
+            var baseUri = new Uri((BaseUrl ?? string.Empty).Trim().TrimEnd('/') + "/", UriKind.Absolute);
+            if (baseUri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(baseUri.UserInfo))
+            {
+                throw new UriFormatException("Base URL must be an absolute HTTPS address.");
+            }
+            return new Uri(baseUri, "ping");
         }
     }
 }

@@ -59,14 +59,14 @@ namespace PriviRo.AiRender.Core.Generation
                 IsLocalEdit = request.IsLocalEdit,
                 RegionBounds = request.RegionBounds,
                 UsedNativeMask = request.UseNativeMask,
-                State = GenerationTaskState.Draft,
+                State = GenerationTaskState.Preparing,
                 CreatedAtUtc = createdAt,
                 UpdatedAtUtc = createdAt
             };
 
             try
             {
-                // The Draft record is saved before any input is copied, so even a failure during
+                // The Preparing record is saved before any input is copied, so even a failure during
                 // import leaves a record to list or delete.
                 await SaveAndReportAsync(task, "正在固化输入素材。", progress, cancellationToken).ConfigureAwait(false);
 
@@ -121,7 +121,7 @@ namespace PriviRo.AiRender.Core.Generation
                     task.ReferenceInputPaths.Add(referencePath);
                 }
 
-                task.State = GenerationTaskState.Submitting;
+                task.State = GenerationTaskState.Uploading;
                 await SaveAndReportAsync(task, "正在提交 Seedream 图片生成请求。", progress, cancellationToken).ConfigureAwait(false);
 
                 // The provider receives the workspace copies rather than the caller's paths, so
@@ -148,9 +148,9 @@ namespace PriviRo.AiRender.Core.Generation
 
                 var submission = await _provider.SubmitAsync(providerRequest, cancellationToken).ConfigureAwait(false);
                 task.RemoteJobId = submission.RemoteJobId;
-                // A synchronous result skips polling and goes straight to Importing, using
+                // A synchronous result skips polling and goes straight to Downloading, using
                 // submission.Results.
-                task.State = submission.IsCompletedSynchronously ? GenerationTaskState.Importing : GenerationTaskState.Polling;
+                task.State = submission.IsCompletedSynchronously ? GenerationTaskState.Downloading : GenerationTaskState.Queued;
                 await SaveAndReportAsync(task, "任务已提交。", progress, cancellationToken).ConfigureAwait(false);
 
                 IReadOnlyList<ProviderResult> providerResults;
@@ -160,7 +160,7 @@ namespace PriviRo.AiRender.Core.Generation
                 }
                 else
                 {
-                    // Polls until the remote job reaches Completed, Failed or Canceled; there is
+                    // Polls until the remote job reaches Completed, Failed or Cancelled; there is
                     // no attempt limit, so only those states or cancellation end the loop.
                     while (true)
                     {
@@ -175,7 +175,7 @@ namespace PriviRo.AiRender.Core.Generation
                                 isRetryable: false);
                         }
 
-                        if (snapshot.State == ProviderJobState.Canceled)
+                        if (snapshot.State == ProviderJobState.Cancelled)
                         {
                             throw new OperationCanceledException("供应商已取消任务。", cancellationToken);
                         }
@@ -186,10 +186,10 @@ namespace PriviRo.AiRender.Core.Generation
                             break;
                         }
 
-                        // Any non-terminal state other than Running is recorded as Polling.
-                        task.State = snapshot.State == ProviderJobState.Running
-                            ? GenerationTaskState.Running
-                            : GenerationTaskState.Polling;
+                        // Any non-terminal state other than Generating is recorded as Queued.
+                        task.State = snapshot.State == ProviderJobState.Generating
+                            ? GenerationTaskState.Generating
+                            : GenerationTaskState.Queued;
                         task.Progress01 = snapshot.Progress01;
                         await SaveAndReportAsync(task, "图片生成处理中。", progress, cancellationToken).ConfigureAwait(false);
 
@@ -200,7 +200,7 @@ namespace PriviRo.AiRender.Core.Generation
                     }
                 }
 
-                task.State = GenerationTaskState.Importing;
+                task.State = GenerationTaskState.Downloading;
                 // Import is recorded at 0.95 so progress stays below 1.0 until results are saved;
                 // 1.0 is set only on completion.
                 task.Progress01 = 0.95;
@@ -241,9 +241,9 @@ namespace PriviRo.AiRender.Core.Generation
             {
                 // Reached by a caller's cancellation token and also when the service reports the
                 // job as canceled. Saves and the remote cancel use CancellationToken.None from
-                // here on, so an already-cancelled token cannot abort recording the Canceled
+                // here on, so an already-cancelled token cannot abort recording the Cancelled
                 // state.
-                task.State = GenerationTaskState.Canceling;
+                task.State = GenerationTaskState.CancelRequested;
                 await SaveAndReportAsync(task, "正在取消任务。", progress, CancellationToken.None).ConfigureAwait(false);
                 // RemoteJobId is set only after SubmitAsync returns, so a cancel during input
                 // import or submission skips the remote cancel.
@@ -252,7 +252,7 @@ namespace PriviRo.AiRender.Core.Generation
                     await _provider.CancelAsync(task.RemoteJobId!, CancellationToken.None).ConfigureAwait(false);
                 }
 
-                task.State = GenerationTaskState.Canceled;
+                task.State = GenerationTaskState.Cancelled;
                 task.Progress01 = null;
                 await SaveAndReportAsync(task, "任务已取消。", progress, CancellationToken.None).ConfigureAwait(false);
                 return task;

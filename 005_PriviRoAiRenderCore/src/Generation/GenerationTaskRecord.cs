@@ -22,7 +22,7 @@ public sealed class GenerationTaskRecord
 
     public string ModelId { get; set; } = string.Empty;
 
-    public GenerationTaskState State { get; set; } = GenerationTaskState.Created;
+    public GenerationTaskState State { get; set; } = GenerationTaskState.Preparing;
 
     /// <summary>
     /// Null means no progress is known yet; the name implies a 0 to 1 fraction.

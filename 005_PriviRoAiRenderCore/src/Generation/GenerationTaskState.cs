@@ -13,5 +13,6 @@ public enum GenerationTaskState
     Completed,
     Failed,
     CancelRequested,
-    Cancelled
+    Cancelled,
+    TimedOut
 }

@@ -41,4 +41,9 @@ public sealed class ImageGenerationRequest
     public int OutputCount { get; init; }
 
     public string ClientRequestId { get; init; }
+
+    /// <summary>
+    /// Sent to the service as its watermark switch; false unless the caller turns it on.
+    /// </summary>
+    public bool AllowProviderWatermark { get; init; }
 }

@@ -9,5 +9,6 @@ public enum ProviderJobState
     Generating,
     Completed,
     Failed,
-    Cancelled
+    Cancelled,
+    TimedOut
 }

@@ -44,17 +44,17 @@ public sealed class VideoGenerationTaskCoordinator
 
     /// <summary>
     /// A task is resumable only if it is a video task, has a remote job id, and was stopped while
-    /// waiting, running or downloading; DownloadingResult is included so a download cut off part
+    /// waiting, running or downloading; Downloading is included so a download cut off part
     /// way is fetched again.
     /// </summary>
     public static bool CanResume(GenerationTaskRecord? task)
     {
         return task is not null
-            && task.MediaType == GenerationMediaType.VideoGeneration
+            && task.MediaType == GenerationMediaType.Video
             && !string.IsNullOrWhiteSpace(task.RemoteJobId)
-            && (task.State is GenerationTaskState.WaitingForProvider
-                or GenerationTaskState.Running
-                || task.State == GenerationTaskState.DownloadingResult);
+            && (task.State is GenerationTaskState.Queued
+                or GenerationTaskState.Generating
+                || task.State == GenerationTaskState.Downloading);
     }
 
     public async Task<GenerationTaskRecord> ResumeVideoAsync(
@@ -77,7 +77,7 @@ public sealed class VideoGenerationTaskCoordinator
             ProviderJobSnapshot snapshot = await _provider.GetStatusAsync(task.RemoteJobId!, cancellationToken)
                 .ConfigureAwait(false);
             IReadOnlyList<ProviderResult> results;
-            if (snapshot.State == ProviderJobState.Succeeded)
+            if (snapshot.State == ProviderJobState.Completed)
             {
                 results = snapshot.Results;
             }
@@ -87,12 +87,12 @@ public sealed class VideoGenerationTaskCoordinator
                 // further; the caller decides whether to resume again later.
                 task.State = snapshot.State switch
                 {
-                    ProviderJobState.Queued => GenerationTaskState.WaitingForProvider,
-                    ProviderJobState.Running => GenerationTaskState.Running,
+                    ProviderJobState.Queued => GenerationTaskState.Queued,
+                    ProviderJobState.Generating => GenerationTaskState.Generating,
                     ProviderJobState.Cancelled => GenerationTaskState.Cancelled,
                     ProviderJobState.Failed => GenerationTaskState.Failed,
                     ProviderJobState.TimedOut => GenerationTaskState.TimedOut,
-                    _ => GenerationTaskState.WaitingForProvider
+                    _ => GenerationTaskState.Queued
                 };
                 task.FailureCode = snapshot.FailureCode;
                 task.FailureMessage = snapshot.FailureMessage;
@@ -104,9 +104,9 @@ public sealed class VideoGenerationTaskCoordinator
             // so output is always a single video.
             if (results.Count == 0)
             {
-                throw new ProviderRequestException("EmptyResult", "Seedance 没有返回视频结果。", rejected: false);
+                throw new ProviderRequestException("EmptyResult", "Seedance 没有返回视频结果。", isRetryable: false);
             }
-            task.State = GenerationTaskState.DownloadingResult;
+            task.State = GenerationTaskState.Downloading;
             task.Progress01 = 0.95;
             await SaveAndReportAsync(task, "正在下载并校验 MP4 视频。", progress, cancellationToken).ConfigureAwait(false);
             string mediaPath = await _workspace.MaterializeVideoResultAsync(task.TaskId, task.CreatedAtUtc, results[0], cancellationToken)
@@ -162,7 +162,7 @@ public sealed class VideoGenerationTaskCoordinator
         GenerationTaskRecord task = new()
         {
             TaskId = Guid.NewGuid().ToString("N"),
-            MediaType = GenerationMediaType.VideoGeneration,
+            MediaType = GenerationMediaType.Video,
             ProviderId = request.ProviderId,
             ModelId = request.ModelId,
             Prompt = request.Prompt,
@@ -172,7 +172,7 @@ public sealed class VideoGenerationTaskCoordinator
             DurationSeconds = request.DurationSeconds,
             ReferenceVideoUrl = request.ReferenceVideoUrl,
             GenerateAudio = request.GenerateAudio,
-            State = GenerationTaskState.PreparingInput,
+            State = GenerationTaskState.Preparing,
             CreatedAtUtc = createdAt,
             UpdatedAtUtc = createdAt
         };
@@ -184,7 +184,7 @@ public sealed class VideoGenerationTaskCoordinator
             await SaveAndReportAsync(task, "正在固化视频首帧。", progress, cancellationToken).ConfigureAwait(false);
             task.InputPath = await _workspace.ImportInputAsync(task.TaskId, task.CreatedAtUtc,
                 request.FirstFrameImagePath!, cancellationToken).ConfigureAwait(false);
-            task.State = GenerationTaskState.SubmittingToProvider;
+            task.State = GenerationTaskState.Uploading;
             await SaveAndReportAsync(task, "正在提交 Seedance 视频任务。", progress, cancellationToken).ConfigureAwait(false);
 
             // The provider gets the imported copy of the first frame, not the caller's original
@@ -205,7 +205,7 @@ public sealed class VideoGenerationTaskCoordinator
             // RemoteJobId is saved right after submission so an interrupted run can be resumed
             // against the same remote job.
             task.RemoteJobId = submission.RemoteJobId;
-            task.State = GenerationTaskState.WaitingForProvider;
+            task.State = GenerationTaskState.Queued;
             await SaveAndReportAsync(task, "Seedance 任务已提交，正在排队。", progress, cancellationToken).ConfigureAwait(false);
 
             IReadOnlyList<ProviderResult> results = [];
@@ -218,20 +218,20 @@ public sealed class VideoGenerationTaskCoordinator
                 if (snapshot.State == ProviderJobState.Failed)
                 {
                     throw new ProviderRequestException(snapshot.FailureCode ?? "ProviderFailed",
-                        snapshot.FailureMessage ?? "Seedance 视频任务失败。", rejected: false);
+                        snapshot.FailureMessage ?? "Seedance 视频任务失败。", isRetryable: false);
                 }
                 if (snapshot.State == ProviderJobState.Cancelled)
                 {
                     throw new OperationCanceledException("供应商已取消视频任务。", cancellationToken);
                 }
-                if (snapshot.State == ProviderJobState.Succeeded)
+                if (snapshot.State == ProviderJobState.Completed)
                 {
                     results = snapshot.Results;
                     break;
                 }
                 task.State = snapshot.State == ProviderJobState.Queued
-                    ? GenerationTaskState.WaitingForProvider
-                    : GenerationTaskState.Running;
+                    ? GenerationTaskState.Queued
+                    : GenerationTaskState.Generating;
                 // Progress comes straight from the provider and may be null; download sets 0.95
                 // and completion sets 1.
                 task.Progress01 = snapshot.Progress01;
@@ -242,10 +242,10 @@ public sealed class VideoGenerationTaskCoordinator
             }
             if (results.Count == 0)
             {
-                throw new ProviderRequestException("EmptyResult", "Seedance 没有返回视频结果。", rejected: false);
+                throw new ProviderRequestException("EmptyResult", "Seedance 没有返回视频结果。", isRetryable: false);
             }
 
-            task.State = GenerationTaskState.DownloadingResult;
+            task.State = GenerationTaskState.Downloading;
             task.Progress01 = 0.95;
             await SaveAndReportAsync(task, "正在下载并校验 MP4 视频。", progress, cancellationToken).ConfigureAwait(false);
             string mediaPath = await _workspace.MaterializeVideoResultAsync(task.TaskId, task.CreatedAtUtc, results[0], cancellationToken)
@@ -260,7 +260,7 @@ public sealed class VideoGenerationTaskCoordinator
         {
             // This also catches the OperationCanceledException thrown when the provider itself
             // reports Cancelled, so that path also sends a cancel request to the remote job.
-            task.State = GenerationTaskState.Cancelling;
+            task.State = GenerationTaskState.CancelRequested;
             // Saves and reports use CancellationToken.None here because the caller's token is
             // already cancelled and would abort the writes that record the cancellation.
             await SaveAndReportAsync(task, "正在请求取消视频任务。", progress, CancellationToken.None).ConfigureAwait(false);

@@ -18,6 +18,15 @@ public sealed class VolcengineArkConnectionTester : IProviderConnectionTester, I
     private readonly bool _ownsHttpClient;
     private readonly TimeSpan _timeout;
 
+    /// <summary>
+    /// Without a client, the tester makes and owns one; the timeout defaults to 20 seconds, as in
+    /// the model catalogs.
+    /// </summary>
+    public VolcengineArkConnectionTester(HttpClient? httpClient = null, TimeSpan? timeout = null)
+        : this(httpClient ?? new HttpClient(), httpClient is null, timeout ?? TimeSpan.FromSeconds(20))
+    {
+    }
+
     private VolcengineArkConnectionTester(
         HttpClient httpClient,
         bool ownsHttpClient,
@@ -79,13 +88,13 @@ public sealed class VolcengineArkConnectionTester : IProviderConnectionTester, I
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.Retryable,
+                ProviderConnectionTestOutcome.TimedOut,
                 "检测超时，请确认网络或代理可用。");
         }
         catch (HttpRequestException)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.Retryable,
+                ProviderConnectionTestOutcome.NetworkError,
                 "无法连接火山方舟服务，请检查网络或代理。");
         }
     }
@@ -102,7 +111,7 @@ public sealed class VolcengineArkConnectionTester : IProviderConnectionTester, I
         if (code is >= 200 and <= 299)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.Succeeded,
+                ProviderConnectionTestOutcome.CredentialVerified,
                 "API Key 鉴权通过，连接正常；未调用生成接口。Seedream 模型权限将在首次真实生成时验证。",
                 code);
         }
@@ -110,7 +119,7 @@ public sealed class VolcengineArkConnectionTester : IProviderConnectionTester, I
         if (statusCode == HttpStatusCode.Unauthorized)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.InvalidCredentials,
+                ProviderConnectionTestOutcome.InvalidCredential,
                 "API Key 无效或已过期，请检查后重试。",
                 code);
         }
@@ -118,7 +127,7 @@ public sealed class VolcengineArkConnectionTester : IProviderConnectionTester, I
         if (statusCode == HttpStatusCode.Forbidden)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.Forbidden,
+                ProviderConnectionTestOutcome.PermissionDenied,
                 "API Key 已被拒绝：请检查账号权限、区域和服务开通状态。",
                 code);
         }
@@ -145,23 +154,23 @@ public sealed class VolcengineArkConnectionTester : IProviderConnectionTester, I
         if (statusCode == HttpStatusCode.MethodNotAllowed)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.Unverifiable,
+                ProviderConnectionTestOutcome.EndpointReachable,
                 "服务端点可达，但不支持官方鉴权探测；未调用生成接口。",
                 code);
         }
 
         // Must stay after the specific checks; all 5xx codes are retryable, while other unmatched
-        // codes such as 400 fall through to Unverifiable.
+        // codes such as 400 fall through to EndpointReachable.
         if (code >= 500)
         {
             return new ProviderConnectionTestResult(
-                ProviderConnectionTestOutcome.Retryable,
+                ProviderConnectionTestOutcome.ServiceUnavailable,
                 $"火山方舟暂时不可用（HTTP {code}），请稍后重试。",
                 code);
         }
 
         return new ProviderConnectionTestResult(
-            ProviderConnectionTestOutcome.Unverifiable,
+            ProviderConnectionTestOutcome.EndpointReachable,
             $"服务端点已响应（HTTP {code}），但无生成探测无法确认模型权限；未生成图片。",
             code);
     }

@@ -51,7 +51,8 @@ namespace PriviRo.AiRender.Providers.Ark
             // Input order is fixed: base image, then depth guide, then region guide, then
             // references. BuildInputRoleGuide numbers the images in this same order, so changing
             // either one breaks the numbering the prompt describes.
-            var images = new List<string> { await ReadInputAsDataUriAsync(request.BaseImagePath, cancellationToken).ConfigureAwait(false) };
+            var images = new List<string>();
+            if (!string.IsNullOrWhiteSpace(request.BaseImagePath)) images.Add(await ReadInputAsDataUriAsync(request.BaseImagePath, cancellationToken).ConfigureAwait(false));
             if (!string.IsNullOrWhiteSpace(request.DepthImagePath)) images.Add(await ReadInputAsDataUriAsync(request.DepthImagePath, cancellationToken).ConfigureAwait(false));
             // A local edit without a native mask needs RegionGuideImagePath; a blank path fails
             // here with InputMissing.
@@ -64,8 +65,9 @@ namespace PriviRo.AiRender.Providers.Ark
             JObject payload = new JObject();
             payload["model"] = request.ModelId;
             payload["prompt"] = prompt;
-            // A single input goes as a plain string and several go as an array.
-            payload["image"] = images.Count == 1 ? (JToken)new JValue(images[0]) : new JArray(images);
+            // A single input goes as a plain string and several go as an array; text-only requests
+            // send no image field.
+            if (images.Count > 0) payload["image"] = images.Count == 1 ? (JToken)new JValue(images[0]) : new JArray(images);
             // Size is sent as "WIDTHxHEIGHT", for example 2048x1536, formatted with the invariant
             // culture so no locale digit grouping enters it.
             payload["size"] = request.OutputSize.Width.ToString(CultureInfo.InvariantCulture) + "x" + request.OutputSize.Height.ToString(CultureInfo.InvariantCulture);
@@ -85,7 +87,7 @@ namespace PriviRo.AiRender.Providers.Ark
             payload["watermark"] = request.AllowProviderWatermark;
 
             string body = payload.ToString(Formatting.None);
-            using (var message = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUri, "api/v3/images/generations")))
+            using (var message = new HttpRequestMessage(HttpMethod.Post, new Uri(_baseUri.AbsoluteUri.TrimEnd('/') + "/images/generations")))
             {
                 // A null key is sent as an empty bearer token, so the service answers 401, which
                 // maps to Authentication.
@@ -216,7 +218,7 @@ namespace PriviRo.AiRender.Providers.Ark
             {
                 jobId = string.Join(string.Empty, requestId);
             }
-            return new ProviderSubmission { RemoteJobId = string.IsNullOrWhiteSpace(jobId) ? request.ClientRequestId : jobId, IsCompletedSynchronously = true, Results = results };
+            return new ProviderSubmission(string.IsNullOrWhiteSpace(jobId) ? request.ClientRequestId : jobId, true, results);
         }
 
         private static ProviderRequestException MapFailure(HttpStatusCode statusCode, string responseBody)
@@ -372,8 +374,8 @@ namespace PriviRo.AiRender.Providers.Ark
         {
             if (baseUri == null) throw new ArgumentNullException("baseUri");
             // An HTTPS base with no credentials is required because the bearer key is sent to it.
-            // The request path is resolved relative to this URI, so a base with a path and no
-            // trailing slash loses its last segment.
+            // The request path is appended to this URI, which already names the API version
+            // (e.g. ".../api/v3"), with or without a trailing slash.
             if (!baseUri.IsAbsoluteUri || baseUri.Scheme != Uri.UriSchemeHttps || !string.IsNullOrEmpty(baseUri.UserInfo))
                 throw new ArgumentException("Ark Base URL must be an absolute HTTPS URI.", "baseUri");
             return baseUri;

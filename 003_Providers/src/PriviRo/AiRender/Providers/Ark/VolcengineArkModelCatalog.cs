@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -57,7 +58,7 @@ namespace PriviRo.AiRender.Providers.Ark
                         {
                             // The service's own error text is included when the body carries one,
                             // otherwise the fixed fallback message is used.
-                            return Failure("火山引擎模型列表获取失败: " + ProviderResponseParser.ExtractMessage(body, "模型列表请求失败"));
+                            return Failure("火山引擎模型列表获取失败: " + ProviderResponseParser.ExtractMessage(body, "模型列表请求失败"), IsCredentialRejected(response.StatusCode));
                         }
 
                         // Parsing with the invariant culture keeps number and date values in the
@@ -99,7 +100,7 @@ namespace PriviRo.AiRender.Providers.Ark
                             .OrderBy(model => model.ModelId, StringComparer.OrdinalIgnoreCase)
                             .ToArray();
 
-                        return new ProviderImageModelCatalogResult { IsSuccess = true, Models = models, Provider = "Ark" };
+                        return new ProviderImageModelCatalogResult { IsSuccess = true, Models = models, Provider = "Ark", Message = $"{models.Length} 个 Seedream 模型" };
                     }
                 }
                 catch (OperationCanceledException)
@@ -112,8 +113,14 @@ namespace PriviRo.AiRender.Providers.Ark
             }
         }
 
-        private static ProviderImageModelCatalogResult Failure(string message) =>
-            new ProviderImageModelCatalogResult { Message = message };
+        private static ProviderImageModelCatalogResult Failure(string message, bool isAuthenticationFailure = false) =>
+            new ProviderImageModelCatalogResult { Message = message, IsAuthenticationFailure = isAuthenticationFailure };
+
+        /// <summary>
+        /// 401 and 403 both mean the service refused the key.
+        /// </summary>
+        internal static bool IsCredentialRejected(HttpStatusCode statusCode) =>
+            statusCode == HttpStatusCode.Unauthorized || statusCode == HttpStatusCode.Forbidden;
     }
 
     public sealed class VolcengineArkVideoModelCatalog : IProviderVideoModelCatalog
@@ -144,7 +151,7 @@ namespace PriviRo.AiRender.Providers.Ark
                     {
                         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                         if (!response.IsSuccessStatusCode)
-                            return Failure("火山引擎视频模型列表获取失败");
+                            return Failure("火山引擎视频模型列表获取失败", VolcengineArkModelCatalog.IsCredentialRejected(response.StatusCode));
 
                         var data = JsonConvert.DeserializeObject<JObject>(body);
                         // Unlike the image catalog, ids keep their original case, order follows
@@ -159,7 +166,7 @@ namespace PriviRo.AiRender.Providers.Ark
                             .Select(id => new ProviderImageModel { ModelId = id, DisplayName = id })
                             .ToArray())
                             ?? Array.Empty<ProviderImageModel>();
-                        return new ProviderImageModelCatalogResult { IsSuccess = true, Models = models, Provider = "Ark" };
+                        return new ProviderImageModelCatalogResult { IsSuccess = true, Models = models, Provider = "Ark", Message = $"{models.Length} 个 Seedance 模型" };
                     }
                 }
                 catch (OperationCanceledException)
@@ -169,7 +176,7 @@ namespace PriviRo.AiRender.Providers.Ark
             }
         }
 
-        private static ProviderImageModelCatalogResult Failure(string message) =>
-            new ProviderImageModelCatalogResult { Message = message };
+        private static ProviderImageModelCatalogResult Failure(string message, bool isAuthenticationFailure = false) =>
+            new ProviderImageModelCatalogResult { Message = message, IsAuthenticationFailure = isAuthenticationFailure };
     }
 }
