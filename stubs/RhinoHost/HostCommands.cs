@@ -1,0 +1,165 @@
+// Part of the CAD host stand-in: the host's own commands that make and read input.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Rhino;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+
+namespace RhinoHost
+{
+    internal sealed class HostCommands
+    {
+        const string Help =
+@"Host commands:
+  polyline x,y,z x,y,z ...        open polyline curve
+  closed x,y,z x,y,z ...          closed polyline curve (back to its first point)
+  box x0,y0,z0 x1,y1,z1           box (brep of six faces) between two corners
+  mesh x,y,z ... / a,b,c[,d] ...  mesh: vertices, then faces as vertex indices
+  list                            objects (number, id, kind, layer, geometry)
+  layers                          layers (current one marked *)
+  view                            the active view's camera
+  exit
+At a prompt: objects by list number (3), a part as 3:face1 or 3:cv2, a point x,y,z,
+an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag in the view.";
+
+        readonly RhinoDoc doc;
+
+        internal HostCommands(RhinoDoc doc) { this.doc = doc; }
+
+        /// <summary>False when the line is no host command.</summary>
+        internal bool Run(string line)
+        {
+            var words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            var args = words.Skip(1).ToArray();
+            switch (words[0].ToLowerInvariant())
+            {
+                case "help": Console.WriteLine(Help); return true;
+                case "polyline": AddCurve(args, false); return true;
+                case "closed": AddCurve(args, true); return true;
+                case "box": AddBox(args); return true;
+                case "mesh": AddMesh(args); return true;
+                case "list": List(); return true;
+                case "layers": Layers(); return true;
+                case "view": View(); return true;
+                default: return false;
+            }
+        }
+
+        static bool TryPoints(IEnumerable<string> words, out List<Point3d> points)
+        {
+            points = new List<Point3d>();
+            foreach (var word in words)
+            {
+                if (!Point3d.TryParse(word, out var p)) return false;
+                points.Add(p);
+            }
+            return true;
+        }
+
+        void Added(Guid id)
+        {
+            if (id == Guid.Empty) Console.WriteLine("Nothing added (invalid geometry).");
+            else Console.WriteLine($"Added object {doc.Objects.Count()} ({id}).");
+        }
+
+        void AddCurve(string[] args, bool closed)
+        {
+            if (!TryPoints(args, out var points) || points.Count < (closed ? 3 : 2))
+            {
+                Console.WriteLine(closed ? "closed needs at least 3 points x,y,z." : "polyline needs at least 2 points x,y,z.");
+                return;
+            }
+            if (closed && points[0] != points[points.Count - 1]) points.Add(points[0]);
+            Added(doc.Objects.AddCurve(new PolylineCurve(points)));
+        }
+
+        void AddBox(string[] args)
+        {
+            if (!TryPoints(args, out var corners) || corners.Count != 2)
+            {
+                Console.WriteLine("box needs two corners x,y,z.");
+                return;
+            }
+            Added(doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(corners))));
+        }
+
+        void AddMesh(string[] args)
+        {
+            var slash = Array.IndexOf(args, "/");
+            if (slash < 0 || !TryPoints(args.Take(slash), out var vertices))
+            {
+                Console.WriteLine("mesh needs vertices x,y,z, then /, then faces a,b,c or a,b,c,d.");
+                return;
+            }
+            var mesh = new Mesh();
+            foreach (var v in vertices)
+                mesh.Vertices.Add(v.X, v.Y, v.Z);
+            foreach (var face in args.Skip(slash + 1))
+            {
+                var idx = face.Split(',').Select(s => int.TryParse(s, out var i) ? i : -1).ToArray();
+                if (idx.Length == 3) mesh.Faces.AddFace(idx[0], idx[1], idx[2]);
+                else if (idx.Length == 4) mesh.Faces.AddFace(idx[0], idx[1], idx[2], idx[3]);
+                else { Console.WriteLine($"Bad face: {face}"); return; }
+            }
+            mesh.Normals.ComputeNormals();
+            Added(doc.Objects.AddMesh(mesh));
+        }
+
+        static string Points(IEnumerable<Point3d> points) => string.Join(" ", points.Select(p => p.ToString()));
+
+        void List()
+        {
+            var number = 0;
+            foreach (var o in doc.Objects)
+            {
+                number++;
+                var layer = doc.Layers[o.Attributes.LayerIndex].Name;
+                var name = string.IsNullOrEmpty(o.Attributes.Name) ? "" : $" name \"{o.Attributes.Name}\"";
+                var hidden = o.IsHidden ? " hidden" : "";
+                Console.WriteLine($"{number} {o.Id.ToString().Substring(0, 8)} {Describe(o.Geometry)} | layer {layer}{name}{hidden}");
+            }
+            if (number == 0) Console.WriteLine("No objects.");
+        }
+
+        static string Describe(GeometryBase geometry)
+        {
+            switch (geometry)
+            {
+                case Curve curve:
+                    var kind = curve is NurbsCurve ? "nurbs curve" : "polyline";
+                    return $"{(curve.IsClosed ? "closed " : "")}{kind}: {Points(curve.PointList)}";
+                case Brep brep:
+                    return $"brep, {brep.Faces.Count} face(s): " + string.Join("; ", brep.Faces.Select((f, i) => $"face{i} {Points(f.Outline)}"));
+                case Mesh mesh:
+                    var vertices = Enumerable.Range(0, mesh.Vertices.Count).Select(i => new Point3d(mesh.Vertices[i]));
+                    var faces = Enumerable.Range(0, mesh.Faces.Count).Select(i => string.Join(",", mesh.Faces[i].Corners));
+                    return $"mesh, {mesh.Vertices.Count} vertices: {Points(vertices)} / faces: {string.Join(" ", faces)}";
+                case Extrusion extrusion:
+                    return $"extrusion{(extrusion.IsCapped ? " (capped)" : "")} of {Points(extrusion.Profile)} along {extrusion.Path}";
+                default:
+                    return geometry.GetType().Name;
+            }
+        }
+
+        void Layers()
+        {
+            foreach (var layer in doc.Layers)
+            {
+                var count = doc.Objects.Count(o => o.Attributes.LayerIndex == layer.Index);
+                var current = layer.Index == doc.Layers.CurrentLayerIndex ? "*" : " ";
+                Console.WriteLine($"{current}{layer.Index} {layer.Name} (colour {layer.Color.A},{layer.Color.R},{layer.Color.G},{layer.Color.B}; {count} object(s))");
+            }
+        }
+
+        void View()
+        {
+            var vp = doc.Views.ActiveView.ActiveViewport;
+            var d = vp.CameraDirection;
+            d.Unitize();
+            Console.WriteLine($"{vp.Name}: {(vp.IsParallelProjection ? "parallel" : "perspective, lens " + vp.Camera35mmLensLength.ToString(CultureInfo.InvariantCulture))}; " +
+                $"camera {vp.CameraLocation} target {vp.CameraTarget} direction {d} up {vp.CameraUp}");
+        }
+    }
+}
