@@ -96,6 +96,17 @@ namespace PriviRo
         public string ErrorCode { get; set; }
 
         public LicenseInfo LicenseInfo { get; set; }
+
+        public static readonly LicenseValidationResult Valid = new LicenseValidationResult { IsValid = true };
+        public static readonly LicenseValidationResult InvalidKey = Named(nameof(InvalidKey));
+        public static readonly LicenseValidationResult Expired = Named(nameof(Expired));
+        public static readonly LicenseValidationResult NotActivated = Named(nameof(NotActivated));
+        public static readonly LicenseValidationResult NetworkError = Named(nameof(NetworkError));
+        public static readonly LicenseValidationResult RateLimited = Named(nameof(RateLimited));
+        public static readonly LicenseValidationResult ClockRegression = Named(nameof(ClockRegression));
+        public static readonly LicenseValidationResult DeviceMismatch = Named(nameof(DeviceMismatch));
+
+        private static LicenseValidationResult Named(string code) => new LicenseValidationResult { ErrorCode = code };
     }
 }
 

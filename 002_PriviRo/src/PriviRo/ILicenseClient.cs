@@ -13,6 +13,11 @@ namespace PriviRo
         Task<ActivationResponse> ActivateAsync(string key);
 
         /// <summary>
+        /// 使用激活请求（授权码与设备信息）激活
+        /// </summary>
+        Task<ActivationResponse> ActivateAsync(ActivationRequest request);
+
+        /// <summary>
         /// 刷新授权令牌
         /// </summary>
         Task<RefreshTokenResponse> RefreshAsync(string token);

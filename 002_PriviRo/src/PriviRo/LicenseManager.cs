@@ -50,24 +50,24 @@ namespace PriviRo
                     DeviceName = Environment.MachineName,
                 }).ConfigureAwait(false);
 
-                if (response == null || !response.Valid)
-                    return Fail(LicenseValidationResult.InvalidKey, response?.Error);
+                if (response == null || !response.Success)
+                    return Fail(LicenseValidationResult.InvalidKey, response?.ErrorMessage);
 
                 var now = _clock();
                 _cached = new CachedLicenseData
                 {
                     AccessToken = response.AccessToken,
                     RefreshToken = response.RefreshToken,
-                    AccessTokenExpiresAt = now.AddSeconds(response.AccessTokenExpiresIn),
-                    RefreshTokenExpiresAt = now.AddSeconds(response.RefreshTokenExpiresIn),
+                    AccessTokenExpiresAt = response.AccessTokenExpiresAt.GetValueOrDefault(),
+                    RefreshTokenExpiresAt = response.RefreshTokenExpiresAt.GetValueOrDefault(),
                     LastVerifiedAt = now,
                     LastSeenAt = now,
                     DeviceFingerprint = fp,
-                    LicenseInfo = response.License,
+                    LicenseInfo = response.LicenseInfo,
                 };
-                _storage.Save(_cached);
+                _storage.SaveLicenseData(_cached);
 
-                return response.License?.ExpiresAt <= now
+                return response.LicenseInfo?.ExpiresAt <= now
                     ? LicenseValidationResult.Expired
                     : LicenseValidationResult.Valid;
             }
@@ -86,7 +86,7 @@ namespace PriviRo
             await _gate.WaitAsync().ConfigureAwait(false);
             try
             {
-                _cached = _storage.Load();
+                _cached = _storage.LoadLicenseData();
             if (_cached == null || string.IsNullOrEmpty(_cached.AccessToken))
                     return LicenseValidationResult.NotActivated;
 
@@ -95,7 +95,7 @@ namespace PriviRo
                 // Clock regression: the local clock is earlier than the last time we saw it.
                 if (now < _cached.LastSeenAt.AddMinutes(-5))
                 {
-                    _storage.Save(_cached);
+                    _storage.SaveLicenseData(_cached);
                     return Fail(LicenseValidationResult.ClockRegression);
                 }
                 _cached.LastSeenAt = now;
@@ -104,7 +104,7 @@ namespace PriviRo
                     _cached.DeviceFingerprint, _fingerprint(), StringComparison.OrdinalIgnoreCase);
                 if (deviceChanged)
                 {
-                    _storage.Save(_cached);
+                    _storage.SaveLicenseData(_cached);
                     return Fail(LicenseValidationResult.DeviceMismatch);
                 }
 
@@ -119,16 +119,16 @@ namespace PriviRo
                         _cached.LastSeenAt = now;
                         if (now < _cached.AccessTokenExpiresAt && !(_cached.LicenseInfo?.ExpiresAt <= now))
                         {
-                            _storage.Save(_cached);
+                            _storage.SaveLicenseData(_cached);
                             return LicenseValidationResult.Valid;
                         }
                     }
 
-                    _storage.Save(_cached);
+                    _storage.SaveLicenseData(_cached);
                     return refreshed;
                 }
 
-                _storage.Save(_cached);
+                _storage.SaveLicenseData(_cached);
                 return LicenseValidationResult.Valid;
             }
             finally
@@ -142,12 +142,12 @@ namespace PriviRo
             await _gate.WaitAsync().ConfigureAwait(false);
             try
             {
-                _cached = _storage.Load();
+                _cached = _storage.LoadLicenseData();
                 if (_cached != null)
                 {
-                    try { await _client.DeactivateAsync(_cached.AccessToken).ConfigureAwait(false); } catch { /* best effort */ }
+                    try { await _client.UnbindAsync(_cached.AccessToken).ConfigureAwait(false); } catch { /* best effort */ }
                 }
-                _storage.Clear();
+                _storage.DeleteLicenseData();
                 _cached = null;
                 return true;
             }
@@ -155,6 +155,36 @@ namespace PriviRo
             {
                 _gate.Release();
             }
+        }
+
+        // Trades the refresh token for a new access token; the refresh token itself is kept.
+        private async Task<LicenseValidationResult> RefreshAsync()
+        {
+            RefreshTokenResponse response;
+            try
+            {
+                response = await _client.RefreshAsync(_cached.RefreshToken).ConfigureAwait(false);
+            }
+            catch (LicenseNetworkException ex)
+            {
+                return Fail(LicenseValidationResult.NetworkError, ex.Message);
+            }
+
+            if (response == null || !response.Success)
+                return response?.ErrorCode == LicenseValidationResult.RateLimited.ErrorCode
+                    ? Fail(LicenseValidationResult.RateLimited, response.ErrorMessage)
+                    : Fail(LicenseValidationResult.InvalidKey, response?.ErrorMessage);
+
+            var now = _clock();
+            _cached.AccessToken = response.AccessToken;
+            _cached.AccessTokenExpiresAt = response.AccessTokenExpiresAt.GetValueOrDefault();
+            _cached.RefreshTokenExpiresAt = response.RefreshTokenExpiresAt ?? _cached.RefreshTokenExpiresAt;
+            _cached.LicenseInfo = response.LicenseInfo ?? _cached.LicenseInfo;
+            _cached.LastVerifiedAt = now;
+
+            return _cached.LicenseInfo?.ExpiresAt <= now
+                ? LicenseValidationResult.Expired
+                : LicenseValidationResult.Valid;
         }
 
         public static DateTime RefreshDueAt(CachedLicenseData data)
