@@ -22,10 +22,13 @@ namespace RhinoHost
             var doc = new RhinoDoc();
 
             var types = assembly.GetTypes().Where(t => !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null).ToList();
+            var plugIns = new List<PlugIn>();
             foreach (var plugInType in types.Where(t => typeof(PlugIn).IsAssignableFrom(t)))
             {
-                Activator.CreateInstance(plugInType);
-                Console.WriteLine($"Loaded plug-in {plugInType.FullName} from {Path.GetFileName(path)}");
+                var plugIn = (PlugIn)Activator.CreateInstance(plugInType);
+                var error = string.Empty;
+                Console.WriteLine($"Loaded plug-in {plugInType.FullName} from {Path.GetFileName(path)}: {plugIn.Load(ref error)} {error}");
+                plugIns.Add(plugIn);
             }
             var commands = types.Where(t => typeof(Command).IsAssignableFrom(t))
                 .Select(t => (Command)Activator.CreateInstance(t)).ToList();
@@ -43,7 +46,7 @@ namespace RhinoHost
                     Result result;
                     try
                     {
-                        result = command.Execute(doc, RunMode.Interactive);
+                        lock (RhinoApp.UiThread) result = command.Execute(doc, RunMode.Interactive);
                     }
                     catch (Exception ex)
                     {
@@ -52,11 +55,18 @@ namespace RhinoHost
                     }
                     Console.WriteLine($"{command.EnglishName}: {result}");
                 }
-                else if (!host.Run(line))
+                else if (!RunHostCommand(host, line))
                     Console.WriteLine($"Unknown command: {line}");
             }
+            foreach (var plugIn in plugIns)
+                plugIn.Shutdown();
             doc.Close();
             return 0;
+        }
+
+        static bool RunHostCommand(HostCommands host, string line)
+        {
+            lock (RhinoApp.UiThread) return host.Run(line);
         }
 
         /// <summary>Names match without regard to case or a leading underscore.</summary>

@@ -9,7 +9,8 @@ namespace PriviRo.SketchUpLiveSync
         /// An unset field defaults to NotRequired; reordering changes numeric values.
         /// </summary>
         NotRequired,
-        CleanupPending,
-        Cleaned
+        PendingRelease,
+        Completed,
+        Failed
     }
 }

@@ -5,7 +5,7 @@ namespace PriviRo.SketchUpLiveSync
     /// <summary>
     /// 统一错误码
     /// </summary>
-    public static class ErrorCodes
+    public static class SyncErrorCode
     {
         /// <summary>
         /// Const values are copied into calling assemblies, so changing one needs those rebuilt.
@@ -33,5 +33,9 @@ namespace PriviRo.SketchUpLiveSync
         public const string UnsupportedVersion = "UNSUPPORTED_VERSION";
         public const string UnsupportedFormat = "UNSUPPORTED_FORMAT";
         public const string UnsafeFilePath = "UNSAFE_FILE_PATH";
+
+        public const string ProtocolMismatch = "PROTOCOL_MISMATCH";
+        public const string TargetIdentityMissing = "TARGET_IDENTITY_MISSING";
+        public const string TargetIdentityMismatch = "TARGET_IDENTITY_MISMATCH";
     }
 }

@@ -12,7 +12,7 @@ namespace PriviRo.SketchUpLiveSync
     public sealed class SyncTask
     {
         public string TaskId { get; set; }
-        public SyncDirection Direction { get; set; }
+        public string Direction { get; set; }
         public string SourceApplication { get; set; }
         public string SourceVersion { get; set; }
         public int SourceProcessId { get; set; }
@@ -27,14 +27,18 @@ namespace PriviRo.SketchUpLiveSync
         public long FileSize { get; set; }
         public string FileHash { get; set; }
         public string SourceUnit { get; set; }
-        public DateTime CreatedTime { get; set; }
-        public DateTime LastStateTime { get; set; }
+        public DateTimeOffset CreatedAt { get; set; }
+        public DateTimeOffset UpdatedAt { get; set; }
         public SyncTaskState State { get; set; }
+        public string Stage { get; set; }
+        public int ProgressPercent { get; set; }
         public SyncTaskState? TerminalState { get; set; }
         public CleanupState CleanupState { get; set; }
         public string ErrorCode { get; set; }
         public string ErrorMessage { get; set; }
+        public SyncError Error { get; set; }
         public int RetryCount { get; set; }
+        public ViewSyncData View { get; set; }
     }
 
     public sealed class TaskManager
@@ -84,9 +88,8 @@ namespace PriviRo.SketchUpLiveSync
             SyncTaskState state = task.State;
             if (!transitions[state].Contains(next)) return false;
             task.State = next;
-            task.LastStateTime = now;
-            task.ErrorCode = errorCode;
-            task.ErrorMessage = errorMessage;
+            task.UpdatedAt = now;
+            task.Error = errorCode != null || errorMessage != null ? new SyncError { Code = errorCode, Message = errorMessage } : null;
             if (next == SyncTaskState.Succeeded || next == SyncTaskState.ExportFailed || next == SyncTaskState.ImportFailed || next == SyncTaskState.Cancelled || next == SyncTaskState.TimedOut)
             {
                 task.TerminalState = next;
@@ -100,7 +103,7 @@ namespace PriviRo.SketchUpLiveSync
         /// </summary>
         public IList<SyncTask> Snapshot()
         {
-            return tasks.Values.OrderBy(task => task.CreatedTime).ToList().AsReadOnly();
+            return tasks.Values.OrderBy(task => task.CreatedAt).ToList().AsReadOnly();
         }
 
         public void Finalize(SyncTask task)
@@ -114,7 +117,7 @@ namespace PriviRo.SketchUpLiveSync
                 task.TerminalState = SyncTaskState.Succeeded;
             }
             task.CleanupState = CleanupState.Completed;
-            task.LastStateTime = now;
+            task.UpdatedAt = now;
             // Deletes only a path containing "sus" plus the task id, case-insensitive; for TaskId
             // "42" that is "sus42". A failed delete marks cleanup Failed instead of Completed.
             if (task.FilePath != null && task.FilePath.IndexOf("sus" + task.TaskId, StringComparison.OrdinalIgnoreCase) >= 0 && File.Exists(task.FilePath))

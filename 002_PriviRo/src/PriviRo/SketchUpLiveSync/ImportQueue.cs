@@ -77,10 +77,10 @@ namespace PriviRo.SketchUpLiveSync
                         {
                             SketchUpViewportSyncService.CaptureCurrentScreenshot();
                         }
-                        task.State = SyncTaskState.Completed;
+                        task.State = SyncTaskState.Succeeded;
                         _runtime.OnImportCompleted(message);
                     }
-                    else if (string.Equals(task.Direction, SyncDirection.FromRhino, StringComparison.OrdinalIgnoreCase))
+                    else if (string.Equals(task.Direction, SyncDirection.RhinoToSketchUp, StringComparison.OrdinalIgnoreCase))
                     {
                         // A missing file throws before any state change, so the task goes straight
                         // to Failed.
@@ -96,14 +96,14 @@ namespace PriviRo.SketchUpLiveSync
                         _runtime.OnExportProgress(task);
                         Logger.Log("Import", "Importing Rhino exchange package: " + task.FilePath);
                         var syncReady = new SketchUpSceneSyncService().Import(task.FilePath);
-                        task.State = SyncTaskState.Completed;
+                        task.State = SyncTaskState.Succeeded;
                         _runtime.OnImportCompleted(syncReady);
                     }
                     else
                     {
                         // Other directions get no Importing state and no completion callback.
                         SketchUpApi.Import(task.FilePath);
-                        task.State = SyncTaskState.Completed;
+                        task.State = SyncTaskState.Succeeded;
                     }
                     Logger.LogTask(task, "After import");
                 }

@@ -114,6 +114,27 @@ namespace PriviRo.SketchUpLiveSync
             return true;
         }
 
+        /// <summary>
+        /// An error reply for a request that got no answer from the other side; it carries the
+        /// request's task_id.
+        /// </summary>
+        public static IpcMessage CreateError(string taskId, string errorMessage)
+        {
+            return new IpcMessage
+            {
+                protocol_version = SketchUpBridgeProtocol.Version,
+                message_type = SketchUpBridgeProtocol.TypeError,
+                task_id = taskId,
+                source_application = "Rhino",
+                source_process_id = SyncRuntime.ProcessId,
+                source_instance_id = SyncRuntime.InstanceId,
+                created_time = DateTimeOffset.UtcNow.ToString("o"),
+                timestamp = DateTimeOffset.UtcNow.ToString("o"),
+                error_code = SyncErrorCode.IpcFailed,
+                error_message = errorMessage
+            };
+        }
+
         public string EffectiveFileFormat()
         {
             return SketchUpBridgeProtocol.EffectiveFileFormat(file_format, file_path, payload_type);

@@ -39,7 +39,7 @@ namespace PriviRo.SketchUpLiveSync
                 {
                     // Only one server instance is allowed, so a second client can connect only
                     // after the next loop iteration recreates the pipe.
-                    var server = new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    var server = new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     await server.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
                     using (var reader = new StreamReader(server))
                     using (var writer = new StreamWriter(server) { AutoFlush = true })
@@ -152,7 +152,7 @@ namespace PriviRo.SketchUpLiveSync
                 {
                     TaskId = request.task_id,
                     FilePath = SketchUpBridgeProtocol.IsViewMessage(request.message_type) ? string.Empty : request.file_path,
-                    Direction = SyncDirection.FromSketchUp,
+                    Direction = SyncDirection.SketchUpToRhino,
                     SourceApplication = request.source_application,
                     SourceVersion = request.source_version,
                     SourceProcessId = request.source_process_id,

@@ -11,7 +11,7 @@ namespace PriviRo.SketchUpLiveSync
         public const string Importing = "IMPORTING";
         public const string ImportSuccess = "IMPORT_SUCCESS";
         /// <summary>
-        /// Same text as ErrorCodes.ImportFailed; check which field holds it before matching.
+        /// Same text as SyncErrorCode.ImportFailed; check which field holds it before matching.
         /// </summary>
         public const string ImportFailed = "IMPORT_FAILED";
 

@@ -47,7 +47,7 @@ namespace PriviRo.SketchUpLiveSync
                         var completed = await Task.WhenAny(task, timeout).ConfigureAwait(false);
                         if (completed != task)
                         {
-                            return IpcMessage.CreateError(message.RequestId, "IPC 请求超时");
+                            return IpcMessage.CreateError(message.task_id, "IPC 请求超时");
                         }
 
                         // The task has already finished here. Its text is null when the server
@@ -61,7 +61,7 @@ namespace PriviRo.SketchUpLiveSync
             {
                 // Failures are returned as an error message carrying the request's id rather than
                 // thrown to the caller.
-                return IpcMessage.CreateError(message.RequestId, ExceptionMessage.ToUserText(ex));
+                return IpcMessage.CreateError(message.task_id, ExceptionMessage.ToUserText(ex));
             }
         }
     }
@@ -504,5 +504,25 @@ namespace PriviRo.SketchUpLiveSync
         public ViewFovData fov { get; set; }
 
         public string unit { get; set; }
+
+        /// <summary>
+        /// A viewport update may leave out what SketchUp's camera implies: perspective
+        /// projection, a vertical field of view and inches, SketchUp's internal unit.
+        /// </summary>
+        public static ViewSyncData FromViewportMessage(ViewSyncData viewport)
+        {
+            if (viewport == null)
+            {
+                return null;
+            }
+            return new ViewSyncData
+            {
+                version = viewport.version ?? SketchUpBridgeProtocol.Version,
+                projection = string.IsNullOrWhiteSpace(viewport.projection) ? "perspective" : viewport.projection,
+                camera = viewport.camera,
+                fov = viewport.fov == null ? null : new ViewFovData { value = viewport.fov.value, type = string.IsNullOrWhiteSpace(viewport.fov.type) ? "vertical" : viewport.fov.type },
+                unit = string.IsNullOrWhiteSpace(viewport.unit) ? "inch" : viewport.unit
+            };
+        }
     }
 }

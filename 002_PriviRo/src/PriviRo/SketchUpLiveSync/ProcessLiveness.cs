@@ -9,7 +9,7 @@ namespace PriviRo.SketchUpLiveSync
         /// An unset field defaults to Alive, not Unknown; order sets values.
         /// </summary>
         Alive,
-        Dead,
+        NotAlive,
         Unknown
     }
 }

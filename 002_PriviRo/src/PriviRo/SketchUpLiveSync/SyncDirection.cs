@@ -3,14 +3,18 @@ namespace PriviRo.SketchUpLiveSync
     /// <summary>
     /// 同步方向
     /// </summary>
-    public enum SyncDirection
+    public static class SyncDirection
     {
         /// <summary>
-        /// Numbered from zero in order; an unset field means RhinoToSketchUp.
+        /// Values are compared as strings, ignoring case; an unset field is null.
         /// </summary>
-        RhinoToSketchUp,
-        SketchUpToRhino,
-        RhinoToAutoCAD,
-        AutoCADToRhino
+        public const string RhinoToSketchUp = "RhinoToSketchUp";
+        public const string SketchUpToRhino = "SketchUpToRhino";
+        public const string RhinoToAutoCAD = "RhinoToAutoCAD";
+        public const string AutoCADToRhino = "AutoCADToRhino";
+        /// <summary>
+        /// A SketchUp view or viewport update: it carries a camera, not a file.
+        /// </summary>
+        public const string FromSketchUpView = "FromSketchUpView";
     }
 }

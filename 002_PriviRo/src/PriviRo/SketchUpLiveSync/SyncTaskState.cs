@@ -6,17 +6,31 @@ namespace PriviRo.SketchUpLiveSync
     public enum SyncTaskState
     {
         /// <summary>
-        /// Numbered from zero in order; an unset field means Created.
+        /// Numbered from zero in order; an unset field means Submitted.
         /// </summary>
-        Created,
-        Exporting,
+        Submitted,
+        Preparing,
         Ready,
-        RequestSent,
-        Accepted,
+        Delivered,
+        Received,
         Importing,
-        Success,
+        Succeeded,
         Failed,
-        Timeout,
-        Finalized
+        TimedOut,
+        Finalized,
+        ExportFailed,
+        ImportFailed,
+        Cancelled
+    }
+
+    public static class SyncTaskStateExtensions
+    {
+        /// <summary>
+        /// The final states: nothing leaves them.
+        /// </summary>
+        public static bool IsTerminal(this SyncTaskState state)
+        {
+            return state == SyncTaskState.Succeeded || state == SyncTaskState.ExportFailed || state == SyncTaskState.ImportFailed || state == SyncTaskState.Cancelled || state == SyncTaskState.TimedOut;
+        }
     }
 }
