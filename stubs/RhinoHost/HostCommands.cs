@@ -13,8 +13,8 @@ namespace RhinoHost
     {
         const string Help =
 @"Host commands:
-  polyline x,y,z x,y,z ...        open polyline curve
-  closed x,y,z x,y,z ...          closed polyline curve (back to its first point)
+  polyline [name=N] x,y,z ...     open polyline curve
+  closed [name=N] x,y,z ...       closed polyline curve (back to its first point)
   box x0,y0,z0 x1,y1,z1           box (brep of six faces) between two corners
   mesh x,y,z ... / a,b,c[,d] ...  mesh: vertices, then faces as vertex indices
   list                            objects (number, id, kind, layer, geometry)
@@ -66,13 +66,16 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
 
         void AddCurve(string[] args, bool closed)
         {
+            var name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.OrdinalIgnoreCase));
+            if (name != null) args = args.Where(a => a != name).ToArray();
             if (!TryPoints(args, out var points) || points.Count < (closed ? 3 : 2))
             {
                 Console.WriteLine(closed ? "closed needs at least 3 points x,y,z." : "polyline needs at least 2 points x,y,z.");
                 return;
             }
             if (closed && points[0] != points[points.Count - 1]) points.Add(points[0]);
-            Added(doc.Objects.AddCurve(new PolylineCurve(points)));
+            var attributes = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) };
+            Added(doc.Objects.Add(new PolylineCurve(points), attributes));
         }
 
         void AddBox(string[] args)
