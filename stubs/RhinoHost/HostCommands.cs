@@ -6,6 +6,7 @@ using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using Rhino.Render;
 
 namespace RhinoHost
 {
@@ -15,9 +16,10 @@ namespace RhinoHost
 @"Host commands:
   polyline x,y,z x,y,z ...        open polyline curve
   closed x,y,z x,y,z ...          closed polyline curve (back to its first point)
-  box x0,y0,z0 x1,y1,z1           box (brep of six faces) between two corners
+  box [name=N] x0,y0,z0 x1,y1,z1  box (brep of six faces) between two corners
+  mapping n size                  box texture mapping (cube of that size at 0,0,0) on object n
   mesh x,y,z ... / a,b,c[,d] ...  mesh: vertices, then faces as vertex indices
-  list                            objects (number, id, kind, layer, geometry)
+  list                            objects (number, id, kind, layer, material, mappings, geometry)
   layers                          layers (current one marked *)
   view                            the active view's camera
   exit
@@ -40,6 +42,7 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
                 case "closed": AddCurve(args, true); return true;
                 case "box": AddBox(args); return true;
                 case "mesh": AddMesh(args); return true;
+                case "mapping": SetMapping(args); return true;
                 case "list": List(); return true;
                 case "layers": Layers(); return true;
                 case "view": View(); return true;
@@ -77,12 +80,29 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
 
         void AddBox(string[] args)
         {
+            var name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.OrdinalIgnoreCase));
+            if (name != null) args = args.Where(a => a != name).ToArray();
             if (!TryPoints(args, out var corners) || corners.Count != 2)
             {
                 Console.WriteLine("box needs two corners x,y,z.");
                 return;
             }
-            Added(doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(corners))));
+            var attributes = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) };
+            Added(doc.Objects.Add(Brep.CreateFromBox(new BoundingBox(corners)), attributes));
+        }
+
+        void SetMapping(string[] args)
+        {
+            var objects = doc.Objects.ToList();
+            if (args.Length != 2 || !int.TryParse(args[0], out var n) || n < 1 || n > objects.Count
+                || !double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var size))
+            {
+                Console.WriteLine("mapping needs an object number and a size.");
+                return;
+            }
+            var side = new Interval(0, size);
+            doc.Objects.ModifyTextureMapping(objects[n - 1], 1, TextureMapping.CreateBoxMapping(Plane.WorldXY, side, side, side, true));
+            Console.WriteLine($"Mapping set on object {n}.");
         }
 
         void AddMesh(string[] args)
@@ -118,7 +138,10 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
                 var layer = doc.Layers[o.Attributes.LayerIndex].Name;
                 var name = string.IsNullOrEmpty(o.Attributes.Name) ? "" : $" name \"{o.Attributes.Name}\"";
                 var hidden = o.IsHidden ? " hidden" : "";
-                Console.WriteLine($"{number} {o.Id.ToString().Substring(0, 8)} {Describe(o.Geometry)} | layer {layer}{name}{hidden}");
+                var material = o.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject && o.Attributes.MaterialIndex >= 0
+                    ? $" material \"{doc.Materials[o.Attributes.MaterialIndex].Name}\"" : "";
+                var mappings = string.Concat(o.GetTextureChannels().Select(c => $" mapping{c} {o.GetTextureMapping(c)}"));
+                Console.WriteLine($"{number} {o.Id.ToString().Substring(0, 8)} {Describe(o.Geometry)} | layer {layer}{name}{hidden}{material}{mappings}");
             }
             if (number == 0) Console.WriteLine("No objects.");
         }

@@ -158,6 +158,10 @@ namespace Markers
                 SetColorFromMouse(e.Location);
         }
         
+        private void SetColorFromMouse(PointF location)
+        {
+        }
+
         private void OnMouseWheel(object sender, MouseEventArgs e)
         {
             // Only the sign of the delta counts, so each event moves Scale by 10 whatever its

@@ -71,6 +71,20 @@ namespace Markers
             if (previous != IntPtr.Zero && previous != cursor && previous != _forcedCursor)
                 DestroyCursor(previous);
         }
+        /// <summary>True when the cursor is over a hooked window or one of its children.</summary>
+        private bool IsCursorOverControl()
+        {
+            if (!GetCursorPos(out var point))
+                return false;
+            var window = WindowFromPoint(point);
+            foreach (var hooked in _hookedWindows.Keys)
+            {
+                if (hooked == window || IsChild(hooked, window))
+                    return true;
+            }
+            return false;
+        }
+
         internal void Refresh()
         {
             ApplyCursor(IntPtr.Zero, true);

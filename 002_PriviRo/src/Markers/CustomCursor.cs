@@ -11,6 +11,18 @@ internal sealed partial class CustomCursor : IDisposable
     private readonly System.Windows.Forms.Cursor CursorInstance;
     private static readonly Color AccentColor;
 
+    /// <summary>Normal cursor for false, pick cursor for true.</summary>
+    internal CustomCursor(bool Pick)
+    {
+    }
+
+    public void Dispose()
+    {
+        CursorInstance?.Dispose();
+        if (Handle != IntPtr.Zero)
+            DestroyCursor(Handle);
+    }
+
     /// <summary>
     /// GetIconInfo creates mask and color bitmaps that must be freed with DeleteObject.
     /// </summary>

@@ -16,6 +16,13 @@ internal sealed partial class DocumentSnapshot : IDisposable
     private Color LayerColor;
     internal string DisplayName;
 
+    public void Dispose()
+    {
+        foreach (var Snapshot in Objects)
+            Snapshot.Dispose();
+        Objects.Clear();
+    }
+
     /// <summary>Captured attributes, geometry, mappings and materials of a single Rhino object.</summary>
     private sealed class ObjectSnapshot : IDisposable
     {

@@ -70,6 +70,16 @@ internal sealed partial class MatchPicker : MouseCallback, IDisposable, System.W
         LastLocation = Point.Empty;
     }
 
+    /// <summary>Messages are passed on unfiltered.</summary>
+    public bool PreFilterMessage(ref System.Windows.Forms.Message Message) => false;
+
+    private void VisualUpdateTimer_Tick(object Sender, EventArgs E)
+    {
+    }
+
+    /// <summary>True when the release completed a pick; this picker completes none.</summary>
+    private bool TryCaptureMouseUp(MouseCallbackEventArgs E) => false;
+
     public void Dispose()
     {
         // Unhook before stopping and disposing so no pending tick reaches the handler during

@@ -14,4 +14,16 @@ internal sealed partial class MatchPreviewConduit : DisplayConduit
     /// </summary>
     private Brep PreviewBrep;
     private MatchOptions Options;
+
+    internal MatchPreviewConduit(RhinoDoc Document)
+    {
+        this.Document = Document;
+    }
+
+    internal void Clear()
+    {
+        Pick = null;
+        PreviewBrep = null;
+        Options = null;
+    }
 }

@@ -16,4 +16,15 @@ internal sealed partial class ObjectMaterialInfo : IDisposable
     /// Each entry owns a disposable texture mapping.
     /// </summary>
     internal List<TextureMappingEntry> Mappings;
+
+    public void Dispose()
+    {
+        if (Mappings != null)
+        {
+            foreach (var Mapping in Mappings)
+                Mapping.Dispose();
+            Mappings.Clear();
+        }
+        Slot?.Dispose();
+    }
 }

@@ -9,4 +9,9 @@ internal sealed partial class PointSnapper : IDisposable
     /// Fixed at construction for the snapper's lifetime.
     /// </summary>
     private readonly bool SnapEnabled;
+
+    /// <summary>The snapper holds nothing to free.</summary>
+    public void Dispose()
+    {
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using Markers;
 using Newtonsoft.Json;
@@ -10,6 +11,9 @@ using PriviRo.AiRender.Providers;
 using PriviRo.AiRender.UI;
 using Rhino;
 using Rhino.Commands;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Rhino.Render;
 
 namespace PriviRo
 {
@@ -186,7 +190,26 @@ namespace PriviRo
         /// </summary>
         private Dictionary<Guid, List<UserDataLink>> FetchDownloadedAttachmentsFromDataCenter(List<PickedPartObject> pickedParts, Dictionary<Guid, List<UserDataLink>> attachmentCache, Dictionary<Guid, string> preferredNameCache)
         {
-            return new Dictionary<Guid, List<UserDataLink>>();
+            var database = AppDatabaseProvider.TryGet();
+            var result = new Dictionary<Guid, List<UserDataLink>>();
+            foreach (var part in pickedParts)
+            {
+                if (!attachmentCache.TryGetValue(part.ObjectId, out var links))
+                {
+                    if (!preferredNameCache.TryGetValue(part.ObjectId, out var name))
+                        preferredNameCache[part.ObjectId] = name = part.RhinoObject.Attributes.Name ?? "";
+
+                    // 优先级: 先按对象 Id，再按对象名称
+                    links = database.Attachments.Where(a => string.Equals(a.Owner, part.ObjectId.ToString(), StringComparison.OrdinalIgnoreCase)).ToList();
+                    if (links.Count == 0 && name.Length > 0)
+                        links = database.Attachments.Where(a => string.Equals(a.Owner, name, StringComparison.OrdinalIgnoreCase)).ToList();
+                    attachmentCache[part.ObjectId] = links;
+                }
+
+                if (links.Count > 0)
+                    result[part.ObjectId] = links;
+            }
+            return result;
         }
 
         /// <summary>
@@ -194,7 +217,14 @@ namespace PriviRo
         /// </summary>
         private List<UserDataLink> MatchAttachmentCandidatesByKeywords(PickedPartObject pickedObj, List<UserDataLink> allAttachments)
         {
-            return allAttachments;
+            // 对象名称中出现至少一个 keyword 的 Attachment 入选，命中越多越靠前
+            var name = pickedObj.RhinoObject.Attributes.Name ?? "";
+            return allAttachments
+                .Select(a => new { Link = a, Hits = a.Keywords.Count(k => k.Length > 0 && name.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0) })
+                .Where(c => c.Hits > 0)
+                .OrderByDescending(c => c.Hits)
+                .Select(c => c.Link)
+                .ToList();
         }
 
         /// <summary>
@@ -202,7 +232,10 @@ namespace PriviRo
         /// </summary>
         private SearchIndex FindPartsSearchIndexFromAttachments(List<UserDataLink> AttachmentLinks)
         {
-            return null;
+            var database = AppDatabaseProvider.TryGet();
+            return AttachmentLinks
+                .Select(link => database.SearchIndexes.FirstOrDefault(s => string.Equals(s.PartId, link.PartId, StringComparison.OrdinalIgnoreCase)))
+                .FirstOrDefault(s => s != null);
         }
 
         /// <summary>
@@ -210,7 +243,42 @@ namespace PriviRo
         /// </summary>
         private bool ApplyMaterialToRenderMeshes(PickedPartObject pickedObj, RhinoDoc doc, AppDatabase database, SearchIndex searchIndex)
         {
-            return false;
+            var rhinoObject = pickedObj.RhinoObject;
+            var definition = database.Materials.FirstOrDefault(m => string.Equals(m.Name, searchIndex.Material, StringComparison.OrdinalIgnoreCase));
+            // 没有渲染网格的对象（如曲线）不能上材质
+            if (definition == null || rhinoObject.GetMeshes(MeshType.Render).Length == 0)
+                return false;
+
+            int materialIndex = doc.Materials.Find(definition.Name, true);
+            if (materialIndex < 0)
+                materialIndex = doc.Materials.Add(new Material { Name = definition.Name, DiffuseColor = ColorTranslator.FromHtml(definition.Color) });
+
+            // 对齐模式保留源对象的贴图坐标（各通道的贴图原样写回）
+            var sourceMappings = UseSourceMappingCoordinates ? TextureMappingEntry.GetMappings(rhinoObject, true) : new List<TextureMappingEntry>();
+
+            var attributes = rhinoObject.Attributes.Duplicate();
+            attributes.MaterialIndex = materialIndex;
+            attributes.MaterialSource = ObjectMaterialSource.MaterialFromObject;
+            if (!doc.Objects.ModifyAttributes(rhinoObject, attributes, true))
+                return false;
+
+            foreach (var entry in sourceMappings)
+            {
+                doc.Objects.ModifyTextureMapping(rhinoObject, entry.Index, entry.Mapping);
+                entry.Dispose();
+            }
+
+            // 否则（或源对象没有贴图时）按部件包围盒建立 Box 贴图，使材质均匀覆盖所有渲染网格
+            if (sourceMappings.Count == 0)
+            {
+                var box = rhinoObject.Geometry.GetBoundingBox(true);
+                using (var mapping = TextureMapping.CreateBoxMapping(new Plane(box.Min, Vector3d.XAxis, Vector3d.YAxis),
+                    new Interval(0, box.Diagonal.X), new Interval(0, box.Diagonal.Y), new Interval(0, box.Diagonal.Z), true))
+                {
+                    doc.Objects.ModifyTextureMapping(rhinoObject, 1, mapping);
+                }
+            }
+            return true;
         }
     }
 }
