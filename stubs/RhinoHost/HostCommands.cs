@@ -1,6 +1,7 @@
 // Part of the CAD host stand-in: the host's own commands that make and read input.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using Rhino;
@@ -19,6 +20,9 @@ namespace RhinoHost
   mesh x,y,z ... / a,b,c[,d] ...  mesh: vertices, then faces as vertex indices
   list                            objects (number, id, kind, layer, geometry)
   layers                          layers (current one marked *)
+  addlayer NAME                   new layer
+  hide|show|lock|unlock|current NAME   change a layer
+  undo                            undo the last undo record
   view                            the active view's camera
   exit
 At a prompt: objects by list number (3), a part as 3:face1 or 3:cv2, a point x,y,z,
@@ -42,6 +46,9 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
                 case "mesh": AddMesh(args); return true;
                 case "list": List(); return true;
                 case "layers": Layers(); return true;
+                case "addlayer": Console.WriteLine(args.Length == 1 && doc.Layers.Add(args[0], Color.Black) >= 0 ? $"Added layer {args[0]}." : "addlayer needs a new layer name."); return true;
+                case "hide": case "show": case "lock": case "unlock": case "current": SetLayer(words[0].ToLowerInvariant(), args); return true;
+                case "undo": Console.WriteLine(doc.Undo() is string undone ? $"Undone: {undone}" : "Nothing to undo."); return true;
                 case "view": View(); return true;
                 default: return false;
             }
@@ -149,8 +156,28 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
             {
                 var count = doc.Objects.Count(o => o.Attributes.LayerIndex == layer.Index);
                 var current = layer.Index == doc.Layers.CurrentLayerIndex ? "*" : " ";
-                Console.WriteLine($"{current}{layer.Index} {layer.Name} (colour {layer.Color.A},{layer.Color.R},{layer.Color.G},{layer.Color.B}; {count} object(s))");
+                var state = (layer.IsVisible ? "" : "; hidden") + (layer.IsLocked ? "; locked" : "");
+                Console.WriteLine($"{current}{layer.Index} {layer.Name} (colour {layer.Color.A},{layer.Color.R},{layer.Color.G},{layer.Color.B}; {count} object(s){state})");
             }
+        }
+
+        void SetLayer(string change, string[] args)
+        {
+            var layer = args.Length == 1 ? doc.Layers.FindName(args[0]) : null;
+            if (layer == null)
+            {
+                Console.WriteLine($"{change} needs the name of a layer.");
+                return;
+            }
+            if (change == "current")
+            {
+                doc.Layers.SetCurrentLayerIndex(layer.Index, false);
+                return;
+            }
+            var settings = layer.Copy();
+            if (change == "hide" || change == "show") settings.IsVisible = change == "show";
+            else settings.IsLocked = change == "lock";
+            doc.Layers.Modify(settings, layer.Index, false);
         }
 
         void View()

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
 using Rhino;
 using Rhino.Commands;
+using Rhino.DocObjects;
 
 namespace Analysis;
 
@@ -16,6 +19,61 @@ internal static class DocumentLayerSync
     private static bool isSynchronizingLayers;
     private static bool handlersAttached;
     private static int captureCounter;
+
+    /// <summary>
+    /// True while a session applies a layer state or an undo puts one back.
+    /// </summary>
+    internal static bool IsSynchronizing => isSynchronizingLayers;
+
+    private static LayerGroup Capture(RhinoDoc doc)
+    {
+        var group = new LayerGroup { Id = Guid.NewGuid(), Layers = new Dictionary<Guid, LayerEntry>() };
+        foreach (var record in LayerStateTools.Capture(doc).Records.Values)
+            group.Layers[record.LayerId] = new LayerEntry { Layer = record, LayerId = record.LayerId };
+        return group;
+    }
+
+    /// <summary>
+    /// Gives the layer the recorded settings and makes it current when it was; true when anything
+    /// changed. A layer that is gone is left out.
+    /// </summary>
+    private static bool Apply(RhinoDoc doc, LayerRecord record)
+    {
+        var layer = doc.Layers.FirstOrDefault(l => l.Id == record.LayerId);
+        if (layer == null) return false;
+        var changed = false;
+        if (!LayerStateTools.SameRecord(LayerStateTools.ToRecord(layer, record.IsCurrent), record))
+        {
+            var settings = new Layer
+            {
+                Name = record.Name,
+                ParentLayerId = record.ParentLayerId,
+                IsVisible = record.IsVisible,
+                IsLocked = record.IsLocked,
+                IsExpanded = record.IsExpanded,
+                Color = Color.FromArgb(record.ColorIndex),
+                LinetypeIndex = record.LineTypeIndex,
+                PlotWeight = record.LineWeight,
+            };
+            changed = doc.Layers.Modify(settings, layer.Index, true);
+        }
+        if (record.IsCurrent && doc.Layers.CurrentLayerIndex != layer.Index)
+            changed |= doc.Layers.SetCurrentLayerIndex(layer.Index, true);
+        return changed;
+    }
+
+    /// <summary>
+    /// Undo puts the layers back as they were before the session; redo as it left them.
+    /// </summary>
+    private static void OnCustomUndo(object sender, CustomUndoEventArgs e)
+    {
+        if (!PendingCaptures.TryGetValue(Tuple.Create(e.Document.RuntimeSerialNumber, e.UndoSerialNumber), out var undo)) return;
+        isSynchronizingLayers = true;
+        foreach (var entry in (undo.IsRestored ? undo.Record.After : undo.Record.Before).Layers.Values)
+            Apply(e.Document, entry.Layer);
+        isSynchronizingLayers = false;
+        undo.IsRestored = !undo.IsRestored;
+    }
 
     private sealed class LayerEntry
     {
@@ -67,6 +125,51 @@ internal static class DocumentLayerSync
         private bool hasChanges;
         private readonly HashSet<Guid> touchedIds;
         private bool isActive;
+
+        internal LayerSyncSession(RhinoDoc document, string label)
+        {
+            this.document = document;
+            this.label = label;
+            beforeGroup = Capture(document);
+            afterGroup = new LayerGroup { Id = Guid.NewGuid(), Layers = new Dictionary<Guid, LayerEntry>() };
+            isActive = isSynchronizingLayers = true;
+        }
+
+        /// <summary>
+        /// Puts every layer of the state back as recorded.
+        /// </summary>
+        internal void Apply(LayerIndex state)
+        {
+            foreach (var record in state.Records.Values)
+            {
+                if (!DocumentLayerSync.Apply(document, record)) continue;
+                afterGroup.Layers[record.LayerId] = new LayerEntry { Layer = record, LayerId = record.LayerId, IsModified = true };
+                hasChanges = true;
+            }
+        }
+
+        internal void Commit() => isCommitted = true;
+
+        /// <summary>
+        /// Ends the sync; a committed session that changed layers leaves one undo record.
+        /// </summary>
+        public void Dispose()
+        {
+            if (isDisposed) return;
+            isDisposed = true;
+            isActive = isSynchronizingLayers = false;
+            if (!isCommitted || !hasChanges) return;
+            if (!handlersAttached)
+            {
+                UndoEventHub.CustomUndoRaised = OnCustomUndo;
+                handlersAttached = true;
+            }
+            var serial = document.BeginUndoRecord(label);
+            var record = new DocumentRecord { SerialNumber = serial, Description = label, Before = beforeGroup, After = afterGroup };
+            PendingCaptures[Tuple.Create(document.RuntimeSerialNumber, serial)] = new UndoRecord { Record = record };
+            document.AddCustomUndoEvent(label, UndoEventHub.CustomUndoRaised);
+            document.EndUndoRecord(serial);
+        }
     }
 
     private static class UndoEventHub

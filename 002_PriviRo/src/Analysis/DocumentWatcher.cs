@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Rhino;
+using Rhino.DocObjects.Tables;
 
 namespace Analysis;
 
@@ -17,6 +18,47 @@ internal sealed class DocumentWatcher
     private bool isAttached;
 
     private UndoTracker undoTracker;
+
+    internal static DocumentWatcher Instance => instance ??= new DocumentWatcher();
+
+    private DocumentWatcher()
+    {
+        sessions = new Dictionary<uint, DocumentSession>();
+        undoTracker = new UndoTracker();
+    }
+
+    /// <summary>
+    /// Starts recording the layer changes of every document; attaching twice changes nothing.
+    /// </summary>
+    internal void Attach()
+    {
+        if (isAttached) return;
+        RhinoDoc.LayerTableEvent += OnLayerTableEvent;
+        isAttached = true;
+    }
+
+    /// <summary>
+    /// Moves the document's history one step back and gives the layer state there; false when
+    /// nothing is left to go back to.
+    /// </summary>
+    internal bool TryGetPrevious(RhinoDoc doc, out LayerIndex state)
+    {
+        state = null;
+        return sessions.TryGetValue(doc.RuntimeSerialNumber, out var session) && session.Cache.TryStepBack(out state);
+    }
+
+    /// <summary>
+    /// Records the layer state before and after each change; the stack skips a state equal to the
+    /// one at its cursor. Changes a layer sync makes are not recorded.
+    /// </summary>
+    private void OnLayerTableEvent(object sender, LayerTableEventArgs e)
+    {
+        if (undoTracker.IsReplaying) return;
+        if (!sessions.TryGetValue(e.Document.RuntimeSerialNumber, out var session))
+            sessions.Add(e.Document.RuntimeSerialNumber, session = new DocumentSession(e.Document));
+        session.Cache.Push(LayerStateTools.Capture(e.Document, e));
+        session.Cache.Push(session.Current = LayerStateTools.Capture(e.Document));
+    }
 
     private sealed class ObjectLink
     {
@@ -62,5 +104,19 @@ internal sealed class DocumentWatcher
         internal bool IsFinal;
 
         internal HistoryStack<LayerIndex>.Checkpoint PendingState;
+
+        internal DocumentSession(RhinoDoc document)
+        {
+            Document = document;
+            Cache = new HistoryStack<LayerIndex>(LayerStateTools.SameState);
+        }
     }
+}
+
+/// <summary>
+/// Tells the watcher when layers change because a layer sync applies a state or undoes one.
+/// </summary>
+internal sealed class UndoTracker
+{
+    internal bool IsReplaying => DocumentLayerSync.IsSynchronizing;
 }

@@ -9,6 +9,7 @@ namespace PriviRo
         public PriviRoPlugIn()
         {
             Instance = this;
+            Analysis.DocumentWatcher.Instance.Attach();
         }
 
         ///<summary>The only instance of the plug-in.</summary>

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Analysis;
+using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
 
 namespace PriviRo.PLayerPrevious
 {
@@ -9,6 +13,23 @@ namespace PriviRo.PLayerPrevious
   [System.Runtime.InteropServices.Guid("2B959C09-8B26-47E6-9E61-409D6E79F377")]
   public sealed partial class PLayerPreviousCommand : Command
   {
+    public override string EnglishName => "PLayerPrevious";
+
+    /// <summary>puts the layers back as they were before the last layer change; each run goes one step further back.</summary>
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+      if (!DocumentWatcher.Instance.TryGetPrevious(doc, out var state))
+      {
+        RhinoApp.WriteLine("No previous layer state.");
+        return Result.Nothing;
+      }
+      using (var session = new DocumentLayerSync.LayerSyncSession(doc, EnglishName))
+      {
+        session.Apply(state);
+        session.Commit();
+      }
+      return Result.Success;
+    }
   }
 }
 
@@ -24,6 +45,51 @@ namespace Analysis
   /// <summary>layer state tools class.</summary>
   internal static class LayerStateTools
   {
+    /// <summary>record of a layer as it stands.</summary>
+    internal static LayerRecord ToRecord(Layer layer, bool isCurrent)
+    {
+      return new LayerRecord
+      {
+        LayerId = layer.Id,
+        ParentLayerId = layer.ParentLayerId,
+        Name = layer.Name,
+        IsVisible = layer.IsVisible,
+        IsLocked = layer.IsLocked,
+        IsExpanded = layer.IsExpanded,
+        IsCurrent = isCurrent,
+        ColorIndex = layer.Color.ToArgb(),
+        LineTypeIndex = layer.LinetypeIndex,
+        LineWeight = layer.PlotWeight,
+      };
+    }
+
+    /// <summary>layer state of a document; with a change given, the state just before that change.</summary>
+    internal static LayerIndex Capture(RhinoDoc doc, LayerTableEventArgs change = null)
+    {
+      var current = change?.EventType == LayerTableEventType.Current ? change.OldState.Index : doc.Layers.CurrentLayerIndex;
+      var index = new LayerIndex { Records = new Dictionary<Guid, LayerRecord>() };
+      foreach (var layer in doc.Layers)
+      {
+        var state = change?.EventType == LayerTableEventType.Modified && change.OldState.Id == layer.Id ? change.OldState : layer;
+        index.Records[layer.Id] = ToRecord(state, layer.Index == current);
+      }
+      return index;
+    }
+
+    /// <summary>true when both states hold the same layers with the same settings.</summary>
+    internal static bool SameState(LayerIndex a, LayerIndex b)
+    {
+      return a.Records.Count == b.Records.Count && a.Records.All(p => b.Records.TryGetValue(p.Key, out var r) && SameRecord(p.Value, r));
+    }
+
+    /// <summary>true when both records hold the same settings.</summary>
+    internal static bool SameRecord(LayerRecord a, LayerRecord b)
+    {
+      return a.ParentLayerId == b.ParentLayerId && a.Name == b.Name && a.IsVisible == b.IsVisible && a.IsLocked == b.IsLocked
+        && a.IsExpanded == b.IsExpanded && a.IsCurrent == b.IsCurrent && a.ColorIndex == b.ColorIndex
+        && a.LineTypeIndex == b.LineTypeIndex && a.LineWeight == b.LineWeight;
+    }
+
     /// <summary>snapshot class.</summary>
     internal sealed class LayerSnapshot
     {
@@ -122,6 +188,15 @@ namespace Analysis
 
       /// <summary>stores stored item.</summary>
       private T payload;
+
+      internal HistoryEntry(T payload)
+      {
+        Id = Guid.NewGuid();
+        this.payload = payload;
+      }
+
+      /// <summary>gets stored item.</summary>
+      internal T Payload => payload;
     }
 
     /// <summary>checkpoint class.</summary>
@@ -142,5 +217,33 @@ namespace Analysis
 
     /// <summary>stores cursor.</summary>
     private int cursor;
+
+    internal HistoryStack(System.Func<T, T, bool> comparer)
+    {
+      entries = new System.Collections.Generic.List<HistoryStack<T>.HistoryEntry>();
+      this.comparer = comparer;
+      cursor = -1;
+    }
+
+    /// <summary>adds an item after the cursor and drops the entries past it; an item equal to the one at the cursor is not added.
+    /// beyond the capacity the oldest entry goes.</summary>
+    internal bool Push(T item)
+    {
+      if (cursor >= 0 && comparer(entries[cursor].Payload, item)) return false;
+      entries.RemoveRange(cursor + 1, entries.Count - cursor - 1);
+      entries.Add(new HistoryEntry(item));
+      if (entries.Count > DefaultCapacity) entries.RemoveAt(0);
+      cursor = entries.Count - 1;
+      return true;
+    }
+
+    /// <summary>moves the cursor one entry back and gives the item there; false when no earlier entry is left.</summary>
+    internal bool TryStepBack(out T item)
+    {
+      item = default;
+      if (cursor <= 0) return false;
+      item = entries[--cursor].Payload;
+      return true;
+    }
   }
 }

@@ -37,10 +37,13 @@ namespace Rhino.DocObjects.Tables
             return layers.Count - 1;
         }
 
+        /// <summary>Raises RhinoDoc.LayerTableEvent with the layer that was current.</summary>
         public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
         {
             if (layerIndex < 0 || layerIndex >= layers.Count || layers[layerIndex].IsDeleted) return false;
+            var old = layers[CurrentLayerIndex];
             CurrentLayerIndex = layerIndex;
+            RhinoDoc.OnLayerTableEvent(new LayerTableEventArgs(doc, LayerTableEventType.Current, old));
             return true;
         }
 
