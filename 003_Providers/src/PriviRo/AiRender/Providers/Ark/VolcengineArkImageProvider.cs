@@ -221,7 +221,7 @@ namespace PriviRo.AiRender.Providers.Ark
             return new ProviderSubmission(string.IsNullOrWhiteSpace(jobId) ? request.ClientRequestId : jobId, true, results);
         }
 
-        private static ProviderRequestException MapFailure(HttpStatusCode statusCode, string responseBody)
+        internal static ProviderRequestException MapFailure(HttpStatusCode statusCode, string responseBody)
         {
             int code = (int)statusCode;
             string providerCode = ReadProviderErrorCode(responseBody);
@@ -330,7 +330,7 @@ namespace PriviRo.AiRender.Providers.Ark
             return "（服务代码：" + providerCode + "）";
         }
 
-        private static async Task<string> ReadInputAsDataUriAsync(string path, CancellationToken cancellationToken)
+        internal static async Task<string> ReadInputAsDataUriAsync(string path, CancellationToken cancellationToken)
         {
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
@@ -370,7 +370,7 @@ namespace PriviRo.AiRender.Providers.Ark
             }
         }
 
-        private static Uri ValidateBaseUri(Uri baseUri)
+        internal static Uri ValidateBaseUri(Uri baseUri)
         {
             if (baseUri == null) throw new ArgumentNullException("baseUri");
             // An HTTPS base with no credentials is required because the bearer key is sent to it.
@@ -381,7 +381,7 @@ namespace PriviRo.AiRender.Providers.Ark
             return baseUri;
         }
 
-        private static ProviderRequestException Failure(string code, string message, bool isRetryable = false)
+        internal static ProviderRequestException Failure(string code, string message, bool isRetryable = false)
         {
             return new ProviderRequestException(code, message, isRetryable);
         }
