@@ -3,6 +3,7 @@
 # Makes a small local CA and a localhost certificate signed by it (once), trusts the CA with
 # update-ca-certificates (ca-certificates-mono keeps Mono's store in step; needs root), then starts
 # the service unless one already answers on the port. Prints "started PID" or "running".
+# Each CA gets its own name, because Mono's store files CAs by name and keeps the first it saw.
 # Settings: ARK_PORT (8443), ARK_STATE_DIR (/var/lib/priviro-ark), ARK_VIDEO_SECONDS (2).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -11,7 +12,7 @@ state=${ARK_STATE_DIR:-/var/lib/priviro-ark}
 mkdir -p "$state"
 
 if [ ! -s "$state/ca.crt" ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PriviRo Ark stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=PriviRo Ark stand-in CA $(date +%s%N)" \
     -keyout "$state/ca.key" -out "$state/ca.crt" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" 2>/dev/null
   rm -f "$state/localhost.crt"

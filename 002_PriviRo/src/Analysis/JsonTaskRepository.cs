@@ -149,20 +149,9 @@ namespace Analysis
             {
                 EnsureFileExists();
                 List<GenerationTaskRecord> tasks = ReadRecent(int.MaxValue, CancellationToken.None).ToList();
-                bool exists = false;
-                foreach (GenerationTaskRecord match in tasks)
-                {
-                    // Duplicates are judged by RemoteTaskId alone; two null ids count as equal, so
-                    // a second task without a remote id is not stored.
-                    if (Matches(match.RemoteTaskId, task))
-                    {
-                        exists = true;
-                        break;
-                    }
-                }
-                if (exists)
-                    return;
-
+                // A stored record with the same task id is replaced, so the file keeps each task's
+                // latest state.
+                tasks.RemoveAll(match => Matches(match.TaskId, task));
                 tasks.Add(task);
                 JArray array = new JArray();
                 foreach (GenerationTaskRecord item in tasks)
@@ -186,9 +175,9 @@ namespace Analysis
                 value[name] = parsed.ToString("O");
         }
 
-        private bool Matches(string remoteId, GenerationTaskRecord task)
+        private bool Matches(string taskId, GenerationTaskRecord task)
         {
-            return string.Equals(remoteId, task.RemoteTaskId, StringComparison.Ordinal);
+            return string.Equals(taskId, task.TaskId, StringComparison.Ordinal);
         }
     }
 }
