@@ -298,7 +298,7 @@ def main():
     parser.add_argument("--key", required=True)
     parser.add_argument("--media", required=True)
     parser.add_argument("--accounts", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "accounts.json"))
-    parser.add_argument("--video-seconds", type=float, default=2.0)
+    parser.add_argument("--video-seconds", type=float, default=3.0)
     args = parser.parse_args()
     os.makedirs(args.media, exist_ok=True)
     with open(args.accounts, encoding="utf-8") as f:

@@ -4,7 +4,7 @@
 # update-ca-certificates (ca-certificates-mono keeps Mono's store in step; needs root), then starts
 # the service unless one already answers on the port. Prints "started PID" or "running".
 # Each CA gets its own name, because Mono's store files CAs by name and keeps the first it saw.
-# Settings: ARK_PORT (8443), ARK_STATE_DIR (/var/lib/priviro-ark), ARK_VIDEO_SECONDS (2).
+# Settings: ARK_PORT (8443), ARK_STATE_DIR (/var/lib/priviro-ark), ARK_VIDEO_SECONDS (3).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 port=${ARK_PORT:-8443}
@@ -36,7 +36,7 @@ if answers; then
   exit 0
 fi
 nohup python3 "$here/ark_service.py" --port "$port" --cert "$state/localhost.crt" --key "$state/localhost.key" \
-  --media "$state/media-$port" --video-seconds "${ARK_VIDEO_SECONDS:-2}" \
+  --media "$state/media-$port" --video-seconds "${ARK_VIDEO_SECONDS:-3}" \
   </dev/null >"$state/service-$port.log" 2>&1 &
 pid=$!
 echo "$pid" > "$state/service-$port.pid"

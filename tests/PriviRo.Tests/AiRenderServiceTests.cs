@@ -138,7 +138,7 @@ public class AiRenderServiceTests : IClassFixture<ArkServiceFixture>
         var record = (await after.ImageCoordinator.LoadRecentTasksAsync(10, None)).Single();
         record = await after.VideoCoordinator.ResumeVideoAsync(record, null, None);
         Assert.True(VideoGenerationTaskCoordinator.CanResume(record));
-        await Task.Delay(2500);
+        await Task.Delay(3500);
         record = await after.VideoCoordinator.ResumeVideoAsync(record, null, None);
 
         Assert.Equal(GenerationTaskState.Completed, record.State);
