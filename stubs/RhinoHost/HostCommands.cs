@@ -1,11 +1,13 @@
 // Part of the CAD host stand-in: the host's own commands that make and read input.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using Rhino.Render;
 
 namespace RhinoHost
 {
@@ -13,12 +15,16 @@ namespace RhinoHost
     {
         const string Help =
 @"Host commands:
-  polyline x,y,z x,y,z ...        open polyline curve
-  closed x,y,z x,y,z ...          closed polyline curve (back to its first point)
-  box x0,y0,z0 x1,y1,z1           box (brep of six faces) between two corners
+  polyline [name=N] x,y,z ...     open polyline curve
+  closed [name=N] x,y,z ...       closed polyline curve (back to its first point)
+  box [name=N] x0,y0,z0 x1,y1,z1  box (brep of six faces) between two corners
+  mapping n size                  box texture mapping (cube of that size at 0,0,0) on object n
   mesh x,y,z ... / a,b,c[,d] ...  mesh: vertices, then faces as vertex indices
-  list                            objects (number, id, kind, layer, geometry)
+  list                            objects (number, id, kind, layer, material, mappings, geometry)
   layers                          layers (current one marked *)
+  addlayer NAME                   new layer
+  hide|show|lock|unlock|current NAME   change a layer
+  undo                            undo the last undo record
   view                            the active view's camera
   exit
 At a prompt: objects by list number (3), a part as 3:face1 or 3:cv2, a point x,y,z,
@@ -40,8 +46,12 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
                 case "closed": AddCurve(args, true); return true;
                 case "box": AddBox(args); return true;
                 case "mesh": AddMesh(args); return true;
+                case "mapping": SetMapping(args); return true;
                 case "list": List(); return true;
                 case "layers": Layers(); return true;
+                case "addlayer": Console.WriteLine(args.Length == 1 && doc.Layers.Add(args[0], Color.Black) >= 0 ? $"Added layer {args[0]}." : "addlayer needs a new layer name."); return true;
+                case "hide": case "show": case "lock": case "unlock": case "current": SetLayer(words[0].ToLowerInvariant(), args); return true;
+                case "undo": Console.WriteLine(doc.Undo() is string undone ? $"Undone: {undone}" : "Nothing to undo."); return true;
                 case "view": View(); return true;
                 default: return false;
             }
@@ -66,23 +76,43 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
 
         void AddCurve(string[] args, bool closed)
         {
+            var name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.OrdinalIgnoreCase));
+            if (name != null) args = args.Where(a => a != name).ToArray();
             if (!TryPoints(args, out var points) || points.Count < (closed ? 3 : 2))
             {
                 Console.WriteLine(closed ? "closed needs at least 3 points x,y,z." : "polyline needs at least 2 points x,y,z.");
                 return;
             }
             if (closed && points[0] != points[points.Count - 1]) points.Add(points[0]);
-            Added(doc.Objects.AddCurve(new PolylineCurve(points)));
+            var attributes = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) };
+            Added(doc.Objects.Add(new PolylineCurve(points), attributes));
         }
 
         void AddBox(string[] args)
         {
+            var name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.OrdinalIgnoreCase));
+            if (name != null) args = args.Where(a => a != name).ToArray();
             if (!TryPoints(args, out var corners) || corners.Count != 2)
             {
                 Console.WriteLine("box needs two corners x,y,z.");
                 return;
             }
-            Added(doc.Objects.AddBrep(Brep.CreateFromBox(new BoundingBox(corners))));
+            var attributes = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) };
+            Added(doc.Objects.Add(Brep.CreateFromBox(new BoundingBox(corners)), attributes));
+        }
+
+        void SetMapping(string[] args)
+        {
+            var objects = doc.Objects.ToList();
+            if (args.Length != 2 || !int.TryParse(args[0], out var n) || n < 1 || n > objects.Count
+                || !double.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var size))
+            {
+                Console.WriteLine("mapping needs an object number and a size.");
+                return;
+            }
+            var side = new Interval(0, size);
+            doc.Objects.ModifyTextureMapping(objects[n - 1], 1, TextureMapping.CreateBoxMapping(Plane.WorldXY, side, side, side, true));
+            Console.WriteLine($"Mapping set on object {n}.");
         }
 
         void AddMesh(string[] args)
@@ -118,7 +148,10 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
                 var layer = doc.Layers[o.Attributes.LayerIndex].Name;
                 var name = string.IsNullOrEmpty(o.Attributes.Name) ? "" : $" name \"{o.Attributes.Name}\"";
                 var hidden = o.IsHidden ? " hidden" : "";
-                Console.WriteLine($"{number} {o.Id.ToString().Substring(0, 8)} {Describe(o.Geometry)} | layer {layer}{name}{hidden}");
+                var material = o.Attributes.MaterialSource == ObjectMaterialSource.MaterialFromObject && o.Attributes.MaterialIndex >= 0
+                    ? $" material \"{doc.Materials[o.Attributes.MaterialIndex].Name}\"" : "";
+                var mappings = string.Concat(o.GetTextureChannels().Select(c => $" mapping{c} {o.GetTextureMapping(c)}"));
+                Console.WriteLine($"{number} {o.Id.ToString().Substring(0, 8)} {Describe(o.Geometry)} | layer {layer}{name}{hidden}{material}{mappings}");
             }
             if (number == 0) Console.WriteLine("No objects.");
         }
@@ -149,8 +182,28 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
             {
                 var count = doc.Objects.Count(o => o.Attributes.LayerIndex == layer.Index);
                 var current = layer.Index == doc.Layers.CurrentLayerIndex ? "*" : " ";
-                Console.WriteLine($"{current}{layer.Index} {layer.Name} (colour {layer.Color.A},{layer.Color.R},{layer.Color.G},{layer.Color.B}; {count} object(s))");
+                var state = (layer.IsVisible ? "" : "; hidden") + (layer.IsLocked ? "; locked" : "");
+                Console.WriteLine($"{current}{layer.Index} {layer.Name} (colour {layer.Color.A},{layer.Color.R},{layer.Color.G},{layer.Color.B}; {count} object(s){state})");
             }
+        }
+
+        void SetLayer(string change, string[] args)
+        {
+            var layer = args.Length == 1 ? doc.Layers.FindName(args[0]) : null;
+            if (layer == null)
+            {
+                Console.WriteLine($"{change} needs the name of a layer.");
+                return;
+            }
+            if (change == "current")
+            {
+                doc.Layers.SetCurrentLayerIndex(layer.Index, false);
+                return;
+            }
+            var settings = layer.Copy();
+            if (change == "hide" || change == "show") settings.IsVisible = change == "show";
+            else settings.IsLocked = change == "lock";
+            doc.Layers.Modify(settings, layer.Index, false);
         }
 
         void View()

@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using Rhino;
+using Rhino.Display;
 using Rhino.Geometry;
 
 namespace PriviRo.SketchUpLiveSync
@@ -87,7 +88,9 @@ namespace PriviRo.SketchUpLiveSync
         {
             var folder = Directory.CreateDirectory(Path.Combine(IpcConstants.RootPath, "Screenshots")).FullName;
             var path = Path.Combine(folder, "view-" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff") + ".png");
-            using (var bitmap = RhinoDoc.ActiveDoc.Views.ActiveView.CaptureToBitmap())
+            var view = RhinoDoc.ActiveDoc.Views.ActiveView;
+            var capture = new ViewCapture { Width = view.ActiveViewport.Size.Width, Height = view.ActiveViewport.Size.Height };
+            using (var bitmap = capture.CaptureToBitmap(view))
             {
                 bitmap.Save(path, ImageFormat.Png);
             }

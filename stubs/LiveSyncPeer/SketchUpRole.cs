@@ -1,0 +1,162 @@
+// Role "sketchup": stands in for the SketchUp bridge extension that talks to the plug-in (part 002).
+// It registers as a SketchUp instance in the live sync registry folder, finds the running Rhino
+// instance there and sends it HELLO, STATUS_QUERY, VIEW_UPDATE / VIEWPORT_UPDATE with a camera,
+// and EXPORT_REQUEST with a payload file it writes in the host stand-in's model file format.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+
+namespace LiveSyncPeer
+{
+    internal static class SketchUpRole
+    {
+        private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PriviRo", "LiveSync");
+        private static readonly int Pid = Process.GetCurrentProcess().Id;
+        private static readonly string InstanceId = Guid.NewGuid().ToString("N");
+        private static readonly string RegistryFile = Path.Combine(Root, "Instances", Pid + ".json");
+        private static readonly object RegistryGate = new object();
+        private static bool _stopped;
+
+        public static int Run(string[] args)
+        {
+            var heartbeat = new Timer(_ => Register(), null, 0, 5000);
+            Console.WriteLine("SketchUp peer: pid " + Pid + " instance " + InstanceId + " registry " + RegistryFile);
+            Console.WriteLine("commands: hello | status | view X,Y,Z X,Y,Z [up=X,Y,Z] [fov=DEG] [fovtype=vertical|horizontal] [unit=U] [projection=P] | viewport (as view)"
+                + " | export OBJECT[; OBJECT ...] (host file lines: polyline/closed/box/mesh ...) | quit; any command takes version=V app=A pid=N instance=ID");
+            string line;
+            while ((line = Console.ReadLine()) != null)
+            {
+                if (Console.IsInputRedirected) Console.WriteLine("> " + line);
+                try { if (!Command(line.Trim())) break; }
+                catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
+            }
+            heartbeat.Dispose();
+            lock (RegistryGate) { _stopped = true; File.Delete(RegistryFile); }
+            return 0;
+        }
+
+        private static void Register()
+        {
+            lock (RegistryGate)
+            {
+                if (_stopped) return;
+                long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
+                File.WriteAllText(RegistryFile, new JObject
+                {
+                    ["ProcessId"] = Pid, ["InstanceId"] = InstanceId, ["Application"] = "SketchUp", ["Version"] = "peer",
+                    ["ActiveUnixMs"] = now, ["HeartbeatUnixMs"] = now, ["IsAvailable"] = true
+                }.ToString());
+            }
+        }
+
+        private static bool Command(string line)
+        {
+            string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return true;
+            var options = words.Skip(1).Where(w => w.Contains('=')).ToDictionary(w => w.Substring(0, w.IndexOf('=')), w => w.Substring(w.IndexOf('=') + 1));
+            string[] rest = words.Skip(1).Where(w => !w.Contains('=')).ToArray();
+            switch (words[0].ToLowerInvariant())
+            {
+                case "quit": return false;
+                case "hello": Send("HELLO", options, null); break;
+                case "status": Send("STATUS_QUERY", options, null); break;
+                case "view": Send("VIEW_UPDATE", options, m => m["view_data"] = View(rest, options)); break;
+                case "viewport": Send("VIEWPORT_UPDATE", options, m => m["view_data"] = View(rest, options)); break;
+                case "export": Send("EXPORT_REQUEST", options, m => Payload(m, string.Join(" ", rest))); break;
+                default: Console.WriteLine("unknown command"); break;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The available Rhino entry with the newest heartbeat, at most 15 s old.
+        /// </summary>
+        private static JObject FindRhino()
+        {
+            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var entries = new List<JObject>();
+            foreach (string file in Directory.Exists(Path.Combine(Root, "Instances")) ? Directory.GetFiles(Path.Combine(Root, "Instances"), "*.json") : new string[0])
+            {
+                try { entries.Add(JObject.Parse(File.ReadAllText(file))); }
+                catch (Exception) { }
+            }
+            JObject found = entries.Where(e => (string)e["Application"] == "Rhino" && (bool?)e["IsAvailable"] == true && now - ((long?)e["HeartbeatUnixMs"] ?? 0) < 15000)
+                .OrderByDescending(e => (long)e["HeartbeatUnixMs"]).FirstOrDefault();
+            if (found == null) throw new InvalidOperationException("no running Rhino instance in " + Path.Combine(Root, "Instances"));
+            return found;
+        }
+
+        /// <summary>
+        /// Addressed to the Rhino instance found in the registry; options replace the protocol
+        /// version or any part of the target, for the refusal cases.
+        /// </summary>
+        private static void Send(string type, Dictionary<string, string> options, Action<JObject> fill)
+        {
+            JObject rhino = FindRhino();
+            string value;
+            var message = new JObject
+            {
+                ["protocol_version"] = options.TryGetValue("version", out value) ? value : "1.0", ["message_type"] = type,
+                ["task_id"] = DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + Guid.NewGuid().ToString("N").Substring(0, 8),
+                ["source_application"] = "SketchUp", ["source_version"] = "peer", ["source_process_id"] = Pid, ["source_instance_id"] = InstanceId,
+                ["target_application"] = options.TryGetValue("app", out value) ? value : (string)rhino["Application"],
+                ["target_process_id"] = options.TryGetValue("pid", out value) ? int.Parse(value) : (int)rhino["ProcessId"],
+                ["target_instance_id"] = options.TryGetValue("instance", out value) ? value : (string)rhino["InstanceId"],
+                ["created_time"] = DateTime.UtcNow.ToString("o"), ["timestamp"] = DateTime.UtcNow.ToString("o")
+            };
+            fill?.Invoke(message);
+            Console.WriteLine("-> " + type + " task=" + message["task_id"] + " version=" + message["protocol_version"] + " to " + message["target_application"] + "#" + message["target_process_id"] + "#" + message["target_instance_id"] + " via " + rhino["PipeName"]);
+            JObject reply = PipeWire.Send((string)rhino["PipeName"], message, 3000);
+            Console.WriteLine("<- " + (reply == null ? "no reply" : reply["message_type"] + " task=" + reply["task_id"] + " from " + reply["source_application"] + "#" + reply["source_process_id"] + "#" + reply["source_instance_id"]
+                + (string.IsNullOrWhiteSpace((string)reply["error_code"]) ? string.Empty : " " + reply["error_code"] + ": " + reply["error_message"])));
+        }
+
+        private static JObject View(string[] points, Dictionary<string, string> options)
+        {
+            string value;
+            var view = new JObject
+            {
+                ["camera"] = new JObject { ["location"] = Point(points[0]), ["target"] = Point(points[1]), ["up"] = options.TryGetValue("up", out value) ? Point(value) : null }
+            };
+            if (options.TryGetValue("fov", out value)) view["fov"] = new JObject { ["value"] = double.Parse(value, CultureInfo.InvariantCulture), ["type"] = options.TryGetValue("fovtype", out value) ? value : null };
+            if (options.TryGetValue("unit", out value)) view["unit"] = value;
+            if (options.TryGetValue("projection", out value)) view["projection"] = value;
+            return view;
+        }
+
+        private static JObject Point(string text)
+        {
+            double[] v = text.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            return new JObject { ["x"] = v[0], ["y"] = v[1], ["z"] = v[2] };
+        }
+
+        /// <summary>
+        /// Writes the objects, one per line, into sus{task}.3dm in a new task folder under
+        /// SketchUpToRhino, and names it with its size and hash in the request.
+        /// </summary>
+        private static void Payload(JObject message, string objects)
+        {
+            string taskId = (string)message["task_id"];
+            string directory = Path.Combine(Root, "SketchUpToRhino", taskId);
+            Directory.CreateDirectory(directory);
+            string path = Path.Combine(directory, "sus" + taskId + ".3dm");
+            File.WriteAllLines(path, objects.Split(';').Select(o => o.Trim()).Where(o => o.Length > 0));
+            message["file_path"] = path;
+            message["payload_type"] = "Model3dm";
+            message["file_format"] = "3dm";
+            message["file_size"] = new FileInfo(path).Length;
+            message["source_unit"] = "mm";
+            using (var sha = SHA256.Create())
+            using (var stream = File.OpenRead(path))
+                message["file_hash"] = string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
+            Console.WriteLine("payload " + path + " (" + File.ReadAllLines(path).Length + " objects, " + message["file_size"] + " bytes)");
+        }
+    }
+}
