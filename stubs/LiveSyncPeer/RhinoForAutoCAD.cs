@@ -18,52 +18,25 @@ namespace LiveSyncPeer
 {
     internal static class RhinoForAutoCAD
     {
-        private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PriviRo", "LiveSync");
-        private static readonly int Pid = Process.GetCurrentProcess().Id;
-        private static readonly string InstanceId = Guid.NewGuid().ToString("N");
-        private static readonly string RegistryFile = Path.Combine(Root, "Instances", Pid + ".json");
-        private static readonly object RegistryGate = new object();
+        private static readonly string Root = Registry.Root;
+        private static readonly int Pid = Registry.Pid;
+        private static readonly string InstanceId = Registry.InstanceId;
         /// <summary>
         /// Payloads written by the payload command, deleted when AutoCAD reports a final state.
         /// </summary>
         private static readonly ConcurrentDictionary<string, string> OwnPayloads = new ConcurrentDictionary<string, string>();
         private static bool _auto = true;
-        private static bool _stopped;
 
         public static int Run(string[] args)
         {
             string pipeName = PipeWire.PipeNameFor("Rhino", Pid);
             var cts = new CancellationTokenSource();
-            var heartbeat = new Timer(_ => Register(), null, 0, 5000);
             PipeWire.Serve(pipeName, Handle, cts.Token);
-            Console.WriteLine("Rhino peer: pid " + Pid + " instance " + InstanceId + " pipe " + pipeName + " registry " + RegistryFile);
+            Console.WriteLine("Rhino peer: pid " + Pid + " instance " + InstanceId + " pipe " + pipeName + " registry " + Registry.RegistryFile);
             Console.WriteLine("commands: instances | payload UNITS x,y,z x,y,z [x,y,z x,y,z ...] | send PATH [task=ID] [format=F] [size=N] [app=A] [pid=N] [instance=ID] | status TASK TYPE [CODE [MESSAGE]] | auto on|off | quit");
-            string line;
-            while ((line = Console.ReadLine()) != null)
-            {
-                if (Console.IsInputRedirected) Console.WriteLine("> " + line);
-                try { if (!Command(line.Trim())) break; }
-                catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
-            }
+            Registry.RunConsole(new JObject { ["Application"] = "Rhino", ["PipeName"] = pipeName }, Command);
             cts.Cancel();
-            heartbeat.Dispose();
-            lock (RegistryGate) { _stopped = true; File.Delete(RegistryFile); }
             return 0;
-        }
-
-        private static void Register()
-        {
-            lock (RegistryGate)
-            {
-                if (_stopped) return;
-                long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
-                File.WriteAllText(RegistryFile, new JObject
-                {
-                    ["ProcessId"] = Pid, ["InstanceId"] = InstanceId, ["Application"] = "Rhino", ["Version"] = "peer",
-                    ["ActiveUnixMs"] = now, ["HeartbeatUnixMs"] = now, ["IsAvailable"] = true, ["PipeName"] = PipeWire.PipeNameFor("Rhino", Pid)
-                }.ToString());
-            }
         }
 
         private static bool Command(string line)
@@ -75,13 +48,13 @@ namespace LiveSyncPeer
                 case "quit": return false;
                 case "auto": _auto = parts[1] == "on"; Console.WriteLine("auto import " + (_auto ? "on" : "off")); break;
                 case "instances":
-                    foreach (JObject entry in ReadRegistry())
+                    foreach (JObject entry in Registry.ReadAll())
                         Console.WriteLine(entry["Application"] + " pid " + entry["ProcessId"] + " instance " + entry["InstanceId"] + " pipe " + entry["PipeName"] + " heartbeat " + (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - (long)entry["HeartbeatUnixMs"]) + " ms ago");
                     break;
                 case "payload": WritePayload(parts[1], parts.Skip(2).ToArray()); break;
                 case "send": SendRequest(parts[1], parts.Skip(2).Where(p => p.Contains('=')).ToDictionary(p => p.Split('=')[0], p => p.Substring(p.IndexOf('=') + 1))); break;
                 case "status":
-                    JObject autocad = FindAutoCAD();
+                    JObject autocad = Registry.FindRunning("AutoCAD");
                     var status = Message(parts[2], parts[1], (string)autocad["Application"], (int)autocad["ProcessId"], (string)autocad["InstanceId"]);
                     if (parts.Length > 3) { status["error_code"] = parts[3]; status["error_message"] = string.Join(" ", parts.Skip(4)); }
                     Exchange((string)autocad["PipeName"], status);
@@ -89,29 +62,6 @@ namespace LiveSyncPeer
                 default: Console.WriteLine("unknown command"); break;
             }
             return true;
-        }
-
-        private static IEnumerable<JObject> ReadRegistry()
-        {
-            var entries = new List<JObject>();
-            foreach (string file in Directory.Exists(Path.Combine(Root, "Instances")) ? Directory.GetFiles(Path.Combine(Root, "Instances"), "*.json") : new string[0])
-            {
-                try { entries.Add(JObject.Parse(File.ReadAllText(file))); }
-                catch (Exception) { }
-            }
-            return entries;
-        }
-
-        /// <summary>
-        /// The available AutoCAD entry with the newest heartbeat, at most 15 s old.
-        /// </summary>
-        private static JObject FindAutoCAD()
-        {
-            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            JObject found = ReadRegistry().Where(e => (string)e["Application"] == "AutoCAD" && (bool?)e["IsAvailable"] == true && now - ((long?)e["HeartbeatUnixMs"] ?? 0) < 15000)
-                .OrderByDescending(e => (long)e["HeartbeatUnixMs"]).FirstOrDefault();
-            if (found == null) throw new InvalidOperationException("no running AutoCAD instance in " + Path.Combine(Root, "Instances"));
-            return found;
         }
 
         private static JObject Message(string type, string taskId, string targetApplication, int targetProcessId, string targetInstanceId)
@@ -161,7 +111,7 @@ namespace LiveSyncPeer
         /// </summary>
         private static void SendRequest(string path, Dictionary<string, string> options)
         {
-            JObject autocad = FindAutoCAD();
+            JObject autocad = Registry.FindRunning("AutoCAD");
             string value;
             var request = Message("IMPORT_REQUEST", options.TryGetValue("task", out value) ? value : Path.GetFileName(Path.GetDirectoryName(Path.GetFullPath(path))),
                 options.TryGetValue("app", out value) ? value : (string)autocad["Application"],

@@ -16,44 +16,17 @@ namespace LiveSyncPeer
 {
     internal static class SketchUpRole
     {
-        private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PriviRo", "LiveSync");
-        private static readonly int Pid = Process.GetCurrentProcess().Id;
-        private static readonly string InstanceId = Guid.NewGuid().ToString("N");
-        private static readonly string RegistryFile = Path.Combine(Root, "Instances", Pid + ".json");
-        private static readonly object RegistryGate = new object();
-        private static bool _stopped;
+        private static readonly string Root = Registry.Root;
+        private static readonly int Pid = Registry.Pid;
+        private static readonly string InstanceId = Registry.InstanceId;
 
         public static int Run(string[] args)
         {
-            var heartbeat = new Timer(_ => Register(), null, 0, 5000);
-            Console.WriteLine("SketchUp peer: pid " + Pid + " instance " + InstanceId + " registry " + RegistryFile);
+            Console.WriteLine("SketchUp peer: pid " + Pid + " instance " + InstanceId + " registry " + Registry.RegistryFile);
             Console.WriteLine("commands: hello | status | view X,Y,Z X,Y,Z [up=X,Y,Z] [fov=DEG] [fovtype=vertical|horizontal] [unit=U] [projection=P] | viewport (as view)"
                 + " | export OBJECT[; OBJECT ...] (host file lines: polyline/closed/box/mesh ...) | quit; any command takes version=V app=A pid=N instance=ID");
-            string line;
-            while ((line = Console.ReadLine()) != null)
-            {
-                if (Console.IsInputRedirected) Console.WriteLine("> " + line);
-                try { if (!Command(line.Trim())) break; }
-                catch (Exception ex) { Console.WriteLine("error: " + ex.Message); }
-            }
-            heartbeat.Dispose();
-            lock (RegistryGate) { _stopped = true; File.Delete(RegistryFile); }
+            Registry.RunConsole(new JObject { ["Application"] = "SketchUp" }, Command);
             return 0;
-        }
-
-        private static void Register()
-        {
-            lock (RegistryGate)
-            {
-                if (_stopped) return;
-                long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                Directory.CreateDirectory(Path.GetDirectoryName(RegistryFile));
-                File.WriteAllText(RegistryFile, new JObject
-                {
-                    ["ProcessId"] = Pid, ["InstanceId"] = InstanceId, ["Application"] = "SketchUp", ["Version"] = "peer",
-                    ["ActiveUnixMs"] = now, ["HeartbeatUnixMs"] = now, ["IsAvailable"] = true
-                }.ToString());
-            }
         }
 
         private static bool Command(string line)
@@ -76,30 +49,12 @@ namespace LiveSyncPeer
         }
 
         /// <summary>
-        /// The available Rhino entry with the newest heartbeat, at most 15 s old.
-        /// </summary>
-        private static JObject FindRhino()
-        {
-            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            var entries = new List<JObject>();
-            foreach (string file in Directory.Exists(Path.Combine(Root, "Instances")) ? Directory.GetFiles(Path.Combine(Root, "Instances"), "*.json") : new string[0])
-            {
-                try { entries.Add(JObject.Parse(File.ReadAllText(file))); }
-                catch (Exception) { }
-            }
-            JObject found = entries.Where(e => (string)e["Application"] == "Rhino" && (bool?)e["IsAvailable"] == true && now - ((long?)e["HeartbeatUnixMs"] ?? 0) < 15000)
-                .OrderByDescending(e => (long)e["HeartbeatUnixMs"]).FirstOrDefault();
-            if (found == null) throw new InvalidOperationException("no running Rhino instance in " + Path.Combine(Root, "Instances"));
-            return found;
-        }
-
-        /// <summary>
         /// Addressed to the Rhino instance found in the registry; options replace the protocol
         /// version or any part of the target, for the refusal cases.
         /// </summary>
         private static void Send(string type, Dictionary<string, string> options, Action<JObject> fill)
         {
-            JObject rhino = FindRhino();
+            JObject rhino = Registry.FindRunning("Rhino");
             string value;
             var message = new JObject
             {
