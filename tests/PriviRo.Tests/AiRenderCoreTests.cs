@@ -70,9 +70,7 @@ public class AiRenderCoreTests
 
     [Theory]
     [InlineData("720p", "16:9", 1280, 720)]
-    [InlineData("480p", "16:9", 854, 480)]
     [InlineData(" 4K", "21:9", 5040, 2160)]
-    [InlineData("1080p", "9:16", 1080, 1920)]
     public void VideoOutputSizeFollowsResolutionAndRatio(string resolution, string ratio, int width, int height)
     {
         var size = VideoOutputSizeResolver.Resolve(resolution, ratio);

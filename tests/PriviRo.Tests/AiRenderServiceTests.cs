@@ -212,6 +212,8 @@ public class AiRenderServiceTests : IClassFixture<ArkServiceFixture>
         Assert.All(history, t => Assert.Equal(GenerationTaskState.Completed, t.State));
         await services.ImageCoordinator.DeleteTaskAsync(newer.TaskId, history[0].CreatedAtUtc, None);
         Assert.Equal(older.TaskId, (await services.ImageCoordinator.LoadRecentTasksAsync(10, None)).Single().TaskId);
+        Assert.False(File.Exists(newer.Results[0].MediaPath));
+        Assert.True(File.Exists(older.Results[0].MediaPath));
 
         // The key is only in the credential store, and not as plain text there either.
         Assert.All(Directory.GetFiles(root, "*", SearchOption.AllDirectories), f => Assert.DoesNotContain(Key, File.ReadAllText(f)));

@@ -286,12 +286,13 @@ namespace PriviRo.AiRender.Core.Generation
             return _repository.LoadRecentAsync(maximumCount, cancellationToken);
         }
 
-        public Task DeleteTaskAsync(
+        public async Task DeleteTaskAsync(
             string taskId,
             DateTimeOffset createdAtUtc,
             CancellationToken cancellationToken)
         {
-            return _repository.DeleteAsync(taskId, createdAtUtc, cancellationToken);
+            await _repository.DeleteAsync(taskId, createdAtUtc, cancellationToken).ConfigureAwait(false);
+            await _workspace.DeleteTaskFilesAsync(taskId, createdAtUtc, cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>

@@ -28,4 +28,8 @@ public interface ITaskWorkspace
     /// Same as the image call, for video output.
     /// </summary>
     Task<string> MaterializeVideoResultAsync(string taskId, System.DateTimeOffset createdAtUtc, ProviderResult result, CancellationToken cancellationToken);
+    /// <summary>
+    /// Removes the task folder with its input copies and results.
+    /// </summary>
+    Task DeleteTaskFilesAsync(string taskId, System.DateTimeOffset createdAtUtc, CancellationToken cancellationToken);
 }

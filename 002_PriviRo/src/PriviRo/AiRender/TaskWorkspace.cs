@@ -52,6 +52,16 @@ namespace PriviRo
         public Task<string> MaterializeVideoResultAsync(string taskId, DateTimeOffset createdAtUtc, ProviderResult result, CancellationToken cancellationToken) =>
             DownloadAsync(taskId, createdAtUtc, result, ".mp4", cancellationToken);
 
+        public Task DeleteTaskFilesAsync(string taskId, DateTimeOffset createdAtUtc, CancellationToken cancellationToken)
+        {
+            string folder = TaskFolder(taskId, createdAtUtc);
+            if (Directory.Exists(folder))
+            {
+                Directory.Delete(folder, true);
+            }
+            return Task.CompletedTask;
+        }
+
         private string TaskFolder(string taskId, DateTimeOffset createdAtUtc) =>
             Path.Combine(_rootFolder, createdAtUtc.UtcDateTime.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + taskId);
 
