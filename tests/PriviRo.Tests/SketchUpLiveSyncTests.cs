@@ -193,5 +193,33 @@ namespace PriviRo.Tests
             Assert.False(File.Exists(expired));
             Assert.True(File.Exists(kept) && File.Exists(other));
         }
+
+        [Fact]
+        public void SendToSUQuickly_ReportsWhyItCannotRunAndCancels()
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(Rhino.Commands.Result.Cancel, new PriviRo.SketchUpLiveSync.Commands.pSendToSUQuickly().Execute(doc, Rhino.Commands.RunMode.Interactive));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("pSendToSUQuickly", output.ToString());
+            Assert.Contains("permission_denied", output.ToString());
+        }
+
+        [Fact]
+        public void Doctor_WithoutTheBridgeInstalledOrBundled_IsUnhealthyAndOffersNoAutoFix()
+        {
+            var result = Analysis.g.s();
+            Assert.Equal(Analysis.ExtensionStatus.NotInstalled, result.Status);
+            Assert.False(result.IsHealthy);
+            Assert.EndsWith("PriviRo_Bridge.rbz", result.ResourceError);
+            Assert.False(Analysis.g.p());
+        }
     }
 }
