@@ -3,9 +3,9 @@ using System;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3, UnknownCommand = 4 }
+    public enum Result { Success = 0, Cancel = 1, Nothing = 2, Failure = 3 }
 
-    public enum RunMode { Interactive = 0, Scripted = 1 }
+    public enum RunMode { Interactive = 0 }
 
     public abstract partial class Command
     {

@@ -4,7 +4,7 @@ using System.Drawing;
 
 namespace Rhino.DocObjects
 {
-    public enum ObjectMaterialSource { MaterialFromLayer = 0, MaterialFromObject = 1, MaterialFromParent = 3 }
+    public enum ObjectMaterialSource { MaterialFromObject = 1 }
 
     public partial class Material
     {

@@ -8,7 +8,7 @@ namespace Rhino.Geometry
     {
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
 
-        public BoundingBox(IEnumerable<Point3d> points) : this(new Point3d(1, 0, 0), new Point3d(-1, 0, 0))
+        public BoundingBox(IEnumerable<Point3d> points) : this(Empty.Min, Empty.Max)
         {
             foreach (var p in points)
                 Union(p);

@@ -23,8 +23,7 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform)
         {
             foreach (var face in faces)
-                for (var i = 0; i < face.Outline.Count; i++)
-                    face.Outline[i] = xform * face.Outline[i];
+                face.Transform(xform);
             return true;
         }
 

@@ -1,7 +1,7 @@
 // Stand-in for the CAD host's Rhino.Geometry.ComponentIndex (a part of an object, e.g. a face).
 namespace Rhino.Geometry
 {
-    public enum ComponentIndexType { InvalidType = 0, BrepFace = 3, MeshVertex = 11, MeshFace = 13, PolycurveSegment = 31 }
+    public enum ComponentIndexType { InvalidType = 0, BrepFace = 3, MeshFace = 13 }
 
     public partial struct ComponentIndex
     {
@@ -15,7 +15,5 @@ namespace Rhino.Geometry
         public int Index { get; }
 
         public static ComponentIndex Unset => new ComponentIndex(ComponentIndexType.InvalidType, -1);
-
-        public bool IsUnset => ComponentIndexType == ComponentIndexType.InvalidType;
     }
 }

@@ -7,9 +7,9 @@ using Rhino.DocObjects;
 
 namespace Rhino.Geometry
 {
-    public enum CurveEnd { None = 0, Start = 1, End = 2, Both = 3 }
-    public enum CurveExtensionStyle { Line = 0, Arc = 1, Smooth = 2 }
-    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1, Round = 2, Smooth = 3, Chamfer = 4 }
+    public enum CurveEnd { Start = 1, End = 2, Both = 3 }
+    public enum CurveExtensionStyle { Line = 0, Arc = 1 }
+    public enum CurveOffsetCornerStyle { Sharp = 1 }
 
     public abstract partial class Curve : GeometryBase
     {

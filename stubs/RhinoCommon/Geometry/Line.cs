@@ -17,12 +17,10 @@ namespace Rhino.Geometry
 
     public partial class Polyline : List<Point3d>
     {
-        public Polyline() { }
         public Polyline(int initialCapacity) : base(initialCapacity) { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
 
         public Point3d First => this[0];
         public Point3d Last => this[Count - 1];
-        public bool IsClosed => Count > 3 && First.EpsilonEquals(Last, RhinoMath.ZeroTolerance);
     }
 }

@@ -18,7 +18,6 @@ namespace Rhino.Geometry
         public int C { get; set; }
         public int D { get; set; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
 
         internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
     }
@@ -159,9 +158,6 @@ namespace Rhino.Geometry
             readonly Mesh mesh;
             internal MeshVertexNormalList(Mesh mesh) { this.mesh = mesh; }
 
-            public int Count => mesh.normals.Count;
-            public Vector3f this[int index] => mesh.normals[index];
-
             /// <summary>Each vertex normal is the average of the normals of the faces using it.</summary>
             public bool ComputeNormals()
             {
@@ -188,7 +184,6 @@ namespace Rhino.Geometry
             readonly Mesh mesh;
             internal MeshFaceNormalList(Mesh mesh) { this.mesh = mesh; }
 
-            public int Count => mesh.faceNormals.Count;
             public Vector3f this[int index] => mesh.faceNormals[index];
 
             public bool ComputeFaceNormals()

@@ -15,7 +15,6 @@ namespace Rhino.Geometry
         public double Z { get; set; }
 
         public static Point3d Origin => new Point3d(0, 0, 0);
-        public static Point3d Unset => new Point3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
 
         public bool IsValid => RhinoMath.IsValidDouble(X) && RhinoMath.IsValidDouble(Y) && RhinoMath.IsValidDouble(Z);
 
@@ -62,7 +61,5 @@ namespace Rhino.Geometry
         public float X { get; set; }
         public float Y { get; set; }
         public float Z { get; set; }
-
-        public override string ToString() => new Point3d(this).ToString();
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the CAD host's Rhino.Geometry.Vector3d, Vector3f and Vector2d.
 using System;
-using System.Globalization;
 
 namespace Rhino.Geometry
 {
@@ -40,11 +39,9 @@ namespace Rhino.Geometry
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
         public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
-        public static Vector3d operator *(double t, Vector3d v) => v * t;
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public static Vector3d operator /(Vector3d v, double t) => new Vector3d(v.X / t, v.Y / t, v.Z / t);
 
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{0:0.###},{1:0.###},{2:0.###}", X, Y, Z);
+        public override string ToString() => new Point3d(X, Y, Z).ToString();
     }
 
     public partial struct Vector3f

@@ -5,7 +5,7 @@ using Rhino.Input.Custom;
 
 namespace Rhino.Input
 {
-    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 8, Object = 14, String = 15 }
+    public enum GetResult { NoResult = 0, Cancel = 1, Nothing = 2, Option = 3, Number = 4, Point = 8, Object = 14 }
 
     public static partial class RhinoGet
     {

@@ -2,7 +2,7 @@
 // once; the host creates it when it loads the assembly, then calls OnLoad, and OnShutdown on exit.
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success = 1, ErrorShowDialog = 0, ErrorNoDialog = -1 }
+    public enum LoadReturnCode { Success = 1 }
 
     public partial class PlugIn
     {

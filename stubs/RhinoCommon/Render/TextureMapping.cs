@@ -5,7 +5,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Render
 {
-    public enum TextureMappingType { None = 0, SurfaceParameters = 1, PlaneMapping = 2, CylinderMapping = 3, SphereMapping = 4, BoxMapping = 5 }
+    public enum TextureMappingType { BoxMapping = 5 }
 
     public partial class TextureMapping : IDisposable
     {

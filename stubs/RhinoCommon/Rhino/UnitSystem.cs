@@ -3,7 +3,7 @@ using System;
 
 namespace Rhino
 {
-    public enum UnitSystem { None = 0, Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9 }
+    public enum UnitSystem { Millimeters = 2, Centimeters = 3, Meters = 4, Inches = 8, Feet = 9 }
 
     public static partial class RhinoMath
     {

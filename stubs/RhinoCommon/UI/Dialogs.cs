@@ -3,9 +3,9 @@ using Rhino.Input;
 
 namespace Rhino.UI
 {
-    public enum ShowMessageButton { OK = 0, OKCancel = 1, AbortRetryIgnore = 2, YesNoCancel = 3, YesNo = 4, RetryCancel = 5 }
-    public enum ShowMessageIcon { None = 0, Error = 0x10, Question = 0x20, Exclamation = 0x30, Information = 0x40 }
-    public enum ShowMessageResult { None = 0, OK = 1, Cancel = 2, Abort = 3, Retry = 4, Ignore = 5, Yes = 6, No = 7 }
+    public enum ShowMessageButton { OK = 0, YesNo = 4 }
+    public enum ShowMessageIcon { None = 0, Question = 0x20 }
+    public enum ShowMessageResult { OK = 1, Cancel = 2, Yes = 6, No = 7 }
 
     public static partial class Dialogs
     {
@@ -35,11 +35,7 @@ namespace Rhino.UI
         {
             switch (buttons)
             {
-                case ShowMessageButton.OKCancel: return new[] { "OK", "Cancel" };
-                case ShowMessageButton.AbortRetryIgnore: return new[] { "Abort", "Retry", "Ignore" };
-                case ShowMessageButton.YesNoCancel: return new[] { "Yes", "No", "Cancel" };
                 case ShowMessageButton.YesNo: return new[] { "Yes", "No" };
-                case ShowMessageButton.RetryCancel: return new[] { "Retry", "Cancel" };
                 default: return new[] { "OK" };
             }
         }

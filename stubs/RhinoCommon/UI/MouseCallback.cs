@@ -9,7 +9,7 @@ using Rhino.Display;
 
 namespace Rhino.UI
 {
-    public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 4 }
+    public enum MouseButton { Left = 1 }
 
     public abstract partial class MouseCallback
     {

@@ -7,7 +7,7 @@ namespace Rhino.DocObjects.Tables
         /// raises RhinoDoc.LayerTableEvent with the layer as it was.</summary>
         public bool Modify(Layer newSettings, int layerIndex, bool quiet)
         {
-            if (layerIndex < 0 || layerIndex >= layers.Count || layers[layerIndex].IsDeleted) return false;
+            if (!Exists(layerIndex)) return false;
             var old = layers[layerIndex];
             var layer = newSettings.Copy();
             layer.Id = old.Id;

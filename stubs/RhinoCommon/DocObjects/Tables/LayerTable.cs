@@ -17,7 +17,6 @@ namespace Rhino.DocObjects.Tables
             Add("Default", Color.Black);
         }
 
-        public int Count => layers.Count;
         public int CurrentLayerIndex { get; private set; }
 
         public Layer this[int index] => layers[index];
@@ -28,6 +27,9 @@ namespace Rhino.DocObjects.Tables
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         public Layer FindName(string layerName) => layers.FirstOrDefault(l => !l.IsDeleted && l.Name == layerName);
+
+        /// <summary>Whether the index is that of a layer that is not deleted.</summary>
+        internal bool Exists(int layerIndex) => layerIndex >= 0 && layerIndex < layers.Count && !layers[layerIndex].IsDeleted;
 
         /// <summary>The new layer's index, or -1 when the name is in use.</summary>
         public int Add(string layerName, Color layerColor)
@@ -40,7 +42,7 @@ namespace Rhino.DocObjects.Tables
         /// <summary>Raises RhinoDoc.LayerTableEvent with the layer that was current.</summary>
         public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
         {
-            if (layerIndex < 0 || layerIndex >= layers.Count || layers[layerIndex].IsDeleted) return false;
+            if (!Exists(layerIndex)) return false;
             var old = layers[CurrentLayerIndex];
             CurrentLayerIndex = layerIndex;
             RhinoDoc.OnLayerTableEvent(new LayerTableEventArgs(doc, LayerTableEventType.Current, old));
@@ -50,7 +52,7 @@ namespace Rhino.DocObjects.Tables
         /// <summary>The current layer and layers holding objects cannot be deleted.</summary>
         public bool Delete(int layerIndex, bool quiet)
         {
-            if (layerIndex < 0 || layerIndex >= layers.Count || layers[layerIndex].IsDeleted || layerIndex == CurrentLayerIndex) return false;
+            if (!Exists(layerIndex) || layerIndex == CurrentLayerIndex) return false;
             if (doc.Objects.Any(o => o.Attributes.LayerIndex == layerIndex))
             {
                 if (!quiet) RhinoApp.WriteLine($"Layer {layers[layerIndex].Name} holds objects and cannot be deleted.");

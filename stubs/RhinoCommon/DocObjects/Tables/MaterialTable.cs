@@ -8,8 +8,6 @@ namespace Rhino.DocObjects.Tables
     {
         readonly List<Material> materials = new List<Material>();
 
-        public int Count => materials.Count;
-
         public Material this[int index] => materials[index];
 
         /// <summary>Adds a copy under a new id; returns its index.</summary>

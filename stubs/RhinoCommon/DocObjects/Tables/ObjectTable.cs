@@ -43,7 +43,7 @@ namespace Rhino.DocObjects.Tables
             attributes = attributes?.Duplicate() ?? new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex };
             if (attributes.ObjectId == Guid.Empty || Find(attributes.ObjectId) != null)
                 attributes.ObjectId = Guid.NewGuid();
-            if (attributes.LayerIndex < 0 || attributes.LayerIndex >= doc.Layers.Count || doc.Layers[attributes.LayerIndex].IsDeleted)
+            if (!doc.Layers.Exists(attributes.LayerIndex))
                 attributes.LayerIndex = doc.Layers.CurrentLayerIndex;
             objects.Add(new RhinoObject(geometry.Duplicate(), attributes));
             return attributes.ObjectId;
