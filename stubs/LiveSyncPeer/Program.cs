@@ -1,7 +1,6 @@
 // Stand-in for the applications at the other end of the project's named pipes. The first
 // argument picks the role to play; each role lives in its own file.
 using System;
-using System.Linq;
 
 namespace LiveSyncPeer
 {
@@ -11,8 +10,8 @@ namespace LiveSyncPeer
         {
             switch (args.Length > 0 ? args[0].ToLowerInvariant() : string.Empty)
             {
-                case "rhino": return RhinoForAutoCAD.Run(args.Skip(1).ToArray());
-                case "sketchup": return SketchUpRole.Run(args.Skip(1).ToArray());
+                case "rhino": return RhinoForAutoCAD.Run();
+                case "sketchup": return SketchUpRole.Run();
                 default:
                     Console.WriteLine("usage: LiveSyncPeer.exe ROLE");
                     Console.WriteLine("  rhino   plays Rhino, the receiving program for the AutoCAD plug-in (part 001)");

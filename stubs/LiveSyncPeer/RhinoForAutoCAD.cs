@@ -6,11 +6,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 
@@ -27,7 +25,7 @@ namespace LiveSyncPeer
         private static readonly ConcurrentDictionary<string, string> OwnPayloads = new ConcurrentDictionary<string, string>();
         private static bool _auto = true;
 
-        public static int Run(string[] args)
+        public static int Run()
         {
             string pipeName = PipeWire.PipeNameFor("Rhino", Pid);
             var cts = new CancellationTokenSource();
@@ -120,7 +118,7 @@ namespace LiveSyncPeer
             request["file_path"] = path;
             request["file_format"] = options.TryGetValue("format", out value) ? value : "dwg";
             request["file_size"] = options.TryGetValue("size", out value) ? long.Parse(value) : File.Exists(path) ? new FileInfo(path).Length : 0;
-            request["file_hash"] = File.Exists(path) ? Sha256(path) : null;
+            request["file_hash"] = File.Exists(path) ? PipeWire.Sha256(path) : null;
             Exchange((string)autocad["PipeName"], request);
         }
 
@@ -174,7 +172,7 @@ namespace LiveSyncPeer
                 Exchange(pipeName, Reply(request, "IMPORTING", null, null));
                 string path = (string)request["file_path"], code = null, text = null;
                 if (!File.Exists(path)) { code = "FILE_NOT_FOUND"; text = "DWG file does not exist."; }
-                else if (new FileInfo(path).Length != (long)request["file_size"] || !string.Equals(Sha256(path), (string)request["file_hash"], StringComparison.OrdinalIgnoreCase)) { code = "FILE_CHANGED"; text = "DWG file changed."; }
+                else if (new FileInfo(path).Length != (long)request["file_size"] || !string.Equals(PipeWire.Sha256(path), (string)request["file_hash"], StringComparison.OrdinalIgnoreCase)) { code = "FILE_CHANGED"; text = "DWG file changed."; }
                 else
                 {
                     string[] lines = File.ReadAllLines(path);
@@ -187,13 +185,6 @@ namespace LiveSyncPeer
             {
                 Console.WriteLine("status not delivered: " + ex.Message);
             }
-        }
-
-        private static string Sha256(string path)
-        {
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(path))
-                return string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
         }
     }
 }

@@ -4,12 +4,9 @@
 // and EXPORT_REQUEST with a payload file it writes in the host stand-in's model file format.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Threading;
 using Newtonsoft.Json.Linq;
 
 namespace LiveSyncPeer
@@ -20,7 +17,7 @@ namespace LiveSyncPeer
         private static readonly int Pid = Registry.Pid;
         private static readonly string InstanceId = Registry.InstanceId;
 
-        public static int Run(string[] args)
+        public static int Run()
         {
             Console.WriteLine("SketchUp peer: pid " + Pid + " instance " + InstanceId + " registry " + Registry.RegistryFile);
             Console.WriteLine("commands: hello | status | view X,Y,Z X,Y,Z [up=X,Y,Z] [fov=DEG] [fovtype=vertical|horizontal] [unit=U] [projection=P] | viewport (as view)"
@@ -108,9 +105,7 @@ namespace LiveSyncPeer
             message["file_format"] = "3dm";
             message["file_size"] = new FileInfo(path).Length;
             message["source_unit"] = "mm";
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(path))
-                message["file_hash"] = string.Concat(sha.ComputeHash(stream).Select(b => b.ToString("x2")));
+            message["file_hash"] = PipeWire.Sha256(path);
             Console.WriteLine("payload " + path + " (" + File.ReadAllLines(path).Length + " objects, " + message["file_size"] + " bytes)");
         }
     }
