@@ -23,9 +23,7 @@ namespace PriviRo.AutoCADLiveSync
         public int target_process_id { get; set; }
         public string target_instance_id { get; set; }
         public string file_path { get; set; }
-        public string payload_type { get; set; }
         public string file_format { get; set; }
-        public string file_version { get; set; }
         public long file_size { get; set; }
         public string file_hash { get; set; }
         public string source_unit { get; set; }

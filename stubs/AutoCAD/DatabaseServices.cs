@@ -53,7 +53,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public sealed class IdMapping
     {
-        internal readonly Dictionary<ObjectId, ObjectId> Pairs = new Dictionary<ObjectId, ObjectId>();
     }
 
     public struct Extents3d
@@ -148,7 +147,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void WblockCloneObjects(ObjectIdCollection ids, ObjectId ownerId, IdMapping map, DuplicateRecordCloning cloning, bool deferTranslation)
         {
             var owner = (BlockTableRecord)ownerId.Target;
-            foreach (ObjectId id in ids.Items) map.Pairs[id] = owner.Append(((Entity)id.Target).CloneInto(owner.OwnerDatabase, new Vector3d(0, 0, 0)));
+            foreach (ObjectId id in ids.Items) owner.Append(((Entity)id.Target).CloneInto(owner.OwnerDatabase, new Vector3d(0, 0, 0)));
         }
 
         /// <summary>
