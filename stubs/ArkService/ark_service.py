@@ -81,9 +81,7 @@ class Service:
         return f"https://{host}/files/{name}"
 
     def models_list(self):
-        return {"object": "list", "data": [
-            {"id": m["id"], "object": "model", "domain": m["domain"], "status": m.get("status", "Active")}
-            for m in self.models.values()]}
+        return {"data": [{"id": m["id"]} for m in self.models.values()]}
 
     def generate_images(self, key, body, host):
         self.count_request(key)
@@ -107,8 +105,7 @@ class Service:
                 continue
             png = make_png(width, height, seed[index % 16: index % 16 + 6])
             data.append({"url": self.save_media(png, ".png", host), "size": f"{width}x{height}"})
-        return {"model": body["model"], "created": int(time.time()), "data": data,
-                "usage": {"generated_images": sum(1 for d in data if "url" in d)}}
+        return {"data": data}
 
     def create_video(self, key, body):
         self.count_request(key)
@@ -124,9 +121,8 @@ class Service:
             raise ApiError(400, "InvalidParameter", "duration must be a whole number of seconds from 1 to 15.")
         if body.get("ratio") not in RATIOS or body.get("resolution") not in RESOLUTIONS:
             raise ApiError(400, "InvalidParameter", "ratio or resolution is not supported.")
-        task = {"id": "cgt-" + uuid.uuid4().hex[:20], "key": key, "model": body["model"], "prompt": text,
-                "first_frame": first_frame, "duration": duration, "ratio": body["ratio"],
-                "resolution": body["resolution"], "created": time.time(), "state": None}
+        task = {"id": "cgt-" + uuid.uuid4().hex[:20], "key": key, "prompt": text,
+                "first_frame": first_frame, "created": time.time(), "state": None}
         with self.lock:
             self.tasks[task["id"]] = task
         return {"id": task["id"]}
@@ -151,9 +147,7 @@ class Service:
                     task["state"] = "succeeded"
                     task["video_url"] = self.save_media(make_mp4(task), ".mp4", host)
             status = task["state"] or ("queued" if elapsed < self.video_seconds * 0.3 else "running")
-            reply = {"id": task["id"], "model": task["model"], "status": status, "duration": task["duration"],
-                     "ratio": task["ratio"], "resolution": task["resolution"],
-                     "created_at": int(task["created"]), "updated_at": int(time.time())}
+            reply = {"id": task["id"], "status": status}
             if status == "succeeded":
                 reply["content"] = {"video_url": task["video_url"]}
             if status == "failed":
