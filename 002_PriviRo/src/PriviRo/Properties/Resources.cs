@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Globalization;
 using System.Resources;
 
 namespace PriviRo.Properties
@@ -10,35 +9,11 @@ namespace PriviRo.Properties
     /// </summary>
     internal class Resources
     {
-        private static ResourceManager resourceMan;
-
-        private static CultureInfo resourceCulture;
-
-        internal Resources()
-        {
-        }
-
-        internal static ResourceManager ResourceManager
-        {
-            get
-            {
-                if (resourceMan == null)
-                {
-                    resourceMan = new PlaceholderImageManager();
-                }
-                return resourceMan;
-            }
-        }
-
-        internal static CultureInfo Culture
-        {
-            get { return resourceCulture; }
-            set { resourceCulture = value; }
-        }
+        internal static ResourceManager ResourceManager { get; } = new PlaceholderImageManager();
 
         internal static Image KofiHelp
         {
-            get { return (Image)ResourceManager.GetObject("KofiHelp", resourceCulture); }
+            get { return (Image)ResourceManager.GetObject("KofiHelp"); }
         }
 
         /// <summary>
@@ -49,11 +24,6 @@ namespace PriviRo.Properties
             private static readonly string[] ImageNames = { "ContactHelp", "KofiHelp" };
 
             public override object GetObject(string name)
-            {
-                return GetObject(name, null);
-            }
-
-            public override object GetObject(string name, CultureInfo culture)
             {
                 if (System.Array.IndexOf(ImageNames, name) < 0)
                     return null;

@@ -2,16 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using Newtonsoft.Json;
+using PriviRo.SketchUpLiveSync;
 
 namespace PriviRo.SharedUI
 {
     public enum PanelLifecycleState
     {
         Closed,
-        Opening,
-        Open,
-        Closing
+        Open
     }
 
     /// <summary>
@@ -100,15 +98,7 @@ namespace PriviRo.SharedUI
 
         public static NativePanelSettings Load()
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PriviRo", "panel-settings.json");
-            try
-            {
-                return File.Exists(path) ? JsonConvert.DeserializeObject<NativePanelSettings>(File.ReadAllText(path)) ?? new NativePanelSettings() : new NativePanelSettings();
-            }
-            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException)
-            {
-                return new NativePanelSettings();
-            }
+            return SettingsFile.Load<NativePanelSettings>(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PriviRo", "panel-settings.json"));
         }
     }
 

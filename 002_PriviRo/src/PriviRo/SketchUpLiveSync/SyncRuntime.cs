@@ -44,14 +44,24 @@ namespace PriviRo.SketchUpLiveSync
 
         public static SyncSettings Load()
         {
-            var path = Path.Combine(IpcConstants.RootPath, "settings.json");
+            return SettingsFile.Load<SyncSettings>(Path.Combine(IpcConstants.RootPath, "settings.json"));
+        }
+    }
+
+    internal static class SettingsFile
+    {
+        /// <summary>
+        /// The settings stored as JSON in the file; a missing or unreadable file gives the defaults.
+        /// </summary>
+        internal static T Load<T>(string path) where T : new()
+        {
             try
             {
-                return File.Exists(path) ? JsonConvert.DeserializeObject<SyncSettings>(File.ReadAllText(path)) ?? new SyncSettings() : new SyncSettings();
+                return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) ?? new T() : new T();
             }
             catch (Exception ex) when (ex is IOException || ex is JsonException || ex is UnauthorizedAccessException)
             {
-                return new SyncSettings();
+                return new T();
             }
         }
     }
