@@ -11,11 +11,8 @@ namespace PriviRo.AiRender.UI.ViewModels;
 /// <summary>
 /// One card of the task list, filled from the stored record and kept current by progress reports.
 /// </summary>
-public sealed class TaskCardViewModel : ViewModelBase
+public sealed class TaskCardViewModel
 {
-    private GenerationTaskState _state = GenerationTaskState.Preparing;
-    private IReadOnlyList<GenerationResult> _results = Array.Empty<GenerationResult>();
-    private ImageSource? _thumbnail;
     /// <summary>
     /// Set once the card leaves the list; later reports no longer change it.
     /// </summary>
@@ -41,35 +38,16 @@ public sealed class TaskCardViewModel : ViewModelBase
 
     public string? InputPath { get; private set; }
 
-    public ImageSource? Thumbnail
-    {
-        get => _thumbnail;
-        private set => SetProperty(ref _thumbnail, value);
-    }
+    public ImageSource? Thumbnail { get; private set; }
 
-    public IReadOnlyList<GenerationResult> Results
-    {
-        get => _results;
-        private set => SetProperty(ref _results, value);
-    }
+    public IReadOnlyList<GenerationResult> Results { get; private set; } = Array.Empty<GenerationResult>();
 
     /// <summary>
     /// The first result's file; only read when there are no results, so it is then null.
     /// </summary>
     public string? ResultPath => Results.FirstOrDefault()?.MediaPath;
 
-    public GenerationTaskState State
-    {
-        get => _state;
-        private set
-        {
-            if (SetProperty(ref _state, value))
-            {
-                OnPropertyChanged(nameof(StateText));
-                OnPropertyChanged(nameof(CanDelete));
-            }
-        }
-    }
+    public GenerationTaskState State { get; private set; } = GenerationTaskState.Preparing;
 
     public bool CanDelete => State is GenerationTaskState.Completed or GenerationTaskState.Failed or GenerationTaskState.Cancelled;
 
@@ -101,7 +79,6 @@ public sealed class TaskCardViewModel : ViewModelBase
         InputPath = record.InputPath;
         Results = record.Results?.ToArray() ?? Array.Empty<GenerationResult>();
         State = record.State;
-        OnPropertyChanged(nameof(ResultPath));
         // The input is read once into memory, so the card still has a picture if the file goes.
         if (Thumbnail is null && !string.IsNullOrWhiteSpace(InputPath) && File.Exists(InputPath))
         {
