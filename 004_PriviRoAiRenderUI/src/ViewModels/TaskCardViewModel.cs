@@ -11,8 +11,11 @@ namespace PriviRo.AiRender.UI.ViewModels;
 /// <summary>
 /// One card of the task list, filled from the stored record and kept current by progress reports.
 /// </summary>
-public sealed class TaskCardViewModel
+public sealed class TaskCardViewModel : ViewModelBase
 {
+    private GenerationTaskState _state = GenerationTaskState.Preparing;
+    private IReadOnlyList<GenerationResult> _results = Array.Empty<GenerationResult>();
+    private ImageSource? _thumbnail;
     /// <summary>
     /// Set once the card leaves the list; later reports no longer change it.
     /// </summary>
@@ -38,16 +41,35 @@ public sealed class TaskCardViewModel
 
     public string? InputPath { get; private set; }
 
-    public ImageSource? Thumbnail { get; private set; }
+    public ImageSource? Thumbnail
+    {
+        get => _thumbnail;
+        private set => SetProperty(ref _thumbnail, value);
+    }
 
-    public IReadOnlyList<GenerationResult> Results { get; private set; } = Array.Empty<GenerationResult>();
+    public IReadOnlyList<GenerationResult> Results
+    {
+        get => _results;
+        private set => SetProperty(ref _results, value);
+    }
 
     /// <summary>
     /// The first result's file; only read when there are no results, so it is then null.
     /// </summary>
     public string? ResultPath => Results.FirstOrDefault()?.MediaPath;
 
-    public GenerationTaskState State { get; private set; } = GenerationTaskState.Preparing;
+    public GenerationTaskState State
+    {
+        get => _state;
+        private set
+        {
+            if (SetProperty(ref _state, value))
+            {
+                OnPropertyChanged(nameof(StateText));
+                OnPropertyChanged(nameof(CanDelete));
+            }
+        }
+    }
 
     public bool CanDelete => State is GenerationTaskState.Completed or GenerationTaskState.Failed or GenerationTaskState.Cancelled;
 
@@ -79,6 +101,7 @@ public sealed class TaskCardViewModel
         InputPath = record.InputPath;
         Results = record.Results?.ToArray() ?? Array.Empty<GenerationResult>();
         State = record.State;
+        OnPropertyChanged(nameof(ResultPath));
         // The input is read once into memory, so the card still has a picture if the file goes.
         if (Thumbnail is null && !string.IsNullOrWhiteSpace(InputPath) && File.Exists(InputPath))
         {
