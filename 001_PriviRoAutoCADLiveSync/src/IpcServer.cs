@@ -31,15 +31,19 @@ namespace PriviRo.AutoCADLiveSync
 
         private async Task RunAsync(string pipeName)
         {
+            NamedPipeServerStream next = null;
             while (!_cts.IsCancellationRequested)
             {
                 try
                 {
                     // Byte mode: the protocol is line-framed, and message mode is not available on
-                    // every platform. One server instance, so clients are served one at a time.
-                    using (var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    // every platform. Clients are served one at a time; the next instance listens
+                    // as soon as one connects, so a client connecting meanwhile is not dropped.
+                    using (var server = next ?? new NamedPipeServerStream(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                     {
+                        next = null;
                         await server.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
+                        next = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                         using (var reader = new StreamReader(server, new UTF8Encoding(false), false, 4096, true))
                         using (var writer = new StreamWriter(server, new UTF8Encoding(false), 4096, true) { AutoFlush = true })
                         {
@@ -73,6 +77,7 @@ namespace PriviRo.AutoCADLiveSync
                     catch (OperationCanceledException) { break; }
                 }
             }
+            next?.Dispose();
         }
 
         public void Dispose()

@@ -31,16 +31,20 @@ namespace PriviRo.SketchUpLiveSync
         private async Task RunAsync()
         {
             Logger.Log("SketchUp", SketchUpBridgeProtocol.MessageBridgeStatus() + ": Rhino App (pid " + SyncRuntime.ProcessId + ", instance " + SyncRuntime.InstanceId + ")");
+            NamedPipeServerStream next = null;
             while (!_cts.IsCancellationRequested)
             {
                 string line;
                 IpcMessage response;
                 try
                 {
-                    // Only one server instance is allowed, so a second client can connect only
-                    // after the next loop iteration recreates the pipe.
-                    var server = new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    // Clients are served one at a time. The next instance is created as soon as
+                    // one connects, so a client connecting while this one is answered waits for it
+                    // instead of being dropped when this instance closes.
+                    var server = next ?? new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    next = null;
                     await server.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
+                    next = new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     using (var reader = new StreamReader(server))
                     using (var writer = new StreamWriter(server) { AutoFlush = true })
                     {
@@ -97,6 +101,7 @@ namespace PriviRo.SketchUpLiveSync
                     await Task.Delay(1000, _cts.Token).ConfigureAwait(false);
                 }
             }
+            next?.Dispose();
         }
 
         private IpcMessage HandleMessage(string json)
