@@ -124,6 +124,7 @@ namespace Analysis
                                                   SetStatus(BuildReport(result), null);
                                                   // Repair is offered only when the check reports an
                                                   // unhealthy install.
+                                                  UpdateAutoFixVisibility();
                                                   autoFixButton.Enabled = !result.IsHealthy;
                                                   refreshButton.Enabled = true;
                                               });
@@ -153,12 +154,11 @@ namespace Analysis
         }
 
         /// <summary>
-        /// The status goes into the window title, not into statusLabel. A null fixAction hides the
-        /// auto-fix button.
+        /// The status goes into statusLabel. A null fixAction hides the auto-fix button.
         /// </summary>
         private void SetStatus(string text, Func<ImportOptions> fixAction)
         {
-            Title = g.n("common.appName") + " - " + text;
+            statusLabel.Text = text;
             autoFixButton.Visible = (fixAction != null);
         }
 
@@ -171,7 +171,7 @@ namespace Analysis
             StringBuilder stringBuilder = new StringBuilder();
             stringBuilder.AppendLine(g.n("common.appName"));
             stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Title"));
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.Healthy.Yes"));
+            stringBuilder.AppendLine(g.n(result.IsHealthy ? "SketchUpLiveSync.Onboarding.Doctor.Healthy.Yes" : "SketchUpLiveSync.Onboarding.Doctor.Healthy.No"));
             stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExtensionStatus") + ": " + g.f(result.Status));
             stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExtensionVersion") + ": " + (result.ExtensionVersion ?? "-"));
             stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExtensionPath") + ": " + ((!string.IsNullOrWhiteSpace(result.ExtensionPath)) ? result.ExtensionPath : "-"));
@@ -224,10 +224,9 @@ namespace Analysis
         {
             System.Threading.Tasks.Task.Run(() =>
             {
-                // Any exception is swallowed, so the buttons are always re-enabled and isChecking
-                // cleared even when the call fails.
+                // Any exception is swallowed, so the check below always runs and shows its report.
                 try { SketchupLiveSyncDoctor.a(); } catch { }
-                Application.Instance.AsyncInvoke((Action)(() => { this.autoFixButton.Enabled = true; this.refreshButton.Enabled = true; this.isChecking = false; }));
+                Application.Instance.AsyncInvoke((Action)(() => RunCheck()));
             });
         }
     }
