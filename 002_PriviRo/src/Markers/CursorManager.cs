@@ -65,11 +65,9 @@ namespace Markers
                 return;
 
             _forcedCursor = cursor;
-            var previous = SetCursor(cursor);
-            // SetCursor returns the cursor it replaced. That handle is destroyed unless it is the
-            // one just set.
-            if (previous != IntPtr.Zero && previous != cursor && previous != _forcedCursor)
-                DestroyCursor(previous);
+            // SetCursor returns the cursor it replaced. That handle stays with its owner: owned
+            // handles are destroyed only in Dispose.
+            SetCursor(cursor);
         }
         /// <summary>True when the cursor is over a hooked window or one of its children.</summary>
         private bool IsCursorOverControl()
