@@ -175,6 +175,23 @@ namespace PriviRo.Tests
         }
 
         [Fact]
+        public void Heartbeat_WhileTheProcessReadsItsRegistryFile_SkipsTheBeatAndTheProcessLivesOn()
+        {
+            // In a process of its own, since the test runner swallows timer-thread exceptions.
+            var script = Path.Combine(Path.GetTempPath(), "privirotest-heartbeat-" + Guid.NewGuid().ToString("N") + ".csx");
+            File.WriteAllText(script, "LoadAssembly(@\"" + new Uri(typeof(InstanceRegistry).Assembly.CodeBase).LocalPath + "\");\n"
+                + "var registry = new PriviRo.SketchUpLiveSync.InstanceRegistry(\"Rhino\", \"test\");\nregistry.Start();\n"
+                + "var path = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "
+                + "PriviRo.SketchUpLiveSync.IpcConstants.RootDirectory, \"Instances\", registry.Current.ProcessId + \".json\");\n"
+                + "using (System.IO.File.OpenRead(path)) System.Threading.Thread.Sleep(5500);\nregistry.Dispose();\n");
+            var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("csharp", script) { UseShellExecute = false, RedirectStandardError = true });
+            var errors = run.StandardError.ReadToEnd();
+            run.WaitForExit();
+            File.Delete(script);
+            Assert.True(run.ExitCode == 0, errors);
+        }
+
+        [Fact]
         public void LogRetention_DeletesLogsThreeUtcDaysOld_AndKeepsYoungerAndOtherFiles()
         {
             Directory.CreateDirectory(live.LogDir);

@@ -331,7 +331,14 @@ namespace PriviRo.SketchUpLiveSync
                 _current.LastHeartbeatTime = DateTime.UtcNow;
                 _current.HeartbeatUnixMs = ToUnixMs(_current.LastHeartbeatTime);
                 _current.IsAvailable = true;
-                Write();
+                try
+                {
+                    Write();
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // A reader holding the file skips this beat; the next one writes it again.
+                }
             }
         }
 
