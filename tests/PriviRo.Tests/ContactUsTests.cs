@@ -33,6 +33,8 @@ namespace PriviRo.Tests
             Assert.Contains(controls, c => c is Label && c.Text == "Need Help?");
             Assert.Equal(new[] { "github", "https://help.example" }, controls.OfType<LinkLabel>().Select(l => l.Text).OrderBy(t => t));
             Assert.Equal(2, controls.OfType<PictureBox>().Count(p => (p.Image ?? p.BackgroundImage) != null));
+            var github = controls.OfType<LinkLabel>().Single(l => l.Text == "github");
+            Assert.Same(github, github.Parent.GetChildAtPoint(new System.Drawing.Point(github.Left + github.Width / 2, github.Top + github.Height / 2)));
         }
     }
 }

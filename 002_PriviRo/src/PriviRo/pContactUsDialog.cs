@@ -150,6 +150,8 @@ namespace PriviRo
             lnkGitHub.Tag = "https://github.com/example/example";
             lnkGitHub.LinkClicked += OnLinkClicked;
             imagePanel.Controls.Add(lnkGitHub);
+            // The link lies inside the picture added before it, so it is brought on top.
+            lnkGitHub.BringToFront();
 
             return imagePanel;
         }
