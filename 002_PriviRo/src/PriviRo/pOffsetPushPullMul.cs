@@ -82,7 +82,7 @@ namespace PriviRo
             go.SetCommandPrompt("选择要推拉或飘式Fuzan的对象");
             go.GeometryFilter = ObjectType.PointSet | ObjectType.Curve | ObjectType.MeshFace | ObjectType.Surface;
             go.EnablePreSelect(true, true);
-            go.EnablePostSelect(false);
+            go.EnablePostSelect(true);
             go.DisablePreSelect();
             go.GroupSelect = false;
             // Sub-object selection lets picks carry a face component index. Whole-object picks are

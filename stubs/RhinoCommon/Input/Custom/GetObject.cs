@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's Rhino.Input.Custom.GetObject. Objects are typed by their number in
 // the host's object list (or their id), separated by spaces; a part as number:part, e.g. 3:face1
 // (a brep or mesh face) or 3:cv2 (control point 2 of a curve). Hidden objects cannot be picked.
+// Nothing is preselected here, so with post-selection off there is nothing to pick: Cancel.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,7 @@ namespace Rhino.Input.Custom
     {
         readonly List<ObjRef> picked = new List<ObjRef>();
         int minimum = 1, maximum = 1;
+        bool postSelect = true;
 
         public ObjectType GeometryFilter { get; set; }
         public bool GroupSelect { get; set; }
@@ -20,7 +22,7 @@ namespace Rhino.Input.Custom
         public bool AlreadySelectedObjectSelect { get; set; }
 
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { }
-        public void EnablePostSelect(bool enable) { }
+        public void EnablePostSelect(bool enable) => postSelect = enable;
         public void DisablePreSelect() { }
         public void EnableSubObjectSelect(bool enable) => SubObjectSelect = enable;
         public void EnableTransparentCommands(bool enable) { }
@@ -31,7 +33,7 @@ namespace Rhino.Input.Custom
             minimum = minimumNumber;
             maximum = maximumNumber;
             picked.Clear();
-            return Ask();
+            return postSelect ? Ask() : GetResult.Cancel;
         }
 
         public int ObjectCount => picked.Count;
