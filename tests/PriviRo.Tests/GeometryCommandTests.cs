@@ -175,14 +175,17 @@ namespace PriviRo.Tests
             var column = Closed(P(-1, -1), P(1, -1), P(1, 1), P(-1, 1));
             doc.Objects.Find(table).Attributes.Name = "table";
             doc.Objects.Find(column).Attributes.Name = "column";
+            Open(P(-10, 0), P(-10, 1), P(0, 1), P(0, 2), P(5, 2), P(5, 3), P(8, 3), P(8, 4));
             // No copy stays at distance 0, so the run reports Failure after adding its objects.
-            Assert.Equal(Result.Failure, Run(new pRaiseContour(), "3000", "1 2 3", "-250,0,0", "-250,10,5"));
-            var added = doc.Objects.Skip(3).Select(o => o.Geometry).ToList();
+            Assert.Equal(Result.Failure, Run(new pRaiseContour(), "3000", "1 2 3 4", "-250,0,0", "-250,10,5"));
+            var added = doc.Objects.Skip(4).Select(o => o.Geometry).ToList();
             Assert.Contains(added, g => g is Curve c && c.PointList.All(p => p.Z == 250));
             Assert.Contains(added, g => g is Brep b && b.Faces[0].Outline.All(p => p.Z == 650));
             Assert.Contains(added, g => g is Extrusion e && e.Path.Z == 740);
             Assert.Contains(added, g => g is Extrusion e && e.Path.Z == 3500 && e.Profile[0].Z == 250);
-            Assert.Contains(added, g => g is Extrusion e && e.Path.Z == 3600);
+            var walls = added.OfType<Extrusion>().Where(e => e.Path.Length == 3600).ToList();
+            Assert.Equal(6, walls.Count);
+            Assert.All(walls, e => Assert.Equal(250, e.Profile[0].Z));
         }
 
         class DoubleTolerance : System.Collections.Generic.IEqualityComparer<double>

@@ -358,8 +358,8 @@ namespace PriviRo
                       Rhino.RhinoMath.UnsetValue, 0.0,
                       sourceCurve.GetBoundingBox(false).Diagonal.Length / 20).ToPolyline();
 
-                    // There is room for three segments stored as x1, y1, x2, y2. A fourth Y change
-                    // after the first kept point would index past slot 11 and throw.
+                    // There is room for three segments stored as x1, y1, x2, y2. Y changes after the
+                    // third are not stored.
                     double[] aPoints = new double[12];
                     var cnt = 0;
                     var prev = double.NaN;
@@ -374,7 +374,7 @@ namespace PriviRo
                         if (prev != p.Y)
                         {
                             //if not first point and outer form removed 
-                            if (ptc != 0)
+                            if (ptc != 0 && cnt < aPoints.Length)
                             {
                                 aPoints[cnt + 0] = frompoint.X;
                                 aPoints[cnt + 1] = frompoint.Y;
@@ -404,10 +404,9 @@ namespace PriviRo
 
                         for (var sg = 0; sg < aPoints.Length; sg += 4)
                         {
-                            // Diagonal.Z is the Z size of the raised curve's box, not its
-                            // elevation, so a flat curve gives 0.
-                            var fir = new Rhino.Geometry.Point3d(aPoints[sg + 0], aPoints[sg + 1], translated.GetBoundingBox(false).Diagonal.Z);
-                            var sec = new Rhino.Geometry.Point3d(aPoints[sg + 2], aPoints[sg + 3], translated.GetBoundingBox(false).Diagonal.Z);
+                            // Walls stand on the raised curve: Min.Z is the lowest point of its box.
+                            var fir = new Rhino.Geometry.Point3d(aPoints[sg + 0], aPoints[sg + 1], translated.GetBoundingBox(false).Min.Z);
+                            var sec = new Rhino.Geometry.Point3d(aPoints[sg + 2], aPoints[sg + 3], translated.GetBoundingBox(false).Min.Z);
                             var aline = new Rhino.Geometry.Line();
                             double d = fir.DistanceTo(sec);
                             // Both ends share Z, so d is the plan length. Shorter segments,
