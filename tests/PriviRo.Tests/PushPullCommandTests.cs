@@ -40,7 +40,7 @@ namespace PriviRo.Tests
         string BoxNow => string.Join(";", ((Brep)doc.Objects.Find(box).Geometry).Faces.SelectMany(f => f.Outline));
 
         [Fact]
-        public void OffsetPushPull_FlattensThePickedMeshFaceAndRaisesItByTheHeight_BottomReversesIt()
+        public void OffsetPushPull_FlattensThePickedMeshFaceAndRaisesItByTheHeight_BottomReversesAndLowersIt()
         {
             Assert.Equal(Result.Success, Run(new pOffsetPushPull(), "Top", "Height=2", "", "2:face0"));
             var c = Corners;
@@ -49,7 +49,7 @@ namespace PriviRo.Tests
             Assert.Equal(1, MeshNow.Faces[0].B);
 
             Assert.Equal(Result.Success, Run(new pOffsetPushPull(), "Bottom", "", "2:face0"));
-            Assert.Equal(2.5 + 2, Corners.Average(p => p.Z), 3);
+            Assert.Equal(2.5 - 2, Corners.Average(p => p.Z), 3);
             Assert.Equal(3, MeshNow.Faces[0].B);
         }
 

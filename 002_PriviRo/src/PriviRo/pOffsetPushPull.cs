@@ -327,7 +327,7 @@ namespace PriviRo
             if (s_isTop)
             {
                 // The offset is along world Z, not along the face normals. The Bottom branch below
-                // applies the same +s_height after reversing orientation.
+                // reverses orientation and moves down by s_height.
                 OffsetMeshVertices(mesh, s_height);
             }
             else
@@ -335,7 +335,7 @@ namespace PriviRo
                 // 反向推拉：反转法线并偏移
                 mesh.FaceNormals.ComputeFaceNormals();
                 FlipMeshNormals(mesh);
-                OffsetMeshVertices(mesh, s_height);
+                OffsetMeshVertices(mesh, -s_height);
             }
 
             return ReplaceObjectGeometry(doc, data.ObjRef, mesh);
@@ -675,7 +675,7 @@ namespace PriviRo
 
             // A null or empty curve list returns null, which aborts the whole edit in
             // ApplyBrepPushPull.
-            var flattenedCurves = ProcessBrepFace(brep, offset, height, out var flattenedPlane1);
+            var flattenedCurves = ProcessBrepFace(face.DuplicateFace(false), offset, height, out flattenedPlane);
 
             if (flattenedCurves == null || !flattenedCurves.Any())
                 return null;
@@ -684,7 +684,7 @@ namespace PriviRo
             Mesh subMesh;
             // Space is 10 × height plus unionSpace, e.g. 33 for height 3 with union on and 30 with
             // it off. Only the invalid-curve branch of BuildSubMesh reads it. BuildSubMesh
-            // receives the world XY plane declared above.
+            // receives the plane of the picked face's outline.
             if (s_isTop)
             {
                 // 朝上的推拉

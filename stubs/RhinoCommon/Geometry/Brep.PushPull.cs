@@ -112,6 +112,14 @@ namespace Rhino.Geometry
 
         public BrepLoop OuterLoop => new BrepLoop(Outline);
 
+        /// <summary>A brep of this face alone.</summary>
+        public Brep DuplicateFace(bool duplicateMeshes)
+        {
+            var brep = new Brep();
+            brep.AddFace(Outline);
+            return brep;
+        }
+
         /// <summary>
         /// A quad as its corners on a 2 by 2 grid, a triangle with its last corner repeated; a larger
         /// polygon gives the rectangle around it in its plane.
