@@ -13,12 +13,12 @@ namespace Markers
         private int _scale = 255;
 
         /// <summary>
-        /// Setting the scale always repaints. The wheel changes it in steps of 10.
+        /// Setting the scale always repaints. The wheel changes it in steps of 10, within 0 to 255.
         /// </summary>
         internal int Scale
         {
             get { return _scale; }
-            set { _scale = value; Invalidate(); }
+            set { _scale = Math.Max(0, Math.Min(255, value)); Invalidate(); }
         }
 
         /// <summary>
