@@ -63,7 +63,8 @@ public partial class IntegerUpDown
             typeof(IntegerUpDown),
             new PropertyMetadata(false, OnIsReadOnlyChanged));
 
-    private int _lastValidValue;
+    // Starts at the Value default of 1, which raises no change callback.
+    private int _lastValidValue = 1;
 
     public IntegerUpDown()
     {
@@ -240,6 +241,8 @@ public partial class IntegerUpDown
             this.CommitInput();
             int currentValue = this.Value;
             this.Value = currentValue + 1;
+            // RefreshText skips the focused box, so the stepped value is written here.
+            this.ValueTextBox.Text = this.Value.ToString(CultureInfo.InvariantCulture);
             eventArgs.Handled = true;
             return;
         }
@@ -249,6 +252,8 @@ public partial class IntegerUpDown
             this.CommitInput();
             int currentValue = this.Value;
             this.Value = currentValue - 1;
+            // RefreshText skips the focused box, so the stepped value is written here.
+            this.ValueTextBox.Text = this.Value.ToString(CultureInfo.InvariantCulture);
             eventArgs.Handled = true;
             return;
         }

@@ -628,6 +628,11 @@ namespace PriviRo.AiRender.UI.Controls
             }
             EndGesture();
             RefreshOverlay();
+            // Brush and eraser strokes are already in the mask.
+            if (Tool is MaskDrawingTool.Brush or MaskDrawingTool.Eraser)
+            {
+                MaskChanged?.Invoke(this, EventArgs.Empty);
+            }
         }
 
         private void RefreshOverlay()

@@ -83,30 +83,37 @@ public sealed partial class AiRenderWindowViewModel : ViewModelBase
             throw new InvalidOperationException("生成期间不能修改参考图。");
         }
 
-        foreach (var path in paths ?? Array.Empty<string>())
+        try
         {
-            // The limit is checked before each path, so when a batch overflows, the images added
-            // before the ninth stay added and the exception stops the rest. A duplicate path still
-            // throws once nine are present.
-            if (ReferenceImages.Count >= 9)
+            foreach (var path in paths ?? Array.Empty<string>())
             {
-                throw new InvalidOperationException("当前最多支持 9 张参考图。");
+                // The limit is checked before each path, so when a batch overflows, the images added
+                // before the ninth stay added and the exception stops the rest. A duplicate path still
+                // throws once nine are present.
+                if (ReferenceImages.Count >= 9)
+                {
+                    throw new InvalidOperationException("当前最多支持 9 张参考图。");
+                }
+
+                var loaded = ValidateInputImage(path, "参考图", false);
+                var fullPath = loaded.Item1;
+                // A duplicate full path, compared ignoring case, is skipped silently and does not
+                // count toward the limit.
+                if (!ReferenceImages.Any(item => string.Equals(item.Path, fullPath, StringComparison.OrdinalIgnoreCase)))
+                {
+                    ReferenceImages.Add(new ReferenceImageItem(fullPath, loaded.Item2));
+                }
             }
 
-            var loaded = ValidateInputImage(path, "参考图", false);
-            var fullPath = loaded.Item1;
-            // A duplicate full path, compared ignoring case, is skipped silently and does not
-            // count toward the limit.
-            if (!ReferenceImages.Any(item => string.Equals(item.Path, fullPath, StringComparison.OrdinalIgnoreCase)))
-            {
-                ReferenceImages.Add(new ReferenceImageItem(fullPath, loaded.Item2));
-            }
+            StatusMessage = $"已添加 {ReferenceImages.Count} 张参考图。";
         }
-
-        StatusMessage = $"已添加 {ReferenceImages.Count} 张参考图。";
-        NotifyFlowSummaryChanged();
-        ClearReferenceImagesCommand.RaiseCanExecuteChanged();
-        UpdateOutputCountCapability();
+        finally
+        {
+            // Images added before a failure stay, so the summary and commands follow them too.
+            NotifyFlowSummaryChanged();
+            ClearReferenceImagesCommand.RaiseCanExecuteChanged();
+            UpdateOutputCountCapability();
+        }
     }
 
     public void RemoveReferenceImage(string path)
