@@ -21,15 +21,19 @@ public sealed class ArkServiceFixture : IDisposable
     public string BaseUrl { get; } = $"https://localhost:{Environment.GetEnvironmentVariable("ARK_PORT") ?? "8443"}/api/v3";
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "priviro-ai-tests-" + Guid.NewGuid().ToString("N"));
 
-    public ArkServiceFixture()
+    public ArkServiceFixture() { started = Start(Environment.GetEnvironmentVariable("ARK_PORT") ?? "8443"); }
+
+    public static Process? Start(string port)
     {
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "PriviRo.sln"))) dir = Path.GetDirectoryName(dir)!;
-        var start = Process.Start(new ProcessStartInfo("bash", "stubs/ArkService/start.sh") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true })!;
+        var info = new ProcessStartInfo("bash", "stubs/ArkService/start.sh") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true };
+        info.Environment["ARK_PORT"] = port;
+        var start = Process.Start(info)!;
         string output = start.StandardOutput.ReadToEnd().Trim();
         start.WaitForExit();
         if (start.ExitCode != 0) throw new InvalidOperationException("stubs/ArkService/start.sh failed: " + output);
-        if (output.StartsWith("started ")) started = Process.GetProcessById(int.Parse(output.Substring(8)));
+        return output.StartsWith("started ") ? Process.GetProcessById(int.Parse(output.Substring(8))) : null;
     }
 
     public void Dispose()
@@ -49,12 +53,12 @@ public class AiRenderServiceTests : IClassFixture<ArkServiceFixture>
     public AiRenderServiceTests(ArkServiceFixture ark) { this.ark = ark; }
 
     /// <summary>Settings and key saved as the settings window saves them, then the wiring the command creates.</summary>
-    AiRenderServices Wiring(string key = Key, string? root = null)
+    AiRenderServices Wiring(string key = Key, string? root = null, string? baseUrl = null)
     {
         root ??= Path.Combine(ark.Root, Guid.NewGuid().ToString("N"));
         var first = new AiRenderServices(root);
         var settings = first.SettingsStore.LoadAsync(None).Result;
-        settings.VolcengineArk!.BaseUrl = ark.BaseUrl;
+        settings.VolcengineArk!.BaseUrl = baseUrl ?? ark.BaseUrl;
         first.SettingsStore.SaveAsync(settings, None).Wait();
         first.CredentialStore.WriteSecret(settings.VolcengineArk.CredentialReferenceId, key);
         return new AiRenderServices(root);
@@ -155,6 +159,18 @@ public class AiRenderServiceTests : IClassFixture<ArkServiceFixture>
 
         Assert.Equal(GenerationTaskState.Cancelled, task.State);
         Assert.Equal(ProviderJobState.Cancelled, (await services.VideoProvider.GetStatusAsync(task.RemoteJobId!, None)).State);
+
+        // The service goes away before the remote cancel: the run ends Failed, and so does its record.
+        using var service = ArkServiceFixture.Start("8453") ?? throw new InvalidOperationException("port 8453 is taken");
+        var gone = Wiring(baseUrl: "https://localhost:8453/api/v3");
+        using var stop = new CancellationTokenSource();
+        var failed = await gone.VideoCoordinator.RunVideoAsync(Video(Png()), new OnProgress(p =>
+        {
+            if (p.State == GenerationTaskState.Queued) stop.Cancel();
+            if (p.State == GenerationTaskState.CancelRequested) { service.Kill(); service.WaitForExit(); }
+        }), stop.Token);
+        Assert.Equal(GenerationTaskState.Failed, failed.State);
+        Assert.Equal(GenerationTaskState.Failed, (await gone.TaskRepository.LoadRecentAsync(1, None)).Single().State);
     }
 
     [Fact]

@@ -249,7 +249,20 @@ namespace PriviRo.AiRender.Core.Generation
                 // import or submission skips the remote cancel.
                 if (!string.IsNullOrWhiteSpace(task.RemoteJobId))
                 {
-                    await _provider.CancelAsync(task.RemoteJobId!, CancellationToken.None).ConfigureAwait(false);
+                    try
+                    {
+                        await _provider.CancelAsync(task.RemoteJobId!, CancellationToken.None).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A remote cancellation failure ends as a Failed record, not as Cancelled.
+                        task.State = GenerationTaskState.Failed;
+                        task.Progress01 = null;
+                        task.FailureCode = ex is ProviderRequestException providerError ? providerError.Code : "Unexpected";
+                        task.FailureMessage = $"本地已停止等待，但远端任务无法取消：{ex.Message}";
+                        await SaveAndReportAsync(task, task.FailureMessage, progress, CancellationToken.None).ConfigureAwait(false);
+                        return task;
+                    }
                 }
 
                 task.State = GenerationTaskState.Cancelled;

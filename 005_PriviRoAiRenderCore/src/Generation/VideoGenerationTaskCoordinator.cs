@@ -104,7 +104,12 @@ public sealed class VideoGenerationTaskCoordinator
             // so output is always a single video.
             if (results.Count == 0)
             {
-                throw new ProviderRequestException("EmptyResult", "Seedance 没有返回视频结果。", isRetryable: false);
+                task.State = GenerationTaskState.Failed;
+                task.Progress01 = null;
+                task.FailureCode = "EmptyResult";
+                task.FailureMessage = "Seedance 没有返回视频结果。";
+                await SaveAndReportAsync(task, task.FailureMessage, progress, cancellationToken).ConfigureAwait(false);
+                return task;
             }
             task.State = GenerationTaskState.Downloading;
             task.Progress01 = 0.95;
@@ -272,12 +277,12 @@ public sealed class VideoGenerationTaskCoordinator
                     // import or submission has nothing remote to stop.
                     await _provider.CancelAsync(task.RemoteJobId!, CancellationToken.None).ConfigureAwait(false);
                 }
-                catch (ProviderRequestException ex)
+                catch (Exception ex)
                 {
-                    // A remote cancellation failure must not masquerade as a successful final
-                    // cancellation.
+                    // A remote cancellation failure, a network failure included, must not
+                    // masquerade as a successful final cancellation.
                     task.State = GenerationTaskState.Failed;
-                    task.FailureCode = ex.Code;
+                    task.FailureCode = ex is ProviderRequestException providerError ? providerError.Code : "Unexpected";
                     task.FailureMessage = $"本地已停止等待，但远端任务无法取消：{ex.Message}";
                     await SaveAndReportAsync(task, task.FailureMessage, progress, CancellationToken.None).ConfigureAwait(false);
                     return task;
