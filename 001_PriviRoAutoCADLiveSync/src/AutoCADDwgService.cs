@@ -95,7 +95,7 @@ namespace PriviRo.AutoCADLiveSync
         public static void FocusImportedRoot(ObjectId rootId)
         {
             // Invalid or erased ids make the focus step a no-op rather than an error.
-            if (rootId.IsNull || !rootId.IsValid) return;
+            if (rootId.IsNull || !rootId.IsValid || rootId.IsErased) return;
             Document document = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (document == null) return;
             Extents3d worldBounds;

@@ -116,7 +116,8 @@ namespace PriviRo.AutoCADLiveSync
             if (message.message_type == "IMPORT_REQUEST")
             {
                 string existingState;
-                if (_incomingStates.TryGetValue(message.task_id, out existingState))
+                // A task whose import failed may be sent again; it is checked and queued anew.
+                if (_incomingStates.TryGetValue(message.task_id, out existingState) && existingState != "IMPORT_FAILED")
                     return IpcMessage.Reply(existingState == "IMPORT_SUCCESS" ? "IMPORT_SUCCESS" : "IMPORT_ACCEPTED", message, null, null);
                 if (!LiveSyncPaths.IsAllowedIncomingDwg(message.file_path))
                     return IpcMessage.Reply("IMPORT_FAILED", message, "UNSAFE_FILE_PATH", "DWG path is outside the RhinoToAutoCAD task directory.");
@@ -128,9 +129,9 @@ namespace PriviRo.AutoCADLiveSync
                 if (file.Length <= 0 || (message.file_size > 0 && file.Length != message.file_size))
                     return IpcMessage.Reply("IMPORT_FAILED", message, "FILE_CHANGED", "DWG file size does not match.");
                 var task = SyncTask.FromRequest(message);
-                // TryAdd makes enqueueing happen at most once per task id even when two identical
-                // requests race past the state check above.
-                if (_incomingStates.TryAdd(task.TaskId, "IMPORT_ACCEPTED"))
+                // TryAdd, or TryUpdate for a retry of a failed import, makes enqueueing happen at
+                // most once per attempt even when two identical requests race past the state check.
+                if (_incomingStates.TryAdd(task.TaskId, "IMPORT_ACCEPTED") || _incomingStates.TryUpdate(task.TaskId, "IMPORT_ACCEPTED", "IMPORT_FAILED"))
                 {
                     _incoming.Enqueue(task);
                     LiveSyncLogger.Log("RhinoToAutoCAD", "IMPORT_ACCEPTED task=" + task.TaskId + " file=" + task.FilePath);

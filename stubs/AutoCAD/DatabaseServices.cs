@@ -30,6 +30,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static ObjectId Null { get { return default(ObjectId); } }
         public bool IsNull { get { return Database == null; } }
         public bool IsValid { get { return Database != null && Database.Objects.ContainsKey(Handle); } }
+        /// <summary>An object leaves this database when it is erased (or its adding is undone).</summary>
+        public bool IsErased { get { return Database != null && !Database.Objects.ContainsKey(Handle); } }
 
         internal DBObject Target
         {
