@@ -107,11 +107,12 @@ namespace Analysis
             // The continuation runs on a pool thread, so every control update is queued back to
             // the UI thread with AsyncInvoke.
             System.Threading.Tasks.Task.Run(() => g.s()).ContinueWith((System.Threading.Tasks.Task<PluginCatalog> task) => {
-                                          // On failure only the buttons come back, and the status
-                                          // text stays at the checking message.
+                                          // On failure the buttons come back and the status shows
+                                          // the error.
                                           if (task.IsFaulted)
                                           {
                                               Application.Instance.AsyncInvoke((Action)delegate {
+                                                  SetStatus(g.o("SketchUpLiveSync.Onboarding.Runtime.Failed", task.Exception.GetBaseException().Message), null);
                                                   autoFixButton.Enabled = true;
                                                   refreshButton.Enabled = true;
                                               });
@@ -224,8 +225,9 @@ namespace Analysis
         {
             System.Threading.Tasks.Task.Run(() =>
             {
-                // Any exception is swallowed, so the check below always runs and shows its report.
-                try { SketchupLiveSyncDoctor.a(); } catch { }
+                // A failure is shown to the user, and the check below still runs and shows its report.
+                try { SketchupLiveSyncDoctor.a(); }
+                catch (Exception ex) { Application.Instance.AsyncInvoke((Action)(() => Rhino.UI.Dialogs.ShowMessage(g.o("SketchUpLiveSync.Onboarding.Runtime.Failed", ex.Message), g.n("SketchUpLiveSync.Onboarding.Title")))); }
                 Application.Instance.AsyncInvoke((Action)(() => RunCheck()));
             });
         }

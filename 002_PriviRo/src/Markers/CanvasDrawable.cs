@@ -75,7 +75,7 @@ namespace Markers
             g.SaveTransform();
 
             // Create a black-to-white gradient for the Darkest side
-            var blackWhiteGradient = new LinearGradientBrush(
+            using var blackWhiteGradient = new LinearGradientBrush(
                 Colors.Black,
                 Colors.White,
                 new PointF(cx - sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
@@ -86,7 +86,7 @@ namespace Markers
             g.FillPolygon(blackWhiteGradient, points);
 
             // Create a white-to-darkest gradient for the Lightest side (Makes it seemngly lightest at 0 saturation)
-            var leftToTopMix = new LinearGradientBrush(
+            using var leftToTopMix = new LinearGradientBrush(
                 Color.FromArgb(255, 255, 255, (int)((1-i)* 196)),
                 Colors.Transparent,
                 new PointF(cx - sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
@@ -95,7 +95,7 @@ namespace Markers
             g.FillPolygon(leftToTopMix, points);
 
             // Create a white-to-darkest gradient for the Lighter side (Quickly fades into darkest)
-            var leftToTopMix2 = new LinearGradientBrush(
+            using var leftToTopMix2 = new LinearGradientBrush(
                 Colors.White,
                 Colors.Transparent,
                 new PointF(cx - sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
@@ -105,7 +105,7 @@ namespace Markers
             
 
             // Create a darkest-to-white gradient for the Darker side (Quickly goes into lightest)
-            var rightToTopMix = new LinearGradientBrush(
+            using var rightToTopMix = new LinearGradientBrush(
                 Colors.White,
                 Colors.Transparent,
                 new PointF(cx + sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
@@ -114,7 +114,7 @@ namespace Markers
             g.FillPolygon(rightToTopMix, points);
 
             // Create a darkest-to-white gradient for the Darkeset side
-            var rightToTopMix2 = new LinearGradientBrush(
+            using var rightToTopMix2 = new LinearGradientBrush(
                 Color.FromArgb(255, 255, 255, (int)((1-i)* 196)),
                 Colors.Transparent,
                 new PointF(cx + sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
@@ -123,7 +123,7 @@ namespace Markers
             g.FillPolygon(rightToTopMix2, points);
 
             // Create a darkest to top transparent gradient
-            var baseFade = new LinearGradientBrush(
+            using var baseFade = new LinearGradientBrush(
                 Colors.White,
                 Colors.Transparent,
                 new PointF(cx, cy - 0.75f * outerRadius), new PointF(cx-0.35f*outerRadius, cy + 0.35f * outerRadius)
@@ -131,7 +131,7 @@ namespace Markers
             g.FillPolygon(baseFade, points);
             
             // Create a pure darkest top-down fade
-            var vertFade = new LinearGradientBrush(
+            using var vertFade = new LinearGradientBrush(
                 Colors.White,
                 Colors.Transparent,
                 new PointF(cx, cy - outerRadius), new PointF(cx, cy )

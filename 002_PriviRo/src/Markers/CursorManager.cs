@@ -105,6 +105,8 @@ namespace Markers
                 }
                 
                 _ownedCursors.Clear();
+                foreach (var hook in _hookedWindows.Values)
+                    hook.ReleaseHandle();
                 _hookedWindows.Clear();
             }
             GC.SuppressFinalize(this);

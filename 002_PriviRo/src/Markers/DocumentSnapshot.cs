@@ -57,12 +57,14 @@ internal sealed partial class DocumentSnapshot : IDisposable
                 SurfaceMaterial.Dispose();
             foreach (var Mapping in MappingEntries)
                 Mapping.Dispose();
-            // Clearing after disposing, and nulling PrimaryMaterial, means a second Dispose call
+            // Clearing after disposing, and nulling PrimaryMaterial and Attributes, means a second Dispose call
             // disposes nothing twice.
             MaterialsByIndex.Clear();
             MappingEntries.Clear();
             PrimaryMaterial?.Dispose();
             PrimaryMaterial = null;
+            Attributes?.Dispose();
+            Attributes = null;
         }
     }
 }

@@ -193,29 +193,35 @@ namespace PriviRo
             if (result != Result.Success)
                 return result;
 
-            // Get the bounding box of the curves
-            var boxCalculated = GetBoundingBox(doc, workingCurves, out var bbox);
-            // Curves without a valid combined box fail the command. Computing the box also stores
-            // the extend length the first time.
-            if (!boxCalculated)
-                return Result.Failure;
+            // The working curves are disposed however the command ends.
+            try
+            {
+                // Get the bounding box of the curves
+                var boxCalculated = GetBoundingBox(doc, workingCurves, out var bbox);
+                // Curves without a valid combined box fail the command. Computing the box also stores
+                // the extend length the first time.
+                if (!boxCalculated)
+                    return Result.Failure;
             
-            // Generate the Breps
-            if (Generate(doc, workingCurves, out var breps) is var result2 && result2 != Result.Success)
-                return result2;
+                // Generate the Breps
+                if (Generate(doc, workingCurves, out var breps) is var result2 && result2 != Result.Success)
+                    return result2;
 
-            // Only interactive runs show the preview; scripted runs add the faces straight away.
-            if (mode == RunMode.Interactive && !ConfirmPreview(doc, breps))
-                return Result.Cancel;
+                // Only interactive runs show the preview; scripted runs add the faces straight away.
+                if (mode == RunMode.Interactive && !ConfirmPreview(doc, breps))
+                    return Result.Cancel;
 
-            foreach (var brep in breps)
-                doc.Objects.AddBrep(brep);
+                foreach (var brep in breps)
+                    doc.Objects.AddBrep(brep);
 
-            doc.Views.Redraw();
-
-            if (disposeWorkingCurves)
-                DisposeCurves(workingCurves);
-            return Result.Success;
+                doc.Views.Redraw();
+                return Result.Success;
+            }
+            finally
+            {
+                if (disposeWorkingCurves)
+                    DisposeCurves(workingCurves);
+            }
         }
         protected static void DisposeCurves(IEnumerable<Curve> curves)
         {

@@ -64,7 +64,7 @@ namespace PriviRo
 
                 var selectedIndex = DefaultAlignmentIndex;
                 var hasSelection = false;
-                var picker = new PartsPickTool();
+                using var picker = new PartsPickTool();
 
                 while (true)
                 {

@@ -3,7 +3,7 @@ using System;
 
 namespace Rhino.DocObjects
 {
-    public partial class ObjectAttributes
+    public partial class ObjectAttributes : IDisposable
     {
         public int LayerIndex { get; set; }
         public string Name { get; set; }
@@ -12,5 +12,8 @@ namespace Rhino.DocObjects
         public Guid ObjectId { get; set; }
 
         public ObjectAttributes Duplicate() => (ObjectAttributes)MemberwiseClone();
+
+        /// <summary>The stand-in holds no native memory.</summary>
+        public void Dispose() { }
     }
 }

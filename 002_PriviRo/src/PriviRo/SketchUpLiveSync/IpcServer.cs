@@ -43,11 +43,13 @@ namespace PriviRo.SketchUpLiveSync
                     // instead of being dropped when this instance closes.
                     var server = next ?? new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     next = null;
-                    await server.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
-                    next = new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                    // A wait that is cancelled or fails closes this instance, so it cannot hold the pipe name.
+                    try { await server.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false); }
+                    catch { server.Dispose(); throw; }
                     using (var reader = new StreamReader(server))
                     using (var writer = new StreamWriter(server) { AutoFlush = true })
                     {
+                        next = new NamedPipeServerStream(_runtime.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                         // A request must be a single newline-terminated JSON line. If the client
                         // closes without sending, line is null, deserialization throws, and the
                         // catch below replies.

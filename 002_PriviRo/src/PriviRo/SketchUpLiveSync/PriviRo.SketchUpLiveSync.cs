@@ -159,9 +159,9 @@ namespace PriviRo.SketchUpLiveSync
             var instances = ReadAll();
             // A blank application name matches nothing, so null is returned. Liveness is only
             // evaluated for entries whose name matches.
-            var matches = instances.Where(info => !string.IsNullOrWhiteSpace(application) && string.Equals(info.Application, application, StringComparison.OrdinalIgnoreCase)).Select(info => new { Info = info, State = GetProcessState(info), ActiveUnixMs = GetEffectiveActiveUnixMs(info) });
-            // Unknown and NotAlive entries are both excluded. Among live ones, the most recently
-            // active wins.
+            var matches = instances.Where(info => info.IsAvailable && !string.IsNullOrWhiteSpace(application) && string.Equals(info.Application, application, StringComparison.OrdinalIgnoreCase)).Select(info => new { Info = info, State = GetProcessState(info), ActiveUnixMs = GetEffectiveActiveUnixMs(info) });
+            // Entries marked unavailable, Unknown and NotAlive entries are all excluded. Among
+            // live ones, the most recently active wins.
             var alive = matches.Where(match => match.State == ProcessLiveness.Alive).OrderByDescending(match => match.ActiveUnixMs).FirstOrDefault();
             if (alive != null)
             {
@@ -327,6 +327,12 @@ namespace PriviRo.SketchUpLiveSync
             // The lock serializes timer callbacks so two heartbeats never write the file at once.
             lock (_gate)
             {
+                // A beat that was already due when Dispose ran must not mark the instance available again.
+                if (!_current.IsAvailable)
+                {
+                    return;
+                }
+
                 RefreshForeground();
                 _current.LastHeartbeatTime = DateTime.UtcNow;
                 _current.HeartbeatUnixMs = ToUnixMs(_current.LastHeartbeatTime);
@@ -374,9 +380,13 @@ namespace PriviRo.SketchUpLiveSync
         public void Dispose()
         {
             _heartbeat?.Dispose();
-            _current.IsAvailable = false;
-            _current.LastHeartbeatTime = DateTime.UtcNow;
-            _current.HeartbeatUnixMs = ToUnixMs(_current.LastHeartbeatTime);
+            // Timer.Dispose does not wait for a running beat, so the flag is changed under its lock.
+            lock (_gate)
+            {
+                _current.IsAvailable = false;
+                _current.LastHeartbeatTime = DateTime.UtcNow;
+                _current.HeartbeatUnixMs = ToUnixMs(_current.LastHeartbeatTime);
+            }
             try
             {
                 // The file is rewritten with IsAvailable false before any delete, so the file is
