@@ -97,7 +97,8 @@ namespace PriviRo.AiRender.Providers.Ark
                 // the send and shows up as OperationCanceledException, not as a
                 // ProviderRequestException.
                 using (var timeout = new CancellationTokenSource(_requestTimeout))
-                using (HttpResponseMessage response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token).Token).ConfigureAwait(false))
+                using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token))
+                using (HttpResponseMessage response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false))
                 {
                     // The body is read before the status is checked because MapFailure needs it to
                     // pull out the provider error code.
@@ -135,7 +136,7 @@ namespace PriviRo.AiRender.Providers.Ark
         {
             bool hasPrimaryInput = !string.IsNullOrWhiteSpace(request.BaseImagePath);
             bool hasDepth = !string.IsNullOrWhiteSpace(request.DepthImagePath);
-            bool hasRegionGuide = !request.UseNativeMask && !string.IsNullOrWhiteSpace(request.RegionGuideImagePath);
+            bool hasRegionGuide = request.IsLocalEdit && !request.UseNativeMask && !string.IsNullOrWhiteSpace(request.RegionGuideImagePath);
             // Depth and region guides both sit right after the base image. When both are present,
             // the depth guide comes first, as in SubmitAsync.
             int systemInputCount = (hasDepth ? 1 : 0) + (hasRegionGuide ? 1 : 0);
@@ -151,7 +152,7 @@ namespace PriviRo.AiRender.Providers.Ark
             }
             if (hasRegionGuide)
             {
-                guide.Append("紧随基础图之后的是系统区域定位图，不属于用户参考图，也不占用用户的“图N”编号。");
+                guide.Append("紧随" + (hasDepth ? "系统深度辅助图" : "基础图") + "之后的是系统区域定位图，不属于用户参考图，也不占用用户的“图N”编号。");
             }
             if (request.ReferenceImagePaths.Count > 0)
             {

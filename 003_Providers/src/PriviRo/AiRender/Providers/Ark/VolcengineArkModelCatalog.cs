@@ -51,6 +51,7 @@ namespace PriviRo.AiRender.Providers.Ark
                     // without rebuilding the catalog; a null key still sends a Bearer header with
                     // no token.
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKeyProvider() ?? string.Empty);
+                    using (request)
                     using (var response = await _httpClient.SendAsync(request, linkedCts.Token).ConfigureAwait(false))
                     {
                         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -110,6 +111,11 @@ namespace PriviRo.AiRender.Providers.Ark
                     // than rethrown.
                     return Failure("火山引擎模型列表获取超时");
                 }
+                catch (JsonException)
+                {
+                    // A success status with a body that is not a JSON object is a failed listing too.
+                    return Failure("火山引擎模型列表获取失败: 响应无法解析");
+                }
             }
         }
 
@@ -147,6 +153,7 @@ namespace PriviRo.AiRender.Providers.Ark
                 {
                     request = new HttpRequestMessage(HttpMethod.Get, _baseUri);
                     request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKeyProvider() ?? string.Empty);
+                    using (request)
                     using (var response = await _httpClient.SendAsync(request, linkedCts.Token).ConfigureAwait(false))
                     {
                         var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -155,8 +162,8 @@ namespace PriviRo.AiRender.Providers.Ark
 
                         var data = JsonConvert.DeserializeObject<JObject>(body);
                         // Unlike the image catalog, ids keep their original case, order follows
-                        // the response, and no sorting is applied; a missing or non-object body
-                        // yields an empty array instead of null.
+                        // the response, and no sorting is applied; an empty body yields an empty
+                        // array instead of null.
                         var models = (data?.SelectTokens("data[*]")
                             .Select(item => item?["id"]?.Value<string>()?.Trim())
                             .Where(id => !string.IsNullOrWhiteSpace(id) &&
@@ -172,6 +179,10 @@ namespace PriviRo.AiRender.Providers.Ark
                 catch (OperationCanceledException)
                 {
                     return Failure("火山引擎视频模型列表获取超时");
+                }
+                catch (JsonException)
+                {
+                    return Failure("火山引擎视频模型列表获取失败");
                 }
             }
         }

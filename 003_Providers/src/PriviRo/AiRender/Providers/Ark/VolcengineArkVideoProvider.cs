@@ -116,7 +116,8 @@ namespace PriviRo.AiRender.Providers.Ark
                 message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _apiKeyProvider() ?? string.Empty);
                 if (body != null) message.Content = new StringContent(body, Encoding.UTF8, "application/json");
                 using (var timeout = new CancellationTokenSource(_requestTimeout))
-                using (HttpResponseMessage response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token).Token).ConfigureAwait(false))
+                using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token))
+                using (HttpResponseMessage response = await _httpClient.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, linked.Token).ConfigureAwait(false))
                 {
                     string responseBody = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if (!response.IsSuccessStatusCode)
