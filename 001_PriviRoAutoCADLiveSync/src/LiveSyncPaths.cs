@@ -39,8 +39,7 @@ namespace PriviRo.AutoCADLiveSync
             try
             {
                 string fullPath = Path.GetFullPath(path);
-                string root = Path.GetFullPath(IncomingDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                return IsInside(fullPath, IncomingDirectory)
                     && string.Equals(Path.GetExtension(fullPath), ".dwg", StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)
@@ -59,8 +58,7 @@ namespace PriviRo.AutoCADLiveSync
             try
             {
                 string fullPath = Path.GetFullPath(path);
-                string root = Path.GetFullPath(OutgoingDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                if (!fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return;
+                if (!IsInside(fullPath, OutgoingDirectory)) return;
                 if (File.Exists(fullPath)) File.Delete(fullPath);
                 string directory = Path.GetDirectoryName(fullPath);
                 if (Directory.Exists(directory) && Directory.GetFileSystemEntries(directory).Length == 0) Directory.Delete(directory);
@@ -69,6 +67,12 @@ namespace PriviRo.AutoCADLiveSync
             {
                 LiveSyncLogger.Error("Delete payload " + path, ex);
             }
+        }
+
+        private static bool IsInside(string fullPath, string directory)
+        {
+            string root = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return fullPath.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -87,26 +91,23 @@ namespace PriviRo.AutoCADLiveSync
 
         /// <summary>
         /// Removes export task folders left by earlier sessions. Only folders untouched for a day
-        /// go, so another AutoCAD instance's running exports are kept. Returns the number removed.
+        /// go, so another AutoCAD instance's running exports are kept.
         /// </summary>
-        public static int RecoverCleanup()
+        public static void RecoverCleanup()
         {
-            if (!Directory.Exists(OutgoingDirectory)) return 0;
-            int removed = 0;
+            if (!Directory.Exists(OutgoingDirectory)) return;
             foreach (string directory in Directory.GetDirectories(OutgoingDirectory))
             {
                 try
                 {
                     if (DateTime.UtcNow - Directory.GetLastWriteTimeUtc(directory) < TimeSpan.FromDays(1)) continue;
                     Directory.Delete(directory, true);
-                    removed++;
                 }
                 catch (Exception ex)
                 {
                     LiveSyncLogger.Error("Recover cleanup " + directory, ex);
                 }
             }
-            return removed;
         }
     }
 }

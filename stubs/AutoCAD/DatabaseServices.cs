@@ -31,7 +31,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNull { get { return Database == null; } }
         public bool IsValid { get { return Database != null && Database.Objects.ContainsKey(Handle); } }
         /// <summary>An object leaves this database when it is erased (or its adding is undone).</summary>
-        public bool IsErased { get { return Database != null && !Database.Objects.ContainsKey(Handle); } }
+        public bool IsErased { get { return !IsNull && !IsValid; } }
 
         internal DBObject Target
         {

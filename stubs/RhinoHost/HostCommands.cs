@@ -42,10 +42,7 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
             switch (words[0].ToLowerInvariant())
             {
                 case "help": Console.WriteLine(Help); return true;
-                case "polyline": AddCurve(args, false); return true;
-                case "closed": AddCurve(args, true); return true;
-                case "box": AddBox(args); return true;
-                case "mesh": AddMesh(args); return true;
+                case "polyline": case "closed": case "box": case "mesh": Add(words[0].ToLowerInvariant(), args); return true;
                 case "mapping": SetMapping(args); return true;
                 case "list": List(); return true;
                 case "layers": Layers(); return true;
@@ -57,48 +54,24 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
             }
         }
 
-        static bool TryPoints(IEnumerable<string> words, out List<Point3d> points)
-        {
-            points = new List<Point3d>();
-            foreach (var word in words)
-            {
-                if (!Point3d.TryParse(word, out var p)) return false;
-                points.Add(p);
-            }
-            return true;
-        }
-
         void Added(Guid id)
         {
             if (id == Guid.Empty) Console.WriteLine("Nothing added (invalid geometry).");
             else Console.WriteLine($"Added object {doc.Objects.Count()} ({id}).");
         }
 
-        void AddCurve(string[] args, bool closed)
+        /// <summary>Reads the object as the model file reads its lines (RhinoDoc.ReadObject), with an
+        /// optional name=N, and adds it on the current layer.</summary>
+        void Add(string kind, string[] args)
         {
             var name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.OrdinalIgnoreCase));
-            if (name != null) args = args.Where(a => a != name).ToArray();
-            if (!TryPoints(args, out var points) || points.Count < (closed ? 3 : 2))
+            var geometry = RhinoDoc.ReadObject(kind, args.Where(a => a != name).ToArray());
+            if (geometry == null)
             {
-                Console.WriteLine(closed ? "closed needs at least 3 points x,y,z." : "polyline needs at least 2 points x,y,z.");
+                Console.WriteLine($"{kind}: points or faces not understood; see help.");
                 return;
             }
-            if (closed && points[0] != points[points.Count - 1]) points.Add(points[0]);
-            var attributes = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) };
-            Added(doc.Objects.Add(new PolylineCurve(points), attributes));
-        }
-
-        void AddBox(string[] args)
-        {
-            var name = args.FirstOrDefault(a => a.StartsWith("name=", StringComparison.OrdinalIgnoreCase));
-            if (name != null) args = args.Where(a => a != name).ToArray();
-            if (!TryPoints(args, out var corners) || corners.Count != 2)
-            {
-                Console.WriteLine("box needs two corners x,y,z.");
-                return;
-            }
-            var attributes = new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) };
-            Added(doc.Objects.Add(Brep.CreateFromBox(new BoundingBox(corners)), attributes));
+            Added(doc.Objects.Add(geometry, new ObjectAttributes { LayerIndex = doc.Layers.CurrentLayerIndex, Name = name?.Substring(5) }));
         }
 
         void SetMapping(string[] args)
@@ -113,28 +86,6 @@ an option name, Enter for nothing, cancel for Escape, drag x1,y1 x2,y2 to drag i
             var side = new Interval(0, size);
             doc.Objects.ModifyTextureMapping(objects[n - 1], 1, TextureMapping.CreateBoxMapping(Plane.WorldXY, side, side, side, true));
             Console.WriteLine($"Mapping set on object {n}.");
-        }
-
-        void AddMesh(string[] args)
-        {
-            var slash = Array.IndexOf(args, "/");
-            if (slash < 0 || !TryPoints(args.Take(slash), out var vertices))
-            {
-                Console.WriteLine("mesh needs vertices x,y,z, then /, then faces a,b,c or a,b,c,d.");
-                return;
-            }
-            var mesh = new Mesh();
-            foreach (var v in vertices)
-                mesh.Vertices.Add(v.X, v.Y, v.Z);
-            foreach (var face in args.Skip(slash + 1))
-            {
-                var idx = face.Split(',').Select(s => int.TryParse(s, out var i) ? i : -1).ToArray();
-                if (idx.Length == 3) mesh.Faces.AddFace(idx[0], idx[1], idx[2]);
-                else if (idx.Length == 4) mesh.Faces.AddFace(idx[0], idx[1], idx[2], idx[3]);
-                else { Console.WriteLine($"Bad face: {face}"); return; }
-            }
-            mesh.Normals.ComputeNormals();
-            Added(doc.Objects.AddMesh(mesh));
         }
 
         static string Points(IEnumerable<Point3d> points) => string.Join(" ", points.Select(p => p.ToString()));

@@ -1,6 +1,6 @@
 /* Stand-in for the Windows user32.dll calls the plug-in makes (built as libuser32.so, which Mono
    finds for DllImport("user32.dll")). This machine has no Windows desktop: there is no foreground
-   window, no window under any point, no keyboard state and no cursor image to make. */
+   window, no window under any point, and no cursor image to destroy. */
 #include <stdint.h>
 #include <stddef.h>
 
@@ -17,8 +17,6 @@ uint32_t GetWindowThreadProcessId(void *window, uint32_t *process_id)
     return 0;
 }
 
-int16_t GetAsyncKeyState(int32_t virtual_key) { (void)virtual_key; return 0; }
-
 int32_t GetCursorPos(POINT *point)
 {
     if (point) point->x = point->y = 0;
@@ -29,21 +27,11 @@ void *WindowFromPoint(POINT point) { (void)point; return NULL; }
 
 int32_t IsChild(void *parent, void *window) { (void)parent; (void)window; return 0; }
 
-uint32_t GetDpiForWindow(void *window) { (void)window; return 0; }
-
 void *SetCursor(void *cursor)
 {
     void *previous = current_cursor;
     current_cursor = cursor;
     return previous;
 }
-
-void *GetCursor(void) { return current_cursor; }
-
-int32_t GetIconInfo(void *icon, void *info) { (void)icon; (void)info; return 0; }
-
-void *CreateIconIndirect(void *info) { (void)info; return NULL; }
-
-int32_t DestroyIcon(void *icon) { (void)icon; return 0; }
 
 int32_t DestroyCursor(void *cursor) { (void)cursor; return 0; }

@@ -57,7 +57,7 @@ internal sealed class DocumentWatcher
         if (!sessions.TryGetValue(e.Document.RuntimeSerialNumber, out var session))
             sessions.Add(e.Document.RuntimeSerialNumber, session = new DocumentSession(e.Document));
         session.Cache.Push(LayerStateTools.Capture(e.Document, e));
-        session.Cache.Push(session.Current = LayerStateTools.Capture(e.Document));
+        session.Cache.Push(LayerStateTools.Capture(e.Document));
     }
 
     private sealed class ObjectLink

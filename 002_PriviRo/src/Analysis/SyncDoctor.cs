@@ -63,7 +63,7 @@ namespace Analysis
 
         private static string BridgeRoot
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), IpcConstants.RootDirectory, "Bridge"); }
+            get { return Path.Combine(IpcConstants.RootPath, "Bridge"); }
         }
 
         private static string BundledPackage

@@ -57,8 +57,8 @@ internal sealed partial class DocumentSnapshot : IDisposable
                 SurfaceMaterial.Dispose();
             foreach (var Mapping in MappingEntries)
                 Mapping.Dispose();
-            // Clearing after disposing, and nulling PrimaryMaterial and Attributes, means a second Dispose call
-            // disposes nothing twice.
+            // Clearing after disposing, and nulling PrimaryMaterial and Attributes, means a second
+            // Dispose call disposes nothing twice.
             MaterialsByIndex.Clear();
             MappingEntries.Clear();
             PrimaryMaterial?.Dispose();

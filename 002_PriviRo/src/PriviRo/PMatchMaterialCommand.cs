@@ -35,6 +35,11 @@ namespace PriviRo
         protected virtual bool UseSourceMappingCoordinates => false;
 
         /// <summary>
+        /// The database this run opened, read once for all its objects.
+        /// </summary>
+        private AppDatabase runDatabase;
+
+        /// <summary>
         /// Subscribed once per process from the static constructor and never removed, so the
         /// handler stays attached for the life of the application.
         /// </summary>
@@ -76,7 +81,7 @@ namespace PriviRo
 
                     {
                         // 获取数据库实例
-                        var database = AppDatabaseProvider.TryGet();
+                        var database = runDatabase = AppDatabaseProvider.TryGet();
 
                         // Checked before any object is processed, so a missing database stops the
                         // run before anything is touched.
@@ -190,7 +195,7 @@ namespace PriviRo
         /// </summary>
         private Dictionary<Guid, List<UserDataLink>> FetchDownloadedAttachmentsFromDataCenter(List<PickedPartObject> pickedParts, Dictionary<Guid, List<UserDataLink>> attachmentCache, Dictionary<Guid, string> preferredNameCache)
         {
-            var database = AppDatabaseProvider.TryGet();
+            var database = runDatabase;
             var result = new Dictionary<Guid, List<UserDataLink>>();
             foreach (var part in pickedParts)
             {
@@ -232,7 +237,7 @@ namespace PriviRo
         /// </summary>
         private SearchIndex FindPartsSearchIndexFromAttachments(List<UserDataLink> AttachmentLinks)
         {
-            var database = AppDatabaseProvider.TryGet();
+            var database = runDatabase;
             return AttachmentLinks
                 .Select(link => database.SearchIndexes.FirstOrDefault(s => string.Equals(s.PartId, link.PartId, StringComparison.OrdinalIgnoreCase)))
                 .FirstOrDefault(s => s != null);
@@ -253,8 +258,8 @@ namespace PriviRo
             if (materialIndex < 0)
                 materialIndex = doc.Materials.Add(new Material { Name = definition.Name, DiffuseColor = ColorTranslator.FromHtml(definition.Color) });
 
-            // 对齐模式保留源对象的贴图坐标（各通道的贴图原样写回）
-            var sourceMappings = UseSourceMappingCoordinates ? TextureMappingEntry.GetMappings(rhinoObject, true) : new List<TextureMappingEntry>();
+            // 对齐模式保留源对象的贴图坐标（改属性不动贴图）
+            bool keepSourceMappings = UseSourceMappingCoordinates && rhinoObject.GetTextureChannels().Length > 0;
 
             var attributes = rhinoObject.Attributes.Duplicate();
             attributes.MaterialIndex = materialIndex;
@@ -262,14 +267,8 @@ namespace PriviRo
             if (!doc.Objects.ModifyAttributes(rhinoObject, attributes, true))
                 return false;
 
-            foreach (var entry in sourceMappings)
-            {
-                doc.Objects.ModifyTextureMapping(rhinoObject, entry.Index, entry.Mapping);
-                entry.Dispose();
-            }
-
             // 否则（或源对象没有贴图时）按部件包围盒建立 Box 贴图，使材质均匀覆盖所有渲染网格
-            if (sourceMappings.Count == 0)
+            if (!keepSourceMappings)
             {
                 var box = rhinoObject.Geometry.GetBoundingBox(true);
                 using (var mapping = TextureMapping.CreateBoxMapping(new Plane(box.Min, Vector3d.XAxis, Vector3d.YAxis),

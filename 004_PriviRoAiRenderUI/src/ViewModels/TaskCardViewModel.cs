@@ -101,7 +101,6 @@ public sealed class TaskCardViewModel : ViewModelBase
         InputPath = record.InputPath;
         Results = record.Results?.ToArray() ?? Array.Empty<GenerationResult>();
         State = record.State;
-        OnPropertyChanged(nameof(ResultPath));
         // The input is read once into memory, so the card still has a picture if the file goes.
         if (Thumbnail is null && !string.IsNullOrWhiteSpace(InputPath) && File.Exists(InputPath))
         {

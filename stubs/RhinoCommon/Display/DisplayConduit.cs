@@ -31,13 +31,7 @@ namespace Rhino.Display
 
     public partial class DisplayMaterial
     {
-        public DisplayMaterial(Color diffuse, double transparency)
-        {
-            Diffuse = diffuse;
-            Transparency = transparency;
-        }
-
-        public Color Diffuse { get; set; }
-        public double Transparency { get; set; }
+        /// <summary>Nothing is drawn here, so the colour and transparency are not kept.</summary>
+        public DisplayMaterial(Color diffuse, double transparency) { }
     }
 }

@@ -19,32 +19,16 @@ namespace Rhino.Display
         public bool DrawGridAxes { get; set; }
         public bool TransparentBackground { get; set; }
 
-        /// <summary>Background, then the grid and axes when asked, then each object's box edges.</summary>
+        /// <summary>A grey background, then each object's box edges; the plug-in asks for no grid,
+        /// axes or transparent background, so none are drawn.</summary>
         public Bitmap CaptureToBitmap(RhinoView sourceView)
         {
             var camera = new CameraProjection(sourceView.ActiveViewport, Width, Height);
             var bitmap = new Bitmap(Width, Height);
             using (var graphics = Graphics.FromImage(bitmap))
             {
-                graphics.Clear(TransparentBackground ? Color.Transparent : Color.FromArgb(190, 190, 190));
+                graphics.Clear(Color.FromArgb(190, 190, 190));
                 float width = ScaleScreenItems ? Math.Max(1f, Width / 1000f) : 1f;
-                if (DrawGrid)
-                    for (int i = -50; i <= 50; i += 10)
-                    {
-                        camera.DrawLine(graphics, new Pen(Color.FromArgb(150, 150, 150), width), new Point3d(i, -50, 0), new Point3d(i, 50, 0));
-                        camera.DrawLine(graphics, new Pen(Color.FromArgb(150, 150, 150), width), new Point3d(-50, i, 0), new Point3d(50, i, 0));
-                    }
-                if (DrawGridAxes)
-                {
-                    camera.DrawLine(graphics, new Pen(Color.DarkRed, width), new Point3d(-50, 0, 0), new Point3d(50, 0, 0));
-                    camera.DrawLine(graphics, new Pen(Color.DarkGreen, width), new Point3d(0, -50, 0), new Point3d(0, 50, 0));
-                }
-                if (DrawAxes)
-                {
-                    camera.DrawLine(graphics, new Pen(Color.Red, 2 * width), Point3d.Origin, new Point3d(10, 0, 0));
-                    camera.DrawLine(graphics, new Pen(Color.Green, 2 * width), Point3d.Origin, new Point3d(0, 10, 0));
-                    camera.DrawLine(graphics, new Pen(Color.Blue, 2 * width), Point3d.Origin, new Point3d(0, 0, 10));
-                }
                 foreach (BoundingBox box in CameraProjection.ObjectBoxes())
                     foreach (var edge in CameraProjection.Edges)
                         camera.DrawLine(graphics, new Pen(Color.Black, width), CameraProjection.Corner(box, edge.Item1), CameraProjection.Corner(box, edge.Item2));
@@ -88,7 +72,7 @@ namespace Rhino.Display
     public partial class RhinoViewport
     {
         /// <summary>Size of the viewport on screen, in pixels.</summary>
-        public Size Size { get; set; } = new Size(1280, 720);
+        public Size Size { get; } = new Size(1280, 720);
     }
 
     /// <summary>Perspective projection through a viewport camera onto an image.</summary>

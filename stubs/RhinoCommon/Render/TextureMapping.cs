@@ -5,20 +5,16 @@ using Rhino.Geometry;
 
 namespace Rhino.Render
 {
-    public enum TextureMappingType { BoxMapping = 5 }
-
     public partial class TextureMapping : IDisposable
     {
         Plane plane;
         Interval dx, dy, dz;
 
-        public TextureMappingType MappingType { get; private set; }
-
         public Transform UvwTransform { get; set; } = Transform.Identity;
 
         /// <summary>A box of the three intervals on the plane's axes projects the texture on its six sides.</summary>
         public static TextureMapping CreateBoxMapping(Plane plane, Interval dx, Interval dy, Interval dz, bool capped) =>
-            new TextureMapping { MappingType = TextureMappingType.BoxMapping, plane = plane, dx = dx, dy = dy, dz = dz };
+            new TextureMapping { plane = plane, dx = dx, dy = dy, dz = dz };
 
         internal TextureMapping Duplicate() => (TextureMapping)MemberwiseClone();
 

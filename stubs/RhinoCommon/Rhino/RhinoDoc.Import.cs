@@ -33,7 +33,9 @@ namespace Rhino
             return true;
         }
 
-        static GeometryBase ReadObject(string kind, string[] args)
+        /// <summary>One object in the model file's form (also the host's add commands); null when the
+        /// points or faces do not fit the kind.</summary>
+        internal static GeometryBase ReadObject(string kind, string[] args)
         {
             var slash = Array.IndexOf(args, "/");
             var points = new List<Point3d>();

@@ -90,7 +90,7 @@ namespace PriviRo.SketchUpLiveSync
             task.State = next;
             task.UpdatedAt = now;
             task.Error = errorCode != null || errorMessage != null ? new SyncError { Code = errorCode, Message = errorMessage } : null;
-            if (next == SyncTaskState.Succeeded || next == SyncTaskState.ExportFailed || next == SyncTaskState.ImportFailed || next == SyncTaskState.Cancelled || next == SyncTaskState.TimedOut)
+            if (next.IsTerminal())
             {
                 task.TerminalState = next;
                 task.CleanupState = CleanupState.PendingRelease;

@@ -25,10 +25,8 @@ namespace Rhino.Input.Custom
 
         public void SetDefaultString(string defaultValue) => defaultString = defaultValue;
 
-        /// <summary>Stored only: Enter always gives Nothing (or the getter's default).</summary>
-        public void AcceptNothing(bool enable) => AcceptsNothing = enable;
-
-        internal bool AcceptsNothing { get; private set; }
+        /// <summary>Enter always gives Nothing (or the getter's default).</summary>
+        public void AcceptNothing(bool enable) { }
 
         /// <returns>The option's index (from 1), as Option().Index reports it.</returns>
         public int AddOption(string englishOption) => AddOption(new CommandLineOption(options.Count + 1, englishOption, null, null));

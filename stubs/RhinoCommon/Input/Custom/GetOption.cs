@@ -49,9 +49,7 @@ namespace Rhino.Input.Custom
     {
         Plane? constraint;
 
-        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) => BasePoint = basePoint;
-
-        internal Point3d? BasePoint { get; private set; }
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
 
         public void DrawLineFromPoint(Point3d startPoint, bool showDistanceInStatusBar) { }
 
