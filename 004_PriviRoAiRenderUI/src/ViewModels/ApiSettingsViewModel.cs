@@ -164,6 +164,7 @@ public sealed class ApiSettingsViewModel : ViewModelBase
         {
             _settings.VolcengineArk.LastValidatedModelId = null;
             _settings.VolcengineArk.LastModelValidatedAtUtc = null;
+            ModelValidationText = "模型权限将在首次真实生成时验证。";
         }
 
         var normalizedApiKey = apiKey?.Trim();
@@ -198,6 +199,8 @@ public sealed class ApiSettingsViewModel : ViewModelBase
         // outcome of this save.
         _settings.VolcengineArk.LastValidatedAtUtc = _lastSuccessfulValidationAtUtc;
         await _settingsStore.SaveAsync(_settings, CancellationToken.None).ConfigureAwait(false);
+        // The summary shows the saved key and validation time, as after LoadAsync.
+        RefreshConnectionSummary();
         CredentialStatus = rememberApiKey && StoredApiKey is not null
             ? "设置已保存；API Key 已由 Windows 凭据管理器记住"
             : "设置已保存；未记住 API Key";
