@@ -208,7 +208,7 @@ namespace PriviRo.AutoCADLiveSync
                 // A failed zoom is logged only; the import itself already committed and is still
                 // reported as IMPORT_SUCCESS.
                 try { AutoCADDwgService.FocusImportedRoot(rootId); }
-                catch (Exception cleanupError) { LiveSyncLogger.Error("Focus imported root task=" + task.TaskId, cleanupError); }
+                catch (Exception focusError) { LiveSyncLogger.Error("Focus imported root task=" + task.TaskId, focusError); }
                 _incomingStates[task.TaskId] = "IMPORT_SUCCESS";
                 LiveSyncLogger.Log("RhinoToAutoCAD", "IMPORT_SUCCESS task=" + task.TaskId);
                 SendStatusAsync(task, "IMPORT_SUCCESS", null, null);
@@ -271,7 +271,7 @@ namespace PriviRo.AutoCADLiveSync
                 // in any other state 10 seconds without an update ends it.
                 TimeSpan timeout = string.Equals(task.State, "IMPORT_ACCEPTED", StringComparison.OrdinalIgnoreCase) || string.Equals(task.State, "IMPORTING", StringComparison.OrdinalIgnoreCase)
                     ? TimeSpan.FromMinutes(2) : TimeSpan.FromSeconds(10);
-                if (now - task.LastStateTime > timeout == false) continue;
+                if (now - task.LastStateTime <= timeout) continue;
                 SyncTask removed;
                 // TryRemove guards against a final status arriving for the same task during this
                 // pass, so the payload is deleted and logged once.
