@@ -15,6 +15,6 @@ namespace PriviRo.AiRender.Providers
 
         public System.Reflection.Emit.OpCode OpCode { get; }
 
-        public abstract void Accept(ILInstructionVisitor vistor);
+        public abstract void Accept(ILInstructionVisitor visitor);
     }
 }

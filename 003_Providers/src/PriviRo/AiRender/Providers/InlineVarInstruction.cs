@@ -20,10 +20,9 @@ namespace PriviRo.AiRender.Providers
         /// <summary>
         /// Double dispatch: the visitor learns the concrete operand width without a type check.
         /// </summary>
-        public override void Accept(ILInstructionVisitor vistor)
+        public override void Accept(ILInstructionVisitor visitor)
         {
-            ILInstructionVisitor @as = vistor;
-            @as.VisitInlineVarInst(this);
+            visitor.VisitInlineVarInst(this);
         }
     }
 }

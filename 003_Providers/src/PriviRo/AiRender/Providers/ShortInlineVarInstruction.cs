@@ -20,9 +20,9 @@ namespace PriviRo.AiRender.Providers
         /// <summary>
         /// Routes to the short-form visit method, keeping byte and ushort operands apart.
         /// </summary>
-        public override void Accept(ILInstructionVisitor vistor)
+        public override void Accept(ILInstructionVisitor visitor)
         {
-            vistor.VisitShortInlineVarInst(this);
+            visitor.VisitShortInlineVarInst(this);
         }
     }
 }

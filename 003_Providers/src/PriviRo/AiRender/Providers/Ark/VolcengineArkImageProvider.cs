@@ -42,7 +42,7 @@ namespace PriviRo.AiRender.Providers.Ark
 
         public string ProviderId
         {
-            get { return "volcengine-ark-cn"; }
+            get { return ProviderConnectionDefinition.VolcengineProviderId; }
         }
 
         public async Task<ProviderSubmission> SubmitAsync(ImageGenerationRequest request, CancellationToken cancellationToken)
