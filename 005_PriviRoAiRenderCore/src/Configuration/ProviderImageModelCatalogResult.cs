@@ -3,11 +3,11 @@ using System.Collections.Generic;
 namespace PriviRo.AiRender.Core.Configuration;
 
 /// <summary>
-/// One image-generation-capable OpenAI model row.
+/// One image-generation-capable model row.
 /// </summary>
 public sealed class ProviderImageModel
 {
-    /// <summary>Raw OpenAI model identifier, snapshot-safe identity when persisted.</summary>
+    /// <summary>Raw model identifier, snapshot-safe identity when persisted.</summary>
     public string ModelId { get; init; } = string.Empty;
 
     /// <summary>
@@ -17,11 +17,11 @@ public sealed class ProviderImageModel
 }
 
 /// <summary>
-/// Outcome returned by <see cref="OpenAiImageModelCatalog"/> discovery or validation.
+/// Outcome returned by <see cref="IProviderImageModelCatalog"/> discovery or validation.
 /// </summary>
 public sealed class ProviderImageModelCatalogResult
 {
-    /// <summary>True when OpenAI accepted the credentials.</summary>
+    /// <summary>True when the service accepted the credentials.</summary>
     public bool IsSuccess { get; init; }
 
     /// <summary>True when the failure indicates the supplied credential was rejected.</summary>
