@@ -5,7 +5,7 @@ using System;
 namespace PriviRo.AiRender.Core.Generation
 {
     /// <summary>
-    /// One generated image returned by a service, with its source location and pixel size.
+    /// One generated image or video returned by a service, with its source location and pixel size.
     /// </summary>
     public sealed class ProviderResult
     {
