@@ -245,8 +245,8 @@ namespace PriviRo.AiRender.UI.Controls
             // Frame thickness grows with image size and is at least 2. A 4000x3000 image gives 10
             // pixels and 800x600 gives 2. Each pass moves one pixel inward, so the frame stays
             // inside the box.
-            var depth = System.Math.Max(2, System.Math.Min(_sourceWidth, _sourceHeight) / 300);
-            for (var offset = 0; offset < depth; offset++)
+            var thickness = System.Math.Max(2, System.Math.Min(_sourceWidth, _sourceHeight) / 300);
+            for (var offset = 0; offset < thickness; offset++)
             {
                 PaintGuideLine(pixels, stride, left, top + offset, right, top + offset);
                 PaintGuideLine(pixels, stride, left, bottom - offset, right, bottom - offset);
@@ -310,9 +310,9 @@ namespace PriviRo.AiRender.UI.Controls
             }
 
             // Vertical lines use x1 only, and the callers always pass the same x twice.
-            for (var z = System.Math.Min(y1, y2); z <= System.Math.Max(y1, y2); z++)
+            for (var y = System.Math.Min(y1, y2); y <= System.Math.Max(y1, y2); y++)
             {
-                SetRed(pixels, z * stride + x1 * 4);
+                SetRed(pixels, y * stride + x1 * 4);
             }
         }
 
@@ -488,8 +488,7 @@ namespace PriviRo.AiRender.UI.Controls
 
         private void FillRectangle(Point first, Point second)
         {
-            var mask = _mask;
-            FillRectangle(mask, first, second);
+            FillRectangle(_mask, first, second);
         }
 
         private void FillRectangle(byte[] target, Point first, Point second)
@@ -554,13 +553,13 @@ namespace PriviRo.AiRender.UI.Controls
                 return;
             }
 
-            var currentLeft = System.Math.Max(0, (int)points.Min(p => p.X));
-            var currentRight = System.Math.Min(_maskWidth - 1, (int)points.Max(p => p.X));
+            var minX = System.Math.Max(0, (int)points.Min(p => p.X));
+            var maxX = System.Math.Min(_maskWidth - 1, (int)points.Max(p => p.X));
             var minY = System.Math.Max(0, (int)points.Min(p => p.Y));
             var maxY = System.Math.Min(_maskHeight - 1, (int)points.Max(p => p.Y));
             for (var y = minY; y <= maxY; y++)
             {
-                for (var x = currentLeft; x <= currentRight; x++)
+                for (var x = minX; x <= maxX; x++)
                 {
                     var inside = false;
                     var previous = points.Count - 1;

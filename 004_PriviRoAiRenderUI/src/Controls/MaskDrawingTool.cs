@@ -7,7 +7,7 @@ using System.Resources;
 namespace PriviRo.AiRender.UI.Controls
 {
     /// <summary>
-    /// Drawing tools for painting a mask in MaskPainterControl; Eraser removes painted areas.
+    /// Drawing tools for painting a mask in MaskEditor; Eraser removes painted areas.
     /// </summary>
     public enum MaskDrawingTool
     {
