@@ -199,16 +199,14 @@ public partial class IntegerUpDown
         // Typed but uncommitted text becomes the base for the step. For example, with Value 3 and
         // the text "7", minus gives 6.
         this.CommitInput();
-        int currentValue = this.Value;
         // A step past a bound is pulled back by CoerceValue, so Value stays unchanged at the edge.
-        this.Value = currentValue - 1;
+        this.Value = this.Value - 1;
     }
 
     private void IncreaseClick(object sender, RoutedEventArgs eventArgs)
     {
         this.CommitInput();
-        int currentValue = this.Value;
-        this.Value = currentValue + 1;
+        this.Value = this.Value + 1;
     }
 
     private void ValueTextBoxPreviewTextInput(object sender, TextCompositionEventArgs eventArgs)
@@ -239,8 +237,7 @@ public partial class IntegerUpDown
         if (eventArgs.Key == Key.Up)
         {
             this.CommitInput();
-            int currentValue = this.Value;
-            this.Value = currentValue + 1;
+            this.Value = this.Value + 1;
             // RefreshText skips the focused box, so the stepped value is written here.
             this.ValueTextBox.Text = this.Value.ToString(CultureInfo.InvariantCulture);
             eventArgs.Handled = true;
@@ -250,8 +247,7 @@ public partial class IntegerUpDown
         if (eventArgs.Key == Key.Down)
         {
             this.CommitInput();
-            int currentValue = this.Value;
-            this.Value = currentValue - 1;
+            this.Value = this.Value - 1;
             // RefreshText skips the focused box, so the stepped value is written here.
             this.ValueTextBox.Text = this.Value.ToString(CultureInfo.InvariantCulture);
             eventArgs.Handled = true;
