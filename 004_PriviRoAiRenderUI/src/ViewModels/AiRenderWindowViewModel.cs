@@ -130,7 +130,7 @@ namespace PriviRo.AiRender.UI.ViewModels
         private Func<MaskExportPackage>? _maskExportPackageProvider;
 
         private string _depthMapDescription = "建筑视窗生成建议开启。";
-        private string _prompt = "保留原始建筑结构和相机透视，生成专业写实建筑效果图。";
+        private string _prompt = ImageWorkspaceSettings.DefaultPrompt;
         private string _statusMessage = "已就绪：可直接文生图，或添加 Rhino 截图/基础图片进行图生图。";
         private Brush _statusForeground = NormalStatusBrush;
         /// <summary>
@@ -174,7 +174,7 @@ namespace PriviRo.AiRender.UI.ViewModels
         /// </summary>
         private string _selectedVideoResolution = "720p";
         private int _selectedVideoDurationSeconds = 5;
-        private string _videoPrompt = "保持建筑主体和首帧构图，镜头缓慢向前推进，光影自然变化。";
+        private string _videoPrompt = VideoWorkspaceSettings.DefaultPrompt;
         private string _videoModelConnectionStatus = "Seedance 模型列表尚未刷新";
         private string _referenceVideoUrl = string.Empty;
         private string _referenceVideoDescription = "未填写时仅使用首帧图片生成视频。";

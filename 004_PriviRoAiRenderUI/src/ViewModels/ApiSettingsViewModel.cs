@@ -52,7 +52,7 @@ public sealed class ApiSettingsViewModel : ViewModelBase
         _modelId = _settings.VolcengineArk.ModelId;
     }
 
-    public string Region => "cn-beijing";
+    public string Region => ProviderConnectionSettings.VolcengineDefaultRegion;
 
     public string BaseUrl
     {
@@ -152,7 +152,7 @@ public sealed class ApiSettingsViewModel : ViewModelBase
             throw new InvalidOperationException("Base URL 必须是有效的 HTTPS 地址。");
         }
 
-        _settings.VolcengineArk.Region = "cn-beijing";
+        _settings.VolcengineArk.Region = ProviderConnectionSettings.VolcengineDefaultRegion;
         _settings.VolcengineArk.BaseUrl = BaseUrl.Trim();
         _settings.VolcengineArk.ModelId = ModelId?.Trim() ?? string.Empty;
         // Any change to the model ID, including a change of letter case only, drops the record of
