@@ -168,13 +168,12 @@ public sealed class ApiSettingsViewModel : ViewModelBase
         }
 
         var normalizedApiKey = apiKey?.Trim();
-        var storedApiKey = StoredApiKey;
         // The previous validation time is kept only when the entered key is blank or matches the
         // last successfully tested key or the stored key. Any other key has never been verified,
         // so its time is cleared.
         if (!string.IsNullOrWhiteSpace(normalizedApiKey) &&
             !string.Equals(normalizedApiKey, _lastSuccessfullyTestedApiKey, StringComparison.Ordinal) &&
-            !string.Equals(normalizedApiKey, storedApiKey, StringComparison.Ordinal))
+            !string.Equals(normalizedApiKey, StoredApiKey, StringComparison.Ordinal))
         {
             _lastSuccessfulValidationAtUtc = null;
         }
