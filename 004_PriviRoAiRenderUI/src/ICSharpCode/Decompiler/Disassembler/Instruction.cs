@@ -16,7 +16,7 @@ namespace ICSharpCode.Decompiler.Disassembler
             this.opCode = opCode;
         }
 
-        public abstract void Accept(IInstructionVisitor vistor);
+        public abstract void Accept(IInstructionVisitor visitor);
     }
 
     public interface IInstructionVisitor

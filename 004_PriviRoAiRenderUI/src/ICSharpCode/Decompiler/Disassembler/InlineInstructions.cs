@@ -40,9 +40,9 @@ namespace ICSharpCode.Decompiler.Disassembler
             }
         }
 
-        public override void Accept(IInstructionVisitor vistor)
+        public override void Accept(IInstructionVisitor visitor)
         {
-            vistor.VisitInlineStringInst(this);
+            visitor.VisitInlineStringInst(this);
         }
     }
 
@@ -70,9 +70,9 @@ namespace ICSharpCode.Decompiler.Disassembler
             }
         }
 
-        public override void Accept(IInstructionVisitor vistor)
+        public override void Accept(IInstructionVisitor visitor)
         {
-            vistor.VisitInlineVarInst(this);
+            visitor.VisitInlineVarInst(this);
         }
     }
 
@@ -98,9 +98,9 @@ namespace ICSharpCode.Decompiler.Disassembler
             }
         }
 
-        public override void Accept(IInstructionVisitor vistor)
+        public override void Accept(IInstructionVisitor visitor)
         {
-            vistor.VisitShortInlineVarInst(this);
+            visitor.VisitShortInlineVarInst(this);
         }
     }
 }
