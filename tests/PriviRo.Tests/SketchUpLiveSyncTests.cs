@@ -232,11 +232,11 @@ namespace PriviRo.Tests
         [Fact]
         public void Doctor_WithoutTheBridgeInstalledOrBundled_IsUnhealthyAndOffersNoAutoFix()
         {
-            var result = Analysis.g.s();
+            var result = Analysis.SyncDoctor.Check();
             Assert.Equal(Analysis.ExtensionStatus.NotInstalled, result.Status);
             Assert.False(result.IsHealthy);
             Assert.EndsWith("PriviRo_Bridge.rbz", result.ResourceError);
-            Assert.False(Analysis.g.p());
+            Assert.False(Analysis.SyncDoctor.CanAutoFix());
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Analysis
         /// </summary>
         private static Control CreateLabel(string key, int width)
         {
-            return new Label { Text = g.n(key), Wrap = WrapMode.Word, Width = width };
+            return new Label { Text = SyncDoctor.Text(key), Wrap = WrapMode.Word, Width = width };
         }
 
         /// <summary>

@@ -32,7 +32,7 @@ namespace Analysis
         /// </summary>
         public SyncDialog()
         {
-            base.Title = g.n("common.appName");
+            base.Title = SyncDoctor.Text("common.appName");
             base.ClientSize = new Size(520, 330);
             base.MinimumSize = new Size(480, 300);
             base.Resizable = true;
@@ -54,7 +54,7 @@ namespace Analysis
                     {
                         (statusLabel = new Label
                         {
-                            Text = g.n("SketchUpLiveSync.Onboarding.Doctor.Checking"),
+                            Text = SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.Checking"),
                             Wrap = WrapMode.Word
                         }),
                         true
@@ -62,17 +62,17 @@ namespace Analysis
                     {
                         new TableLayout(CreateButtonRow(autoFixButton = new Button
                         {
-                            Text = g.n("SketchUpLiveSync.Onboarding.Doctor.AutoFix"),
+                            Text = SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.AutoFix"),
                             Width = 128,
                             Height = 30
                         }, refreshButton = new Button
                         {
-                            Text = g.n("SketchUpLiveSync.Onboarding.Doctor.Refresh"),
+                            Text = SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.Refresh"),
                             Width = 128,
                             Height = 30
                         }, closeButton = new Button
                         {
-                            Text = g.n("common.close"),
+                            Text = SyncDoctor.Text("common.close"),
                             Width = 96,
                             Height = 30
                         })),
@@ -103,23 +103,23 @@ namespace Analysis
             isChecking = true;
             autoFixButton.Enabled = false;
             refreshButton.Enabled = false;
-            SetStatus(g.n("SketchUpLiveSync.Onboarding.Doctor.Checking"), null);
+            SetStatus(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.Checking"), null);
             // The continuation runs on a pool thread, so every control update is queued back to
             // the UI thread with AsyncInvoke.
-            System.Threading.Tasks.Task.Run(() => g.s()).ContinueWith((System.Threading.Tasks.Task<PluginCatalog> task) => {
+            System.Threading.Tasks.Task.Run(() => SyncDoctor.Check()).ContinueWith((System.Threading.Tasks.Task<DoctorReport> task) => {
                                           // On failure the buttons come back and the status shows
                                           // the error.
                                           if (task.IsFaulted)
                                           {
                                               Application.Instance.AsyncInvoke((Action)delegate {
-                                                  SetStatus(g.o("SketchUpLiveSync.Onboarding.Runtime.Failed", task.Exception.GetBaseException().Message), null);
+                                                  SetStatus(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Runtime.Failed", task.Exception.GetBaseException().Message), null);
                                                   autoFixButton.Enabled = true;
                                                   refreshButton.Enabled = true;
                                               });
                                           }
                                           else
                                           {    
-                                              PluginCatalog result = task.Result;
+                                              DoctorReport result = task.Result;
                                               Application.Instance.AsyncInvoke((Action)delegate {                                              
                                                   reportText = result.Message;
                                                   SetStatus(BuildReport(result), null);
@@ -150,14 +150,14 @@ namespace Analysis
 
         private void UpdateAutoFixVisibility()
         {
-            g.p();
-            autoFixButton.Visible = g.p();
+            SyncDoctor.CanAutoFix();
+            autoFixButton.Visible = SyncDoctor.CanAutoFix();
         }
 
         /// <summary>
         /// The status goes into statusLabel. A null fixAction hides the auto-fix button.
         /// </summary>
-        private void SetStatus(string text, Func<ImportOptions> fixAction)
+        private void SetStatus(string text, Func<AutoFixResult> fixAction)
         {
             statusLabel.Text = text;
             autoFixButton.Visible = (fixAction != null);
@@ -167,40 +167,40 @@ namespace Analysis
         /// Writes one "label: value" line per item, with "-" standing in for a missing version,
         /// path or installation list.
         /// </summary>
-        private string BuildReport(PluginCatalog result)
+        private string BuildReport(DoctorReport result)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine(g.n("common.appName"));
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Title"));
-            stringBuilder.AppendLine(g.n(result.IsHealthy ? "SketchUpLiveSync.Onboarding.Doctor.Healthy.Yes" : "SketchUpLiveSync.Onboarding.Doctor.Healthy.No"));
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExtensionStatus") + ": " + g.f(result.Status));
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExtensionVersion") + ": " + (result.ExtensionVersion ?? "-"));
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExtensionPath") + ": " + ((!string.IsNullOrWhiteSpace(result.ExtensionPath)) ? result.ExtensionPath : "-"));
-            // Hash lines appear only when the path is set or the bridge folder exists. A0.A is
+            stringBuilder.AppendLine(SyncDoctor.Text("common.appName"));
+            stringBuilder.AppendLine(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Title"));
+            stringBuilder.AppendLine(SyncDoctor.Text(result.IsHealthy ? "SketchUpLiveSync.Onboarding.Doctor.Healthy.Yes" : "SketchUpLiveSync.Onboarding.Doctor.Healthy.No"));
+            stringBuilder.AppendLine(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.ExtensionStatus") + ": " + SyncDoctor.StatusText(result.Status));
+            stringBuilder.AppendLine(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.ExtensionVersion") + ": " + (result.ExtensionVersion ?? "-"));
+            stringBuilder.AppendLine(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.ExtensionPath") + ": " + ((!string.IsNullOrWhiteSpace(result.ExtensionPath)) ? result.ExtensionPath : "-"));
+            // Hash lines appear only when the path is set or the bridge folder exists. FileHash.Sha256 is
             // never called with a blank extension path or a bridge folder that does not exist.
             if (!string.IsNullOrWhiteSpace(result.ExtensionPath))
             {
-                stringBuilder.AppendLine(g.o("SketchUpLiveSync.Onboarding.Doctor.LocalRbzHash", A0.A(result.ExtensionPath)));
+                stringBuilder.AppendLine(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Doctor.LocalRbzHash", FileHash.Sha256(result.ExtensionPath)));
             }
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.LoaderOwnership") + ": " + g.e(result.LoaderOwnership));
-            stringBuilder.AppendLine(g.n("SketchUpLiveSync.Onboarding.Doctor.ExistingInstallations") + ": " + ((result.ExistingInstallations.Count == 0) ? "-" : string.Join(", ", result.ExistingInstallations)));
+            stringBuilder.AppendLine(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.LoaderOwnership") + ": " + SyncDoctor.OwnershipText(result.LoaderOwnership));
+            stringBuilder.AppendLine(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.ExistingInstallations") + ": " + ((result.ExistingInstallations.Count == 0) ? "-" : string.Join(", ", result.ExistingInstallations)));
             if (Directory.Exists(result.BridgeRoot))
             {
-                stringBuilder.AppendLine(g.o("SketchUpLiveSync.Onboarding.Doctor.RbzHash", A0.A(Path.Combine(result.BridgeRoot, "extension", "PriviRo_Bridge.rbz"))));
+                stringBuilder.AppendLine(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Doctor.RbzHash", FileHash.Sha256(Path.Combine(result.BridgeRoot, "extension", "PriviRo_Bridge.rbz"))));
             }
             if (result.AutoFixAttempted)
             {
                 // Lists the repair steps taken, joined by commas, followed by the outcome of the
                 // re-check after repair.
-                stringBuilder.AppendLine(g.o("SketchUpLiveSync.Onboarding.Doctor.AutoFix.Summary", string.Join(", ", result.AutoFixSteps.ToArray())) + " -> " + g.f(result.PostAutoFixCheck));
+                stringBuilder.AppendLine(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Doctor.AutoFix.Summary", string.Join(", ", result.AutoFixSteps.ToArray())) + " -> " + SyncDoctor.StatusText(result.PostAutoFixCheck));
             }
             if (!string.IsNullOrWhiteSpace(result.ResourceError))
             {
-                stringBuilder.AppendLine(g.o("SketchUpLiveSync.Onboarding.Resource.Failed", result.ResourceError));
+                stringBuilder.AppendLine(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Resource.Failed", result.ResourceError));
             }
             if (!string.IsNullOrWhiteSpace(result.RuntimeError))
             {
-                stringBuilder.AppendLine(g.o("SketchUpLiveSync.Onboarding.Runtime.Failed", result.RuntimeError));
+                stringBuilder.AppendLine(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Runtime.Failed", result.RuntimeError));
             }
             // TrimEnd drops the newline left by the last AppendLine.
             return stringBuilder.ToString().TrimEnd();
@@ -213,9 +213,9 @@ namespace Analysis
         private void OnAutoFixClick(object sender, EventArgs e)
         {
             System.Threading.Tasks.Task.Run(() => {
-                                              g.En();
+                                              SyncDoctor.AutoFix();
                                               Application.Instance.AsyncInvoke((Action)delegate {
-                                                  Rhino.UI.Dialogs.ShowMessage(g.n("SketchUpLiveSync.Onboarding.Doctor.AutoFix.Completed"), g.n("SketchUpLiveSync.Onboarding.Title"));
+                                                  Rhino.UI.Dialogs.ShowMessage(SyncDoctor.Text("SketchUpLiveSync.Onboarding.Doctor.AutoFix.Completed"), SyncDoctor.Text("SketchUpLiveSync.Onboarding.Title"));
                                                   RunCheck();
                                               });
                                           });
@@ -226,8 +226,8 @@ namespace Analysis
             System.Threading.Tasks.Task.Run(() =>
             {
                 // A failure is shown to the user, and the check below still runs and shows its report.
-                try { SketchupLiveSyncDoctor.a(); }
-                catch (Exception ex) { Application.Instance.AsyncInvoke((Action)(() => Rhino.UI.Dialogs.ShowMessage(g.o("SketchUpLiveSync.Onboarding.Runtime.Failed", ex.Message), g.n("SketchUpLiveSync.Onboarding.Title")))); }
+                try { SketchupLiveSyncDoctor.Refresh(); }
+                catch (Exception ex) { Application.Instance.AsyncInvoke((Action)(() => Rhino.UI.Dialogs.ShowMessage(SyncDoctor.Format("SketchUpLiveSync.Onboarding.Runtime.Failed", ex.Message), SyncDoctor.Text("SketchUpLiveSync.Onboarding.Title")))); }
                 Application.Instance.AsyncInvoke((Action)(() => RunCheck()));
             });
         }

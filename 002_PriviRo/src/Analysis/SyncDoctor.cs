@@ -30,7 +30,7 @@ namespace Analysis
     /// <summary>
     /// The doctor's report on the SketchUp bridge extension and the live sync link.
     /// </summary>
-    internal sealed class PluginCatalog
+    internal sealed class DoctorReport
     {
         public string Message { get; set; }
         public bool IsHealthy { get; set; }
@@ -47,19 +47,19 @@ namespace Analysis
         public string RuntimeError { get; set; }
     }
 
-    internal sealed class ImportOptions
+    internal sealed class AutoFixResult
     {
     }
 
     /// <summary>
     /// Texts, the check and the repair behind the live sync doctor dialog.
     /// </summary>
-    internal static class g
+    internal static class SyncDoctor
     {
         private const string Loader = "PriviRo_Bridge.rb";
         private const string Package = "PriviRo_Bridge.rbz";
-        private static PluginCatalog last;
-        private static PluginCatalog lastFix;
+        private static DoctorReport last;
+        private static DoctorReport lastFix;
 
         private static string BridgeRoot
         {
@@ -74,23 +74,23 @@ namespace Analysis
         /// <summary>
         /// The text for the key from the string resources; the key itself when they have none.
         /// </summary>
-        public static string n(string key)
+        public static string Text(string key)
         {
             return StringResources.Manager.GetString(key, StringResources.Culture) ?? key;
         }
 
-        public static string o(string key, string arg)
+        public static string Format(string key, string arg)
         {
             var format = StringResources.Manager.GetString(key, StringResources.Culture);
             return format != null ? string.Format(format, arg) : key + ": " + arg;
         }
 
-        public static string f(ExtensionStatus status)
+        public static string StatusText(ExtensionStatus status)
         {
             return status.ToString();
         }
 
-        public static string e(LoaderOwnership ownership)
+        public static string OwnershipText(LoaderOwnership ownership)
         {
             return ownership.ToString();
         }
@@ -99,7 +99,7 @@ namespace Analysis
         /// Auto-fix is offered when the last check found a problem and the package to install is
         /// there.
         /// </summary>
-        public static bool p()
+        public static bool CanAutoFix()
         {
             var result = last;
             return result != null && !result.IsHealthy && result.ResourceError == null;
@@ -109,9 +109,9 @@ namespace Analysis
         /// Finds the bridge in every SketchUp Plugins folder, compares the installed package with
         /// the bundled one, and checks that this instance serves the link.
         /// </summary>
-        public static PluginCatalog s()
+        public static DoctorReport Check()
         {
-            var result = new PluginCatalog { BridgeRoot = BridgeRoot };
+            var result = new DoctorReport { BridgeRoot = BridgeRoot };
             result.ExistingInstallations.AddRange(PluginFolders().Where(folder => File.Exists(Path.Combine(folder, Loader))));
             if (result.ExistingInstallations.Count > 0)
             {
@@ -124,7 +124,7 @@ namespace Analysis
                 result.ResourceError = BundledPackage;
             }
             result.Status = result.ExistingInstallations.Count == 0 ? ExtensionStatus.NotInstalled
-                : result.ResourceError == null && A0.A(result.ExtensionPath ?? string.Empty) != A0.A(BundledPackage) ? ExtensionStatus.Outdated
+                : result.ResourceError == null && FileHash.Sha256(result.ExtensionPath ?? string.Empty) != FileHash.Sha256(BundledPackage) ? ExtensionStatus.Outdated
                 : ExtensionStatus.Installed;
 
             var live = PriviRoPlugIn.Instance != null ? PriviRoPlugIn.Instance.LiveSync : null;
@@ -156,9 +156,9 @@ namespace Analysis
         /// Installs the bundled package into every SketchUp Plugins folder: its files are unpacked
         /// there and the package is kept beside the loader. The check is then run again.
         /// </summary>
-        public static void En()
+        public static void AutoFix()
         {
-            var fix = new PluginCatalog();
+            var fix = new DoctorReport();
             var folders = PluginFolders().ToList();
             if (!File.Exists(BundledPackage))
             {
@@ -187,7 +187,7 @@ namespace Analysis
                 }
             }
             lastFix = null;
-            fix.PostAutoFixCheck = s().Status;
+            fix.PostAutoFixCheck = Check().Status;
             lastFix = fix;
         }
 
@@ -205,12 +205,12 @@ namespace Analysis
         }
     }
 
-    internal static class A0
+    internal static class FileHash
     {
         /// <summary>
         /// The file's SHA-256 as lower-case hex, or "-" when there is no such file.
         /// </summary>
-        public static string A(string filePath)
+        public static string Sha256(string filePath)
         {
             if (!File.Exists(filePath))
             {
@@ -229,9 +229,9 @@ namespace Analysis
         /// <summary>
         /// Refresh: checks again, so the next auto-fix offer follows the current state.
         /// </summary>
-        public static void a()
+        public static void Refresh()
         {
-            g.s();
+            SyncDoctor.Check();
         }
     }
 }
