@@ -33,7 +33,7 @@ namespace Analysis
         public SyncDialog()
         {
             base.Title = SyncDoctor.Text("common.appName");
-            base.ClientSize = new Size(520, 330);
+            base.ClientSize = new Size(DialogWidth, 330);
             base.MinimumSize = new Size(480, 300);
             base.Resizable = true;
             base.ShowInTaskbar = false;
@@ -150,7 +150,6 @@ namespace Analysis
 
         private void UpdateAutoFixVisibility()
         {
-            SyncDoctor.CanAutoFix();
             autoFixButton.Visible = SyncDoctor.CanAutoFix();
         }
 
