@@ -282,7 +282,7 @@ namespace PriviRo.SketchUpLiveSync
                 var effectiveActiveUnixMs = GetEffectiveActiveUnixMs(info);
                 if (IsLiveProbeRequired(effectiveActiveUnixMs))
                 {
-                    return ProgressProbe.GetLiveness(info.ProcessId);
+                    return ProcessProbe.GetLiveness(info.ProcessId);
                 }
 
                 var effectiveHeartbeatUnixMs = GetEffectiveHeartbeatUnixMs(info);

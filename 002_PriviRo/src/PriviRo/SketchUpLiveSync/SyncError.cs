@@ -46,7 +46,7 @@ namespace PriviRo.SketchUpLiveSync
         }
     }
 
-    public static class ProgressProbe
+    public static class ProcessProbe
     {
         /// <summary>
         /// Asks the system whether the process is running; an id no process has is NotAlive.
