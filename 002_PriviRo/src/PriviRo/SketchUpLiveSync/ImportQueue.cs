@@ -95,9 +95,9 @@ namespace PriviRo.SketchUpLiveSync
                         task.UpdatedAt = DateTimeOffset.UtcNow;
                         _runtime.OnExportProgress(task);
                         Logger.Log("Import", "Importing Rhino exchange package: " + task.FilePath);
-                        var syncReady = new SketchUpSceneSyncService().Import(task.FilePath);
+                        var message = new SketchUpSceneSyncService().Import(task.FilePath);
                         task.State = SyncTaskState.Succeeded;
-                        _runtime.OnImportCompleted(syncReady);
+                        _runtime.OnImportCompleted(message);
                     }
                     else
                     {

@@ -130,8 +130,7 @@ namespace PriviRo.SketchUpLiveSync
             }
             if (string.Equals(request.message_type, SketchUpBridgeProtocol.TypeHello, StringComparison.Ordinal))
             {
-                var hello = CreateResponse(request, SketchUpBridgeProtocol.TypeHelloAck, request.source_application);
-                return hello;
+                return CreateResponse(request, SketchUpBridgeProtocol.TypeHelloAck, request.source_application);
             }
 
             string identityError;

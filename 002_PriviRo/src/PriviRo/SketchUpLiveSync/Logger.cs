@@ -18,7 +18,7 @@ namespace PriviRo.SketchUpLiveSync
         /// written on the 7th is deleted on the 10th, while files from the 8th to the 10th are
         /// kept. A file that fails to delete is skipped so the rest are still removed.
         /// </summary>
-        public static int CleanupOldLogs(int retentionDays = 3)
+        public static int CleanupOldLogs(int retentionDays = DefaultRetentionDays)
         {
             lock (SyncRoot)
             {
