@@ -16,28 +16,28 @@ namespace Markers
         private IntPtr _forcedCursor;
         
         [DllImport("user32.dll")]
-        private static extern IntPtr CreateIconIndirect(ref IconInfo p0);
+        private static extern IntPtr CreateIconIndirect(ref IconInfo iconInfo);
 
         [DllImport("user32.dll")]
-        private static extern bool DestroyCursor(IntPtr p0);
+        private static extern bool DestroyCursor(IntPtr cursor);
         [DllImport("gdi32.dll")]
-        private static extern bool DeleteObject(IntPtr p0);
+        private static extern bool DeleteObject(IntPtr handle);
 
         [DllImport("user32.dll")]
-        private static extern IntPtr SetCursor(IntPtr p0);
+        private static extern IntPtr SetCursor(IntPtr cursor);
         [DllImport("user32.dll")]
         private static extern IntPtr GetCursor();
         [DllImport("user32.dll")]
-        private static extern bool GetCursorPos(out CursorPoint p0);
+        private static extern bool GetCursorPos(out CursorPoint point);
         
         [DllImport("user32.dll")]
-        private static extern IntPtr WindowFromPoint(CursorPoint p0);
+        private static extern IntPtr WindowFromPoint(CursorPoint point);
         
         [DllImport("user32.dll")]
-        private static extern bool IsChild(IntPtr p0, IntPtr p1);
+        private static extern bool IsChild(IntPtr parent, IntPtr window);
         
         [DllImport("user32.dll")]
-        private static extern uint GetDpiForWindow(IntPtr p0);
+        private static extern uint GetDpiForWindow(IntPtr window);
 
         /// <summary>
         /// This does nothing while a cursor is forced, because ApplyCursor without force ignores
