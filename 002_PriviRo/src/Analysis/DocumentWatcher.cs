@@ -44,7 +44,7 @@ internal sealed class DocumentWatcher
     internal bool TryGetPrevious(RhinoDoc doc, out LayerIndex state)
     {
         state = null;
-        return sessions.TryGetValue(doc.RuntimeSerialNumber, out var session) && session.Cache.TryStepBack(out state);
+        return sessions.TryGetValue(doc.RuntimeSerialNumber, out var session) && session.History.TryStepBack(out state);
     }
 
     /// <summary>
@@ -56,8 +56,8 @@ internal sealed class DocumentWatcher
         if (undoTracker.IsReplaying) return;
         if (!sessions.TryGetValue(e.Document.RuntimeSerialNumber, out var session))
             sessions.Add(e.Document.RuntimeSerialNumber, session = new DocumentSession(e.Document));
-        session.Cache.Push(LayerStateTools.Capture(e.Document, e));
-        session.Cache.Push(LayerStateTools.Capture(e.Document));
+        session.History.Push(LayerStateTools.Capture(e.Document, e));
+        session.History.Push(LayerStateTools.Capture(e.Document));
     }
 
     private sealed class ObjectLink
@@ -79,7 +79,7 @@ internal sealed class DocumentWatcher
         /// Readonly fixes only the reference; the stack's contents can still change during the
         /// session.
         /// </summary>
-        internal readonly HistoryStack<LayerIndex> Cache;
+        internal readonly HistoryStack<LayerIndex> History;
 
         internal LayerIndex Current;
 
@@ -108,7 +108,7 @@ internal sealed class DocumentWatcher
         internal DocumentSession(RhinoDoc document)
         {
             Document = document;
-            Cache = new HistoryStack<LayerIndex>(LayerStateTools.SameState);
+            History = new HistoryStack<LayerIndex>(LayerStateTools.SameState);
         }
     }
 }
