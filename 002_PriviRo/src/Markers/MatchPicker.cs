@@ -10,7 +10,7 @@ namespace Markers;
 internal sealed partial class MatchPicker : MouseCallback, IDisposable, System.Windows.Forms.IMessageFilter
 {
     private readonly RhinoDoc Document;
-    private readonly PointSnapper Picker;
+    private readonly PointSnapper Snapper;
     private readonly bool AllowsMultipleSelection;
     private readonly MatchPreviewConduit Conduit;
     private readonly System.Windows.Forms.Timer VisualUpdateTimer;
@@ -35,7 +35,7 @@ internal sealed partial class MatchPicker : MouseCallback, IDisposable, System.W
     {
         this.Document = Document;
         this.AllowsMultipleSelection = AllowsMultipleSelection;
-        Picker = new PointSnapper();
+        Snapper = new PointSnapper();
         Conduit = new MatchPreviewConduit(Document);
         // 16 ms gives about 60 ticks per second, raised on the UI thread.
         VisualUpdateTimer = new System.Windows.Forms.Timer()
