@@ -71,7 +71,7 @@ namespace Markers
 
             // Alpha for the two corner washes is (1 - Scale/255)·196: Scale 255 gives 0, 128 gives
             // 97, 0 gives 196.
-            float i = Scale/255f;
+            float scaleFraction = Scale/255f;
             g.SaveTransform();
 
             // Create a black-to-white gradient for the Darkest side
@@ -87,7 +87,7 @@ namespace Markers
 
             // Create a white-to-darkest gradient for the Lightest side (Makes it seemngly lightest at 0 saturation)
             using var leftToTopMix = new LinearGradientBrush(
-                Color.FromArgb(255, 255, 255, (int)((1-i)* 196)),
+                Color.FromArgb(255, 255, 255, (int)((1-scaleFraction)* 196)),
                 Colors.Transparent,
                 new PointF(cx - sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
                 new PointF(cx, cy - outerRadius)
@@ -115,7 +115,7 @@ namespace Markers
 
             // Create a darkest-to-white gradient for the Darkeset side
             using var rightToTopMix2 = new LinearGradientBrush(
-                Color.FromArgb(255, 255, 255, (int)((1-i)* 196)),
+                Color.FromArgb(255, 255, 255, (int)((1-scaleFraction)* 196)),
                 Colors.Transparent,
                 new PointF(cx + sqrt3f / 2f * outerRadius, cy + outerRadius / 2f),
                 new PointF(cx, cy - outerRadius)
