@@ -32,8 +32,8 @@ namespace PriviRo
         {
             // Only logs the command name; the dialog itself takes no input from the document.
             RhinoApp.WriteLine($"Started command: {nameof(pContactUs)}");
-            var genericForm = new PContactUsDialog();
-            genericForm.ShowDialog();
+            var dialog = new PContactUsDialog();
+            dialog.ShowDialog();
 
             return Result.Success;
         }

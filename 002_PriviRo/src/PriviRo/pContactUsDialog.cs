@@ -23,8 +23,8 @@ namespace PriviRo
         }
         #endregion
 
-        PictureBox video_O;
-        PictureBox document;
+        PictureBox kofiPicture;
+        PictureBox contactPicture;
         LinkLabel urlLink;
 
         /// <summary>
@@ -45,15 +45,15 @@ namespace PriviRo
             var titlePanel = CreateTitlePanel();
 
             // Title contact image
-            var imagePanel = CreateImagePanel("ContactHelp", out this.document);
+            var imagePanel = CreateImagePanel("ContactHelp", out this.contactPicture);
 
             Controls.Add(titlePanel);
             Controls.Add(imagePanel);
             ResumeLayout(false);
 
-            Controls.Add(CreateKofiPictureBox());
+            Controls.Add(CreateKofiPanel());
 
-            Controls.Add(CreateDocPictureBox());
+            Controls.Add(CreateHelpLinkPanel());
         }
 
         private Panel CreateTitlePanel()
@@ -119,7 +119,7 @@ namespace PriviRo
             return imagePanel;
         }
 
-        private Panel CreateKofiPictureBox()
+        private Panel CreateKofiPanel()
         {
             var imagePanel = new Panel
             {
@@ -127,14 +127,14 @@ namespace PriviRo
                 Location = new System.Drawing.Point(0, 130),
                 Size = new System.Drawing.Size(480, 324)
             };
-            this.video_O = new PictureBox();
-            this.video_O.AccessibleRole = System.Windows.Forms.AccessibleRole.PageTabList;
-            this.video_O.BackColor = System.Drawing.Color.White;
-            this.video_O.BackgroundImage = global::PriviRo.Properties.Resources.KofiHelp;
-            this.video_O.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
-            this.video_O.Location = new System.Drawing.Point(0, 0);
-            this.video_O.Size = new System.Drawing.Size(240, 130);
-            imagePanel.Controls.Add(this.video_O);
+            this.kofiPicture = new PictureBox();
+            this.kofiPicture.AccessibleRole = System.Windows.Forms.AccessibleRole.PageTabList;
+            this.kofiPicture.BackColor = System.Drawing.Color.White;
+            this.kofiPicture.BackgroundImage = global::PriviRo.Properties.Resources.KofiHelp;
+            this.kofiPicture.BackgroundImageLayout = System.Windows.Forms.ImageLayout.Stretch;
+            this.kofiPicture.Location = new System.Drawing.Point(0, 0);
+            this.kofiPicture.Size = new System.Drawing.Size(240, 130);
+            imagePanel.Controls.Add(this.kofiPicture);
             var lnkGitHub = new LinkLabel();
             lnkGitHub.BorderStyle = System.Windows.Forms.BorderStyle.None;
             lnkGitHub.Font = new System.Drawing.Font("Avenir Next", 30F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
@@ -156,7 +156,7 @@ namespace PriviRo
             return imagePanel;
         }
 
-        private Panel CreateDocPictureBox()
+        private Panel CreateHelpLinkPanel()
         {
             var urlLinkPanel = new Panel
             {
