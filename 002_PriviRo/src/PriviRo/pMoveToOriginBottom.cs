@@ -43,28 +43,28 @@ namespace PriviRo
 
                     foreach (var item in objectPicker.PickedPartObjects)
                     {
-                        var pickedObjs = item.RhinoObject;
-                        var GeometryBase = pickedObjs.Geometry;
+                        var pickedObject = item.RhinoObject;
+                        var geometry = pickedObject.Geometry;
                         // The accurate box (true) follows the real geometry, not its control
                         // points.
-                        var BoundingBox = GeometryBase.GetBoundingBox(true);
-                        double minX = BoundingBox.Min.X, minZ = BoundingBox.Min.Z, minY = BoundingBox.Min.Y;
-                        double maxX = BoundingBox.Max.X, maxY = BoundingBox.Max.Y;
+                        var box = geometry.GetBoundingBox(true);
+                        double minX = box.Min.X, minZ = box.Min.Z, minY = box.Min.Y;
+                        double maxX = box.Max.X, maxY = box.Max.Y;
                         // Z holds -minZ, and the translation below uses +Z, so the net Z shift is
                         // -minZ, while X and Y shift by minus the footprint centre. Example: a box
                         // with X 2..6, Y 0..4, Z 3..5 gives a translation of (-4, -2, -3), which
                         // puts the bottom centre at the origin.
-                        var new0rgi = new Point3d((minX + maxX) * 0.5, (minY + maxY) * 0.5 , - minZ);
+                        var offset = new Point3d((minX + maxX) * 0.5, (minY + maxY) * 0.5 , - minZ);
 
                         // With deleteOriginal true, the object is replaced in place. Guid.Empty
                         // means the move failed; it is logged and the loop goes on with the next
                         // object.
-                        if (doc.Objects.Transform(pickedObjs.Id, Transform.Translation(-new0rgi.X, -new0rgi.Y, new0rgi.Z), true) != Guid.Empty)
+                        if (doc.Objects.Transform(pickedObject.Id, Transform.Translation(-offset.X, -offset.Y, offset.Z), true) != Guid.Empty)
                         {
                         }
                         else
                         {
-                            RhinoApp.WriteLine($"pMoveToOriginBottom: 无法移动 {pickedObjs.Id}。");
+                            RhinoApp.WriteLine($"pMoveToOriginBottom: 无法移动 {pickedObject.Id}。");
                         }
                     }
                 }

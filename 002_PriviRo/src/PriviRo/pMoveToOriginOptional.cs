@@ -111,14 +111,13 @@ namespace PriviRo
                 if (picker.PickedPartObjects.Count <= 0)
                     return Result.Nothing;
 
-                var SelectList = picker.PickedPartObjects;
-                foreach (var item in SelectList)
+                foreach (var item in picker.PickedPartObjects)
                 {
                     var pickObj = item.RhinoObject;
-                    var GeometryBase = pickObj.Geometry;
+                    var geometry = pickObj.Geometry;
                     // Accurate box, so the alignment point follows the real geometry rather than
                     // its control points.
-                    var boundingBox = GeometryBase.GetBoundingBox(true);
+                    var boundingBox = geometry.GetBoundingBox(true);
                     Point3d offset = GetOffsetByAlignment(boundingBox, selectedIndex);
 
                     // Translating by the negated point moves that point onto the world origin.
