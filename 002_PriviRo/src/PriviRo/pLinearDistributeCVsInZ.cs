@@ -27,9 +27,9 @@ namespace PriviRo
 
             var gripObjects = new List<GripObject>(8);
 
-            var resultCancel = SelectGrips(doc, gripObjects);
-            if (resultCancel != Result.Success)
-                return resultCancel;
+            var result = SelectGrips(doc, gripObjects);
+            if (result != Result.Success)
+                return result;
 
             DistributeGrips(doc, gripObjects);
 

@@ -35,9 +35,9 @@ namespace PriviRo
             getObject.EnablePreSelect(true, true);
             getObject.GetMultiple(1, 0);
 
-            var result2 = getObject.CommandResult();
-            if (result2 != Result.Success)
-                return result2;
+            var result = getObject.CommandResult();
+            if (result != Result.Success)
+                return result;
 
             var objRefs = new List<ObjRef>();
             for (int i = 0; i < getObject.ObjectCount; i++)
