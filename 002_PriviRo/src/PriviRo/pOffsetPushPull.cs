@@ -51,7 +51,7 @@ namespace PriviRo
                     return Result.Failure;
 
                 // 获取目标对象（使用 ObjectData）
-                var selection = GetTargetObjectData_BasedMouseView(out var dataModel);
+                var selection = GetTargetObjectData(out var dataModel);
                 // Cancel covers both an aborted pick and a pick of a whole object, since only face
                 // picks produce data.
                 if (selection == SelectionMode.None || dataModel == null)
@@ -59,11 +59,11 @@ namespace PriviRo
 
                 if (dataModel.IsMesh)
                 {
-                    var pickedEdit = ApplyMeshPushPull(doc, dataModel);
+                    ApplyMeshPushPull(doc, dataModel);
                 }
                 else
                 {
-                    var pickedEdit = ApplyBrepPushPull(doc, dataModel);
+                    ApplyBrepPushPull(doc, dataModel);
                 }
 
                 // Success is returned whatever the push-pull method returned.
@@ -85,7 +85,7 @@ namespace PriviRo
             // With the debug flag set, parameters come from command-line options instead of the
             // form.
             if (PMeshPushPullBug.DebugEnabled)
-                return GetCommandParametersBug();
+                return GetCommandLineParameters();
 
             var form = ArchForm.Instance;
             // 弹出面板
@@ -95,7 +95,7 @@ namespace PriviRo
             return form.Ok;
         }
 
-        protected bool GetCommandParametersBug()
+        protected bool GetCommandLineParameters()
         {
             var getOption = new GetOption();
             getOption.SetCommandPrompt("选择朝向、偏移体");
@@ -143,16 +143,16 @@ namespace PriviRo
                 // so picking Move twice restores it.
                 if (result == GetResult.Option)
                 {
-                    var getOptionOption = getOption.Option();
+                    var option = getOption.Option();
 
                     // 处理方向选项
-                    if (getOptionOption.Index == topOption)
+                    if (option.Index == topOption)
                         s_isTop = true;
-                    else if (getOptionOption.Index == bottomOption)
+                    else if (option.Index == bottomOption)
                         s_isTop = false;
-                    else if (getOptionOption.Index == unionOption)
+                    else if (option.Index == unionOption)
                         s_union = !s_union;
-                    else if (getOptionOption.Index == moveOption)
+                    else if (option.Index == moveOption)
                         s_direction = !s_direction;
 
                     // 更新默认值
@@ -224,23 +224,23 @@ namespace PriviRo
         /// <summary>
         /// 获取目标对象（Mesh 或 Brep）
         /// </summary>
-        private SelectionMode GetTargetObjectData_BasedMouseView(out ObjectData data)
+        private SelectionMode GetTargetObjectData(out ObjectData data)
         {
             data = null;
-            var pickLine = Pick();
-            if (pickLine == null)
+            var picked = Pick();
+            if (picked == null)
                 return SelectionMode.None;
 
-            var objRef = pickLine.ObjRef;
+            var objRef = picked.ObjRef;
             data = new ObjectData
             {
                 ObjRef = objRef
             };
 
-            var isMesh = objRef.Mesh();
-            if (isMesh != null)
+            var mesh = objRef.Mesh();
+            if (mesh != null)
             {
-                data.Mesh = isMesh;
+                data.Mesh = mesh;
 
                 // 如果选择了子对象（面），记录面索引
                 if (objRef.GeometryComponentIndex.ComponentIndexType == ComponentIndexType.MeshFace)
@@ -356,7 +356,7 @@ namespace PriviRo
         {
             var abs = Math.Abs(value);
             var eps = 1e-7;
-            return strict ? abs >= (double)1 - eps : abs >= 1.0 - (tolerance > 0 ? tolerance : 1e-5);
+            return strict ? abs >= 1.0 - eps : abs >= 1.0 - (tolerance > 0 ? tolerance : 1e-5);
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace PriviRo
                 if (!GetCommandParameters())
                     return Result.Failure;
 
-                var selectionMode = GetTargetObjectData_BasedMouseView(out List<ObjRef> objRefs);
+                var selectionMode = GetTargetObjectData(out List<ObjRef> objRefs);
                 if (selectionMode == ObjectSelectionMode.None || objRefs == null)
                     return Result.Cancel;
 
@@ -53,11 +53,11 @@ namespace PriviRo
 
                     if (data.IsMesh)
                     {
-                        var PushPullEdit = ApplyMeshPushPull(doc, data);
+                        ApplyMeshPushPull(doc, data);
                     }
                     else
                     {
-                        var PushPullEdit = ApplyBrepPushPull(doc, data);
+                        ApplyBrepPushPull(doc, data);
                     }
                 }
 
@@ -74,7 +74,7 @@ namespace PriviRo
         /// <summary>
         /// 获取目标物件
         /// </summary>
-        private ObjectSelectionMode GetTargetObjectData_BasedMouseView(out List<ObjRef> objRefs)
+        private ObjectSelectionMode GetTargetObjectData(out List<ObjRef> objRefs)
         {
             objRefs = null;
 
