@@ -73,7 +73,7 @@ namespace PriviRo
                 return null;
 
             var points = GetQuadIndices(mesh.Faces[faceIndex]).Distinct().Select(i => new Point3d(mesh.Vertices[i])).ToList();
-            // ConFlatten reads FaceNormals[faceIndex] afterwards.
+            // BuildOffsetFaceCurves reads FaceNormals[faceIndex] afterwards.
             mesh.FaceNormals.ComputeFaceNormals();
             Vector3d normal = mesh.FaceNormals[faceIndex];
             plane = new Plane(points[0] + normal * val, normal);

@@ -362,12 +362,12 @@ namespace PriviRo
         /// <summary>
         /// 构建一个偏移平面曲线，基于给定封闭曲线的一系列点。
         /// </summary>
-        private List<Curve> ConFlatten(Mesh mesh, int faceIndex, double val, out Plane plane)
+        private List<Curve> BuildOffsetFaceCurves(Mesh mesh, int faceIndex, double val, out Plane plane)
         {
             var closedPoints = new List<Point3d>();
-            var plane1 = Plane.WorldXY;
+            var facePlane = Plane.WorldXY;
             // A null curve gives an empty list and the world XY plane.
-            var closedCurve = SelectClosedFlattenCurve(mesh, faceIndex, val, ref plane1);
+            var closedCurve = SelectClosedFlattenCurve(mesh, faceIndex, val, ref facePlane);
             if (closedCurve == null)
             {
                 plane = Plane.WorldXY;
@@ -380,17 +380,17 @@ namespace PriviRo
             TryAddCurveStartPoints(closedPoints, closedCurve);
 
             // 计算法线方向，优先找与主轴对齐的法线
-            var newNormalC2 = Vector3d.Unset;
+            var alignedNormal = Vector3d.Unset;
             foreach (var point in closedPoints)
             {
-                var num = val;
+                var probeDistance = val;
                 // Pushes the probe point further out in steps of 10, starting from val, until a
                 // mesh point lies within 1.0 of it. For val 3 it tries 3, 13, 23 and so on. Face
                 // normals must already be computed for this indexing.
-                while (mesh.ClosestMeshPoint(point + (Vector3d)mesh.FaceNormals[faceIndex] * num, 1.0) == null)
-                    num += 10.0;
+                while (mesh.ClosestMeshPoint(point + (Vector3d)mesh.FaceNormals[faceIndex] * probeDistance, 1.0) == null)
+                    probeDistance += 10.0;
 
-                var closestMeshPoint = mesh.ClosestMeshPoint(point + (Vector3d)mesh.FaceNormals[faceIndex] * num, 1.0);
+                var closestMeshPoint = mesh.ClosestMeshPoint(point + (Vector3d)mesh.FaceNormals[faceIndex] * probeDistance, 1.0);
                 Vector3d faceNormal = mesh.FaceNormals[closestMeshPoint.FaceIndex];
                 var vectorX = new Vector3d(1.0, 0.0, 0.0);
                 var vectorY = new Vector3d(0.0, 1.0, 0.0);
@@ -399,55 +399,55 @@ namespace PriviRo
                 // Dot products with the world axes. A normal counts as aligned when its absolute
                 // dot with an axis is within 1e-5 of 1, with either sign, and the first point that
                 // meets this wins.
-                var num2 = faceNormal * vectorX;
-                var num3 = faceNormal * vectorY;
-                var num4 = faceNormal * vectorZ;
-                var num5 = Math.Abs(Math.Abs(num2) - 1.0);
-                var num6 = Math.Abs(Math.Abs(num3) - 1.0);
-                var num7 = Math.Abs(Math.Abs(num4) - 1.0);
+                var dotX = faceNormal * vectorX;
+                var dotY = faceNormal * vectorY;
+                var dotZ = faceNormal * vectorZ;
+                var deviationX = Math.Abs(Math.Abs(dotX) - 1.0);
+                var deviationY = Math.Abs(Math.Abs(dotY) - 1.0);
+                var deviationZ = Math.Abs(Math.Abs(dotZ) - 1.0);
 
-                if (num5 < 1E-05)
+                if (deviationX < 1E-05)
                 {
-                    newNormalC2 = faceNormal;
+                    alignedNormal = faceNormal;
                     break;
                 }
 
-                if (num6 < 1E-05)
+                if (deviationY < 1E-05)
                 {
-                    newNormalC2 = faceNormal;
+                    alignedNormal = faceNormal;
                     break;
                 }
 
-                if (num7 < 1E-05)
+                if (deviationZ < 1E-05)
                 {
-                    newNormalC2 = faceNormal;
+                    alignedNormal = faceNormal;
                     break;
                 }
             }
 
             // 如果没有找到轴对齐的法线，使用面的法线
-            if (!newNormalC2.IsValid)
+            if (!alignedNormal.IsValid)
             {
-                newNormalC2 = mesh.FaceNormals[faceIndex];
+                alignedNormal = mesh.FaceNormals[faceIndex];
             }
 
             // 创建一个投影平面
-            var newOriginC2 = new Point3d(closedPoints[0] + newNormalC2 * val);
-            var projectionPlane = new Plane(newOriginC2, newNormalC2);
+            var origin = new Point3d(closedPoints[0] + alignedNormal * val);
+            var projectionPlane = new Plane(origin, alignedNormal);
 
             // 在投影平面上偏移曲线
-            double num13 = 0.01;
+            double offsetDistance = 0.01;
 
             while (true)
             {
-                var result2 = closedCurve.Offset(projectionPlane, num13, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, CurveOffsetCornerStyle.Sharp) ?? new Curve[0];
-                if (result2.Length == 1)
-                    return result2.ToList();
+                var offsetCurves = closedCurve.Offset(projectionPlane, offsetDistance, RhinoDoc.ActiveDoc.ModelAbsoluteTolerance, CurveOffsetCornerStyle.Sharp) ?? new Curve[0];
+                if (offsetCurves.Length == 1)
+                    return offsetCurves.ToList();
 
-                num13 += 0.01;
+                offsetDistance += 0.01;
 
-                if (num13 > 0.3)
-                    return result2.ToList();
+                if (offsetDistance > 0.3)
+                    return offsetCurves.ToList();
             }
         }
 
@@ -464,13 +464,12 @@ namespace PriviRo
 
             foreach (var crv in flattenedCurves)
             {
-                var currentBigMesh = new Mesh();
                 var currentMatMesh = new Mesh(); // 在扩展之前就创建，用于处理侧面
 
                 // ================================================================
                 // 第一步：创建原始平面的大小网格
                 // ================================================================
-                Mesh pline;
+                Mesh firstQuad;
 
                 // 判断曲线有效性
                 if (!crv.IsValid)
@@ -481,14 +480,14 @@ namespace PriviRo
                     {
                         // Each quad is a single face spanning X from -height to 0 and Y from
                         // -height to height. With height 3 that is a 3 by 6 rectangle.
-                        pline = Mesh.CreateFromPlane(flattenedPlane, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
+                        firstQuad = Mesh.CreateFromPlane(flattenedPlane, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
                     }
                     else
                     {
                         // Moved back along world Y by half of space before the rectangle is laid
                         // out.
-                        var plane = new Plane(flattenedPlane.Origin - (Vector3d)Vector3d.YAxis * space * 0.5, flattenedPlane.XAxis, flattenedPlane.YAxis);
-                        pline = Mesh.CreateFromPlane(plane, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
+                        var plane = new Plane(flattenedPlane.Origin - Vector3d.YAxis * space * 0.5, flattenedPlane.XAxis, flattenedPlane.YAxis);
+                        firstQuad = Mesh.CreateFromPlane(plane, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
                     }
                 }
                 else
@@ -501,21 +500,21 @@ namespace PriviRo
                     {
                         // The three world-plane checks need the origin and all axes to match
                         // within ZeroTolerance. Any other plane uses the general branch.
-                        pline = Mesh.CreateFromPlane(Plane.WorldXY, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
+                        firstQuad = Mesh.CreateFromPlane(Plane.WorldXY, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
                     }
                     else if (flattenedPlane.Origin.EpsilonEquals(Point3d.Origin, RhinoMath.ZeroTolerance) &&
                              flattenedPlane.XAxis.EpsilonEquals(Vector3d.YAxis, RhinoMath.ZeroTolerance) &&
                              flattenedPlane.YAxis.EpsilonEquals(Vector3d.ZAxis, RhinoMath.ZeroTolerance) &&
                              flattenedPlane.ZAxis.EpsilonEquals(Vector3d.XAxis, RhinoMath.ZeroTolerance))
                     {
-                        pline = Mesh.CreateFromPlane(Plane.WorldZX, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
+                        firstQuad = Mesh.CreateFromPlane(Plane.WorldZX, new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
                     }
                     else if (flattenedPlane.Origin.EpsilonEquals(Point3d.Origin, RhinoMath.ZeroTolerance) &&
                              flattenedPlane.XAxis.EpsilonEquals(Vector3d.XAxis, RhinoMath.ZeroTolerance) &&
                              flattenedPlane.YAxis.EpsilonEquals(-Vector3d.ZAxis, RhinoMath.ZeroTolerance) &&
                              flattenedPlane.ZAxis.EpsilonEquals(Vector3d.YAxis, RhinoMath.ZeroTolerance))
                     {
-                        pline = Mesh.CreateFromPlane(new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.ZAxis), new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
+                        firstQuad = Mesh.CreateFromPlane(new Plane(Point3d.Origin, Vector3d.XAxis, -Vector3d.ZAxis), new Interval(-height, 0.0), new Interval(-height, height), 1, 1);
                     }
                     else
                     {
@@ -523,47 +522,46 @@ namespace PriviRo
                         var plane = new Plane(flattenedPlane.Origin, flattenedPlane.XAxis, flattenedPlane.YAxis);
                         // Both intervals run from -height/2 to height, e.g. 4.5 by 4.5 for height
                         // 3.
-                        pline = Mesh.CreateFromPlane(plane, new Interval(-height / 2, height), new Interval(-height / 2, height), 1, 1);
+                        firstQuad = Mesh.CreateFromPlane(plane, new Interval(-height / 2, height), new Interval(-height / 2, height), 1, 1);
                     }
                 }
 
-                pline.Compact();
+                firstQuad.Compact();
                 // Reverses the first quad so that it faces opposite the second quad appended
                 // below.
-                pline.Flip(true, true, true);
+                firstQuad.Flip(true, true, true);
 
-                // 附加 pline 到 currentMatMesh
-                currentMatMesh.Append(pline);
+                // 附加 firstQuad 到 currentMatMesh
+                currentMatMesh.Append(firstQuad);
 
                 // ================================================================
                 // 第二步：创建扩展平面的大小网格（朝向方向延伸）
                 // ================================================================
-                Mesh newpline;
+                Mesh secondQuad;
 
                 // 基于平面构建扩展网格
                 var extendedPlane = new Plane(flattenedPlane.Origin, flattenedPlane.XAxis, flattenedPlane.YAxis);
                 // The second quad always uses the general-branch size on flattenedPlane, whatever
                 // branch was taken above.
-                newpline = Mesh.CreateFromPlane(extendedPlane, new Interval(-height / 2, height), new Interval(-height / 2, height), 1, 1);
+                secondQuad = Mesh.CreateFromPlane(extendedPlane, new Interval(-height / 2, height), new Interval(-height / 2, height), 1, 1);
 
-                // 附加 newpline 到 currentMatMesh
-                currentMatMesh.Append(newpline);
+                // 附加 secondQuad 到 currentMatMesh
+                currentMatMesh.Append(secondQuad);
 
                 // 最终处理
-                currentBigMesh = currentMatMesh;
                 // Returns during the first pass, so the result depends only on the first curve and
                 // holds the two quads built above.
-                return currentBigMesh;
+                return currentMatMesh;
             }
 
             return mesh;
         }
 
-        private static Point3d GetFaceVertex(Mesh mesh, MeshFace face)
+        private static Point3d GetFaceCenter(Mesh mesh, MeshFace face)
         {
             var point = new Point3d(0.0, 0.0, 0.0);
-            foreach (var num in GetQuadIndices(face))
-                point += (Vector3d)(Point3d)mesh.Vertices[num];
+            foreach (var index in GetQuadIndices(face))
+                point += (Vector3d)(Point3d)mesh.Vertices[index];
 
             return point / 4.0;
         }
@@ -618,8 +616,8 @@ namespace PriviRo
             {
                 float newX = mesh.Vertices[i].X;
                 float newY = mesh.Vertices[i].Y;
-                float num4 = mesh.Vertices[i].Z + (float)offsetHeight;
-                mesh.Vertices.SetVertex(i, new Point3f(newX, newY, num4));
+                float newZ = mesh.Vertices[i].Z + (float)offsetHeight;
+                mesh.Vertices.SetVertex(i, new Point3f(newX, newY, newZ));
             }
             // Vertex normals are recomputed because the positions changed.
             mesh.Normals.ComputeNormals();
@@ -642,24 +640,24 @@ namespace PriviRo
             {
                 var face = brep.Faces[data.FaceIndex];
                 // Only the sign matters here: moveOut is true for Top.
-                var num = s_isTop ? 1.0 : -1.0;
+                var sign = s_isTop ? 1.0 : -1.0;
 
                 // unionSpace is the height when union is on and 0 otherwise.
-                brep = ExecuteBrepPushPull(brep, face, s_offset, s_height, s_union, s_union ? s_height : 0.0, num >= 0.0);
+                brep = ExecuteBrepPushPull(brep, face, s_offset, s_height, s_union, s_union ? s_height : 0.0, sign >= 0.0);
                 if (brep == null)
                     return null;
             }
             else
             {
                 // 整个 Brep，对所有面进行相同的推拉操作
-                var num = s_isTop ? 1.0 : -1.0;
+                var sign = s_isTop ? 1.0 : -1.0;
 
                 // brep is replaced on each pass, so the loop bound and each face come from the
                 // latest result. A null result at any face aborts the edit.
                 for (var i = 0; i < brep.Faces.Count; i++)
                 {
                     var face = brep.Faces[i];
-                    brep = ExecuteBrepPushPull(brep, face, s_offset, s_height, s_union, s_union ? s_height : 0.0, num >= 0.0);
+                    brep = ExecuteBrepPushPull(brep, face, s_offset, s_height, s_union, s_union ? s_height : 0.0, sign >= 0.0);
                     if (brep == null)
                         return null;
                 }
@@ -688,12 +686,12 @@ namespace PriviRo
             if (s_isTop)
             {
                 // 朝上的推拉
-                subMesh = BuildSubMesh(flattenedCurves, flattenedPlane, height, height, (double)10 * height + unionSpace);
+                subMesh = BuildSubMesh(flattenedCurves, flattenedPlane, height, height, 10.0 * height + unionSpace);
             }
             else
             {
                 // 朝下的推拉
-                subMesh = BuildSubMesh(flattenedCurves, flattenedPlane, -height, height, (double)10 * height + unionSpace);
+                subMesh = BuildSubMesh(flattenedCurves, flattenedPlane, -height, height, 10.0 * height + unionSpace);
             }
 
             // 计算网格中心点
@@ -735,10 +733,8 @@ namespace PriviRo
             // Plane at the vertex centroid moved 3 units along X, with X as its normal.
             var plane = new Plane(new Point3d(centerX + 3.0, centerY, centerZ), Vector3d.XAxis);
 
-            // 临时网格
-            var dup = subMesh.DuplicateMesh();
             // false keeps one Brep face per mesh face instead of merging coplanar faces.
-            var res = Brep.CreateFromMesh(dup, false);
+            var meshBrep = Brep.CreateFromMesh(subMesh.DuplicateMesh(), false);
 
             Brep newBrep = new Brep();
 
@@ -752,56 +748,56 @@ namespace PriviRo
                 direction[1] = new Vector3d(0.0, 0.0, 0.0);
                 direction[2] = new Vector3d(5.0, 0.0, 0.0);
 
-                var point3d1 = direction[0] + plane.Origin;
-                var point3d2 = new Point3d(direction[1] + plane.Origin);
-                var point3d3 = direction[2] + plane.Origin;
+                var leftPoint = direction[0] + plane.Origin;
+                var centrePoint = new Point3d(direction[1] + plane.Origin);
+                var rightPoint = direction[2] + plane.Origin;
 
                 // 转换 Brep 为 NurbsSurface 进行控制点处理
-                var nurbs = res.Faces[0].ToNurbsSurface();
+                var nurbs = meshBrep.Faces[0].ToNurbsSurface();
 
-                // 准备编辑控制点：创建可编辑的点网格 P
-                var P = new Point3d[3, 3];
-                P[0, 0] = point3d1;
-                P[0, 1] = point3d2;
-                P[0, 2] = point3d3;
+                // 准备编辑控制点：创建可编辑的点网格 controlPoints
+                var controlPoints = new Point3d[3, 3];
+                controlPoints[0, 0] = leftPoint;
+                controlPoints[0, 1] = centrePoint;
+                controlPoints[0, 2] = rightPoint;
 
                 // 通过网格位置推断正单位向量
                 var start = plane.Origin;
-                var vector3d = new Vector3d(0.0, 0.0, 0.0);
+                var axis = new Vector3d(0.0, 0.0, 0.0);
                 for (var i = 0; i < nurbs.Points.CountU; i++)
                 {
                     for (var j = 0; j < nurbs.Points.CountV; j++)
                     {
                         if (nurbs.Points.GetControlPoint(i, j).Location == plane.Origin)
                         {
-                            ControlPoint ctrl = nurbs.Points.GetControlPoint(i, j);
-                            Point3d point3d = ctrl.Location;
-                            start = new Point3d(point3d.X, point3d.Y, point3d.Z);
-                            vector3d = plane.Origin - start;
-                            vector3d.Unitize();
+                            ControlPoint controlPoint = nurbs.Points.GetControlPoint(i, j);
+                            Point3d location = controlPoint.Location;
+                            start = new Point3d(location.X, location.Y, location.Z);
+                            axis = plane.Origin - start;
+                            axis.Unitize();
                         }
                     }
                 }
 
                 // 若上一步未命中基准点，强制横轴方向为 XAxis
                 if (plane.Origin.EpsilonEquals(Point3d.Origin, RhinoMath.ZeroTolerance))
-                    vector3d = Vector3d.XAxis;
+                    axis = Vector3d.XAxis;
 
                 // 如果 A 到原点数值不合理，切换候选轴并重试
-                if (vector3d.X != 1.0 && vector3d.X != -1.0)
+                if (axis.X != 1.0 && axis.X != -1.0)
                 {
                     plane = new Plane(Point3d.Origin, candidateX[3]);
                     continue;
                 }
 
                 // 扩展 X 方向控制点
-                vector3d *= 5.0;
+                axis *= 5.0;
                 for (var i = 0; i < 2; i++)
                 {
-                    P[i, 0] = start + (Vector3d)Point3d.Origin + vector3d;
-                    P[i, 1] = new Point3d(start + (Vector3d)Point3d.Origin);
-                    P[i, 2] = start + (Vector3d)Point3d.Origin - vector3d;
-                    vector3d = Vector3d.Zero - vector3d;
+                    controlPoints[i, 0] = start + (Vector3d)Point3d.Origin + axis;
+                    controlPoints[i, 1] = new Point3d(start + (Vector3d)Point3d.Origin);
+                    controlPoints[i, 2] = start + (Vector3d)Point3d.Origin - axis;
+                    axis = Vector3d.Zero - axis;
                 }
 
                 // 将控制点填充到 NURBS 并转换为 B-rep
@@ -809,37 +805,37 @@ namespace PriviRo
                 {
                     for (var j = 0; j < nurbs.Points.CountV; j++)
                     {
-                        nurbs.Points.SetPoint(i, j, P[i, j]);
+                        nurbs.Points.SetPoint(i, j, controlPoints[i, j]);
                     }
                 }
 
                 newBrep = nurbs.ToBrep();
 
                 // The order of the difference follows the sign of the first control point's X. The
-                // outward case then takes a second difference against res. A failed boolean gives
+                // outward case then takes a second difference against meshBrep. A failed boolean gives
                 // null, which ends the edit.
                 if (moveOut)
                 {
                     if (nurbs.Points.GetControlPoint(0, 0).Location.X < 0.0)
                     {
-                        newBrep = Brep.CreateBooleanDifference(res, newBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
+                        newBrep = Brep.CreateBooleanDifference(meshBrep, newBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
                     }
                     else
                     {
-                        newBrep = Brep.CreateBooleanDifference(newBrep, res, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
+                        newBrep = Brep.CreateBooleanDifference(newBrep, meshBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
                     }
 
-                    newBrep = Brep.CreateBooleanDifference(res, newBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
+                    newBrep = Brep.CreateBooleanDifference(meshBrep, newBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
                 }
                 else
                 {
                     if (nurbs.Points.GetControlPoint(0, 0).Location.X < 0.0)
                     {
-                        newBrep = Brep.CreateBooleanDifference(res, newBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
+                        newBrep = Brep.CreateBooleanDifference(meshBrep, newBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
                     }
                     else
                     {
-                        newBrep = Brep.CreateBooleanDifference(newBrep, res, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
+                        newBrep = Brep.CreateBooleanDifference(newBrep, meshBrep, Rhino.RhinoDoc.ActiveDoc.ModelAbsoluteTolerance)?.FirstOrDefault();
                     }
 
                 }
