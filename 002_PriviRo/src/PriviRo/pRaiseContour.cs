@@ -86,16 +86,16 @@ namespace PriviRo
                         index++;
                         continue;
                     }
-                    var curves = rhinoObj.Geometry as Curve;
-                    if (curves == null)
+                    var curve = rhinoObj.Geometry as Curve;
+                    if (curve == null)
                     {
                         index++;
                         continue;
                     }
                     var attributes = rhinoObj.Attributes.Duplicate();
-                    var newId = doc.Objects.Add(curves, attributes);
+                    var newId = doc.Objects.Add(curve, attributes);
                     if (newId != Guid.Empty)
-                        copies.Add(new ContourCurve(newId, curves, index));
+                        copies.Add(new ContourCurve(newId, curve, index));
                     doc.Objects.Hide(rhinoObj, true);
                     index++;
                 }
@@ -171,8 +171,8 @@ namespace PriviRo
             // This is a deferred query; Process and ToList each enumerate sources again.
             var ids = sources.Select(x => x.ObjectId);
             // With useShiftVertical false, PickZ never snaps the picked line to vertical.
-            var zi = PickZ(doc, false, out Rhino.Geometry.Line line, out bool usedShiftForVertical);
-            if (zi != Result.Success) return zi;
+            var pickResult = PickZ(doc, false, out Rhino.Geometry.Line line, out bool usedShiftForVertical);
+            if (pickResult != Result.Success) return pickResult;
             var curves = Process(doc, ids, line);
             if (!curves.Any())
                 return Result.Failure;
@@ -193,8 +193,8 @@ namespace PriviRo
         /// </summary>
         private List<ContourSegment> Process(RhinoDoc doc, IEnumerable<Guid> ids, Line axis)
         {
-            var st = new List<ContourSegment>();
-            var xpt = (axis.From + axis.To) / 2;
+            var segments = new List<ContourSegment>();
+            var midpoint = (axis.From + axis.To) / 2;
             foreach (var item in ids)
             {
                 var obj = doc.Objects.Find(item);
@@ -203,20 +203,20 @@ namespace PriviRo
                 var intersections = Intersection.CurvePlane(curve, Plane.WorldYZ, RhinoMath.ZeroTolerance);
                 if (intersections == null)
                 {
-                    st.Add(new ContourSegment(item, -147, curve));
+                    segments.Add(new ContourSegment(item, -147, curve));
                     continue;
                 }
-                var iz = intersections.Min(m => m.PointA.X);
+                var hitX = intersections.Min(m => m.PointA.X);
 
-                double z = iz - xpt.X;
+                double distance = hitX - midpoint.X;
                 // Curves giving a negative distance are dropped entirely.
-                if (z < 0) continue;
+                if (distance < 0) continue;
 
-                st.Add(new ContourSegment(item, z, curve));
+                segments.Add(new ContourSegment(item, distance, curve));
             }
 
 
-            return st;
+            return segments;
         }
 
         /// <summary>
@@ -304,13 +304,13 @@ namespace PriviRo
                     continue;
 
                 }
-                else if (pCurve.CurveGeometry is PolylineCurve pll && pll.PointCount < 2)
+                else if (pCurve.CurveGeometry is PolylineCurve polylineCurve && polylineCurve.PointCount < 2)
                 {
-                    var clone = pll.Duplicate();
+                    var clone = polylineCurve.Duplicate();
                     clone.Transform(Rhino.Geometry.Transform.Translation(0.0, 0.0, pCurve.Distance));
-                    var od = doc.Objects.Find(pCurve.ObjectId);
+                    var source = doc.Objects.Find(pCurve.ObjectId);
 
-                    var attrs = od.Attributes.Duplicate();
+                    var attrs = source.Attributes.Duplicate();
                     attrs.LayerIndex = layerId;
                     attrs.ObjectDecoration = ObjectDecoration.None;
                     results.Add(doc.Objects.Add(clone, attrs));
@@ -338,10 +338,10 @@ namespace PriviRo
                 if (RhinoMath.EpsilonEquals(pCurve.Distance, 0.0, RhinoMath.ZeroTolerance))
                 {
                     var src = doc.Objects.Find(pCurve.ObjectId);
-                    var attrs1 = src.Attributes.Duplicate();
+                    var attributes = src.Attributes.Duplicate();
 
-                    attrs1.ObjectDecoration = ObjectDecoration.None;
-                    var id = doc.Objects.Add(translated, attrs1);
+                    attributes.ObjectDecoration = ObjectDecoration.None;
+                    var id = doc.Objects.Add(translated, attributes);
                     if (id != Guid.Empty)
                         ids.Add(id);
                     continue;
@@ -402,30 +402,30 @@ namespace PriviRo
                         aPoints[10] = frompoint.X;
                         aPoints[11] = frompoint.Y;
 
-                        for (var sg = 0; sg < aPoints.Length; sg += 4)
+                        for (var slot = 0; slot < aPoints.Length; slot += 4)
                         {
                             // Walls stand on the raised curve: Min.Z is the lowest point of its box.
-                            var fir = new Rhino.Geometry.Point3d(aPoints[sg + 0], aPoints[sg + 1], translated.GetBoundingBox(false).Min.Z);
-                            var sec = new Rhino.Geometry.Point3d(aPoints[sg + 2], aPoints[sg + 3], translated.GetBoundingBox(false).Min.Z);
-                            var aline = new Rhino.Geometry.Line();
-                            double d = fir.DistanceTo(sec);
+                            var start = new Rhino.Geometry.Point3d(aPoints[slot + 0], aPoints[slot + 1], translated.GetBoundingBox(false).Min.Z);
+                            var end = new Rhino.Geometry.Point3d(aPoints[slot + 2], aPoints[slot + 3], translated.GetBoundingBox(false).Min.Z);
+                            var wallLine = new Rhino.Geometry.Line();
+                            double d = start.DistanceTo(end);
                             // Both ends share Z, so d is the plan length. Shorter segments,
                             // including unfilled all-zero slots, become a vertical stub 0.001
                             // units long.
                             if (d > 0.001)
                             {
-                                aline = new Rhino.Geometry.Line(fir, new Rhino.Geometry.Point3d(sec.X, sec.Y, fir.Z));
+                                wallLine = new Rhino.Geometry.Line(start, new Rhino.Geometry.Point3d(end.X, end.Y, start.Z));
                             }
                             else
                             {
-                                aline = new Rhino.Geometry.Line(fir, fir + new Rhino.Geometry.Vector3d(0.0, 0.0, 0.001));
+                                wallLine = new Rhino.Geometry.Line(start, start + new Rhino.Geometry.Vector3d(0.0, 0.0, 0.001));
                             }
 
                             // Capped walls rise the last height plus 600, so 3000 gives 3600.
-                            var extrusion = Rhino.Geometry.Extrusion.Create(aline.ToNurbsCurve(), lastHeight + 600, true);
+                            var extrusion = Rhino.Geometry.Extrusion.Create(wallLine.ToNurbsCurve(), lastHeight + 600, true);
 
-                            var od = doc.Objects.Find(pCurve.ObjectId);
-                            var attributes = od.Attributes.Duplicate();
+                            var source = doc.Objects.Find(pCurve.ObjectId);
+                            var attributes = source.Attributes.Duplicate();
                             attributes.LayerIndex = layerId;
 
                             if (extrusion != null)
@@ -434,8 +434,8 @@ namespace PriviRo
                             }
                         }
                     }
-                    var od1 = doc.Objects.Find(pCurve.ObjectId);
-                    var attr = od1.Attributes.Duplicate();
+                    var sourceObject = doc.Objects.Find(pCurve.ObjectId);
+                    var attr = sourceObject.Attributes.Duplicate();
                     attr.LayerIndex = layerId;
                     attr.ObjectDecoration = ObjectDecoration.None;
                     results.Add(doc.Objects.Add(translated, attr));
@@ -444,22 +444,22 @@ namespace PriviRo
                 }
 
                 else if (currName.IndexOf("table", StringComparison.OrdinalIgnoreCase) >= 0 &&
-                    sourceCurve.IsClosed && sourceCurve is PolylineCurve ppl && ppl.PointCount == 5)
+                    sourceCurve.IsClosed && sourceCurve is PolylineCurve tablePolyline && tablePolyline.PointCount == 5)
                 {
                     // The table path takes names containing "table" in any case, on a closed
                     // polyline of five points. NormalizeDomain sets the domain of the same curve
                     // instance to 0 to 1 and returns it.
-                    var tableSurface = NormalizeDomain(sourceCurve);
-                    if (tableSurface != null)
+                    var tableCurve = NormalizeDomain(sourceCurve);
+                    if (tableCurve != null)
                     {
                         // Table geometry ignores Distance. The top is lifted by a fixed 650 and
                         // the side surface extruded by a fixed 740 from the curve's own elevation.
                         var xform = Rhino.Geometry.Transform.Translation(0.0, 0.0, 650);
-                        var planar = Brep.CreatePlanarBreps(tableSurface, doc.ModelAbsoluteTolerance);
-                        var idm = planar != null && planar.Length > 0 ? doc.Objects.AddBrep(planar[0]) : Guid.Empty;
+                        var planar = Brep.CreatePlanarBreps(tableCurve, doc.ModelAbsoluteTolerance);
+                        var topId = planar != null && planar.Length > 0 ? doc.Objects.AddBrep(planar[0]) : Guid.Empty;
                         // deleteOriginal is true, so the moved top replaces the added brep.
-                        doc.Objects.Transform(idm, xform, true);
-                        if (idm != Guid.Empty) results.Add(idm);
+                        doc.Objects.Transform(topId, xform, true);
+                        if (topId != Guid.Empty) results.Add(topId);
                         results.Add(doc.Objects.AddSurface(Surface.CreateExtrusion(sourceCurve, new Vector3d(0.0, 0.0, 740))));
                     }
 
@@ -497,7 +497,7 @@ namespace PriviRo
             {
                 return Rhino.Commands.Result.Failure;
             }
-            var sids = ids.ToHashSet();
+            var idSet = ids.ToHashSet();
             foreach (var layer in doc.Layers)
             {
                 var name = layer.Name;
@@ -506,33 +506,33 @@ namespace PriviRo
                     continue;
                 }
 
-                var lcnt = 0;
-                foreach (var gs in sids)
+                var count = 0;
+                foreach (var id in idSet)
                 {
-                    var ro = doc.Objects.Find(gs);
-                    if (ro.Attributes.LayerIndex == layer.Index)
+                    var sourceObject = doc.Objects.Find(id);
+                    if (sourceObject.Attributes.LayerIndex == layer.Index)
                     {
-                        lcnt += 1;
-                        var process = Rhino.UI.Dialogs.ShowMessage("Create a counterpart for " + name + " layer with X-ray Object Material marker?", "PriviRo", Rhino.UI.ShowMessageButton.YesNo, Rhino.UI.ShowMessageIcon.Question) == Rhino.UI.ShowMessageResult.Yes;
-                        if (process)
+                        count += 1;
+                        var createCounterpart = Rhino.UI.Dialogs.ShowMessage("Create a counterpart for " + name + " layer with X-ray Object Material marker?", "PriviRo", Rhino.UI.ShowMessageButton.YesNo, Rhino.UI.ShowMessageIcon.Question) == Rhino.UI.ShowMessageResult.Yes;
+                        if (createCounterpart)
                         {
-                            var layer1 = GetMarkedLayer(layer, name);
-                            var dup = ro.DuplicateGeometry();
-                            var moa = new Rhino.DocObjects.ObjectAttributes();
-                            moa.LayerIndex = layer1.Index;
+                            var markedLayer = GetMarkedLayer(layer, name);
+                            var dup = sourceObject.DuplicateGeometry();
+                            var attributes = new Rhino.DocObjects.ObjectAttributes();
+                            attributes.LayerIndex = markedLayer.Index;
                             // The counterpart takes its colour from the object attributes, not
                             // from the marked layer.
-                            moa.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
+                            attributes.ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromObject;
                             // An empty id makes Rhino assign a new one to the counterpart.
-                            moa.ObjectId = System.Guid.Empty;
-                            doc.Objects.Add(dup, moa);
+                            attributes.ObjectId = System.Guid.Empty;
+                            doc.Objects.Add(dup, attributes);
                             break;
                         }
                         continue;
                     }
                 }
 
-                if (lcnt == 0)
+                if (count == 0)
                 {
                     if (Rhino.UI.Dialogs.ShowMessage(name + " layer has no objects of the given command. Delete it?", "PriviRo", Rhino.UI.ShowMessageButton.YesNo, Rhino.UI.ShowMessageIcon.Question) == Rhino.UI.ShowMessageResult.Yes)
                     {
