@@ -51,7 +51,7 @@ internal static class DocumentLayerSync
                 IsVisible = record.IsVisible,
                 IsLocked = record.IsLocked,
                 IsExpanded = record.IsExpanded,
-                Color = Color.FromArgb(record.ColorIndex),
+                Color = Color.FromArgb(record.ColorArgb),
                 LinetypeIndex = record.LineTypeIndex,
                 PlotWeight = record.LineWeight,
             };
@@ -138,7 +138,7 @@ internal static class DocumentLayerSync
         /// <summary>
         /// Puts every layer of the state back as recorded.
         /// </summary>
-        internal void Apply(LayerIndex state)
+        internal void Apply(LayerState state)
         {
             foreach (var record in state.Records.Values)
             {

@@ -41,7 +41,7 @@ internal sealed class DocumentWatcher
     /// Moves the document's history one step back and gives the layer state there; false when
     /// nothing is left to go back to.
     /// </summary>
-    internal bool TryGetPrevious(RhinoDoc doc, out LayerIndex state)
+    internal bool TryGetPrevious(RhinoDoc doc, out LayerState state)
     {
         state = null;
         return sessions.TryGetValue(doc.RuntimeSerialNumber, out var session) && session.History.TryStepBack(out state);
@@ -66,9 +66,9 @@ internal sealed class DocumentWatcher
 
         internal Guid TargetId;
 
-        internal HistoryStack<LayerIndex>.Checkpoint SourceState;
+        internal HistoryStack<LayerState>.Checkpoint SourceState;
 
-        internal HistoryStack<LayerIndex>.Checkpoint TargetState;
+        internal HistoryStack<LayerState>.Checkpoint TargetState;
     }
 
     private sealed class DocumentSession
@@ -79,9 +79,9 @@ internal sealed class DocumentWatcher
         /// Readonly fixes only the reference; the stack's contents can still change during the
         /// session.
         /// </summary>
-        internal readonly HistoryStack<LayerIndex> History;
+        internal readonly HistoryStack<LayerState> History;
 
-        internal LayerIndex Current;
+        internal LayerState Current;
 
         internal readonly Dictionary<uint, ObjectLink> Links;
 
@@ -103,12 +103,12 @@ internal sealed class DocumentWatcher
 
         internal bool IsFinal;
 
-        internal HistoryStack<LayerIndex>.Checkpoint PendingState;
+        internal HistoryStack<LayerState>.Checkpoint PendingState;
 
         internal DocumentSession(RhinoDoc document)
         {
             Document = document;
-            History = new HistoryStack<LayerIndex>(LayerStateTools.SameState);
+            History = new HistoryStack<LayerState>(LayerStateTools.SameState);
         }
     }
 }

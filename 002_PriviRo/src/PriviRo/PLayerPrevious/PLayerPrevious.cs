@@ -35,8 +35,8 @@ namespace PriviRo.PLayerPrevious
 
 namespace Analysis
 {
-  /// <summary>layer index class.</summary>
-  internal sealed class LayerIndex
+  /// <summary>layer state class: the records of all layers.</summary>
+  internal sealed class LayerState
   {
     /// <summary>stores layer records by identifier.</summary>
     internal Dictionary<Guid, LayerRecord> Records;
@@ -57,27 +57,27 @@ namespace Analysis
         IsLocked = layer.IsLocked,
         IsExpanded = layer.IsExpanded,
         IsCurrent = isCurrent,
-        ColorIndex = layer.Color.ToArgb(),
+        ColorArgb = layer.Color.ToArgb(),
         LineTypeIndex = layer.LinetypeIndex,
         LineWeight = layer.PlotWeight,
       };
     }
 
     /// <summary>layer state of a document; with a change given, the state just before that change.</summary>
-    internal static LayerIndex Capture(RhinoDoc doc, LayerTableEventArgs change = null)
+    internal static LayerState Capture(RhinoDoc doc, LayerTableEventArgs change = null)
     {
       var current = change?.EventType == LayerTableEventType.Current ? change.OldState.Index : doc.Layers.CurrentLayerIndex;
-      var index = new LayerIndex { Records = new Dictionary<Guid, LayerRecord>() };
+      var captured = new LayerState { Records = new Dictionary<Guid, LayerRecord>() };
       foreach (var layer in doc.Layers)
       {
         var state = change?.EventType == LayerTableEventType.Modified && change.OldState.Id == layer.Id ? change.OldState : layer;
-        index.Records[layer.Id] = ToRecord(state, layer.Index == current);
+        captured.Records[layer.Id] = ToRecord(state, layer.Index == current);
       }
-      return index;
+      return captured;
     }
 
     /// <summary>true when both states hold the same layers with the same settings.</summary>
-    internal static bool SameState(LayerIndex a, LayerIndex b)
+    internal static bool SameState(LayerState a, LayerState b)
     {
       return a.Records.Count == b.Records.Count && a.Records.All(p => b.Records.TryGetValue(p.Key, out var r) && SameRecord(p.Value, r));
     }
@@ -86,7 +86,7 @@ namespace Analysis
     internal static bool SameRecord(LayerRecord a, LayerRecord b)
     {
       return a.ParentLayerId == b.ParentLayerId && a.Name == b.Name && a.IsVisible == b.IsVisible && a.IsLocked == b.IsLocked
-        && a.IsExpanded == b.IsExpanded && a.IsCurrent == b.IsCurrent && a.ColorIndex == b.ColorIndex
+        && a.IsExpanded == b.IsExpanded && a.IsCurrent == b.IsCurrent && a.ColorArgb == b.ColorArgb
         && a.LineTypeIndex == b.LineTypeIndex && a.LineWeight == b.LineWeight;
     }
 
@@ -158,8 +158,8 @@ namespace Analysis
     /// <summary>stores printable flag.</summary>
     internal bool IsPrintable;
 
-    /// <summary>stores color index.</summary>
-    internal int ColorIndex;
+    /// <summary>stores colour as ARGB.</summary>
+    internal int ColorArgb;
 
     /// <summary>stores line type index.</summary>
     internal int LineTypeIndex;
