@@ -282,7 +282,7 @@ namespace PriviRo
         {
             // This is alpha 0x80 (128) over pure red. unchecked is needed because 0x80FF0000
             // exceeds int.MaxValue.
-            var layerId = AddLayerGetId(doc, "Height", System.Drawing.Color.FromArgb(unchecked((int)0x80FF0000)));
+            var layerIndex = AddLayerGetIndex(doc, "Height", System.Drawing.Color.FromArgb(unchecked((int)0x80FF0000)));
 
             var results = new List<Guid>();
             var ids = new List<Guid>();
@@ -296,7 +296,7 @@ namespace PriviRo
                     if (pCurve.Distance == -147)
                     {
                         // No attributes are passed, so the copy lands on the current layer, which
-                        // AddLayerGetId just set to "Height".
+                        // AddLayerGetIndex just set to "Height".
                         results.Add(doc.Objects.AddCurve(pCurve.CurveGeometry));
                         continue;
                     }
@@ -311,7 +311,7 @@ namespace PriviRo
                     var source = doc.Objects.Find(pCurve.ObjectId);
 
                     var attrs = source.Attributes.Duplicate();
-                    attrs.LayerIndex = layerId;
+                    attrs.LayerIndex = layerIndex;
                     attrs.ObjectDecoration = ObjectDecoration.None;
                     results.Add(doc.Objects.Add(clone, attrs));
                     continue;
@@ -426,7 +426,7 @@ namespace PriviRo
 
                             var source = doc.Objects.Find(pCurve.ObjectId);
                             var attributes = source.Attributes.Duplicate();
-                            attributes.LayerIndex = layerId;
+                            attributes.LayerIndex = layerIndex;
 
                             if (extrusion != null)
                             {
@@ -436,7 +436,7 @@ namespace PriviRo
                     }
                     var sourceObject = doc.Objects.Find(pCurve.ObjectId);
                     var attr = sourceObject.Attributes.Duplicate();
-                    attr.LayerIndex = layerId;
+                    attr.LayerIndex = layerIndex;
                     attr.ObjectDecoration = ObjectDecoration.None;
                     results.Add(doc.Objects.Add(translated, attr));
                     continue;
@@ -474,7 +474,7 @@ namespace PriviRo
 
                     var originalObject = doc.Objects.Find(pCurve.ObjectId);
                     var attributes = originalObject.Attributes.Duplicate();
-                    attributes.LayerIndex = layerId;
+                    attributes.LayerIndex = layerIndex;
 
                     if (extrusion != null)
                     {
@@ -547,7 +547,7 @@ namespace PriviRo
         /// Finds or adds a layer by name and always makes it current. The colour applies only when
         /// the layer is new.
         /// </summary>
-        private int AddLayerGetId(RhinoDoc doc, string layerName, System.Drawing.Color layerColor)
+        private int AddLayerGetIndex(RhinoDoc doc, string layerName, System.Drawing.Color layerColor)
         {
             var existing = doc.Layers.FindName(layerName);
             if (existing != null)
@@ -555,9 +555,9 @@ namespace PriviRo
                 doc.Layers.SetCurrentLayerIndex(existing.Index, true);
                 return existing.Index;
             }
-            int layerId = doc.Layers.Add(layerName, layerColor);
-            doc.Layers.SetCurrentLayerIndex(layerId, true);
-            return layerId;
+            int layerIndex = doc.Layers.Add(layerName, layerColor);
+            doc.Layers.SetCurrentLayerIndex(layerIndex, true);
+            return layerIndex;
         }
 
         private Layer GetMarkedLayer(Layer layer, string name)
@@ -565,7 +565,7 @@ namespace PriviRo
             string newName = $"{name}_Marked";
             // This uses the active document, not the doc passed to the command.
             var doc = RhinoDoc.ActiveDoc;
-            return doc.Layers[AddLayerGetId(doc, newName, System.Drawing.Color.LightBlue)];
+            return doc.Layers[AddLayerGetIndex(doc, newName, System.Drawing.Color.LightBlue)];
             
         }
 
