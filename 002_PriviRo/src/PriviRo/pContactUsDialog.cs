@@ -76,9 +76,9 @@ namespace PriviRo
             {
                 BackColor = System.Drawing.Color.White,
                 BorderStyle = System.Windows.Forms.BorderStyle.None,
-                Font = new System.Drawing.Font("Avenir Next", 30F, ((FontStyle) ((FontStyle.Bold | FontStyle.Italic))),
+                Font = new System.Drawing.Font("Avenir Next", 30F, FontStyle.Bold | FontStyle.Italic,
                     GraphicsUnit.Point,
-                    ((byte) (0))),
+                    0),
                 Location = new System.Drawing.Point(12, 21),
                 Size = new System.Drawing.Size(200, 51),
                 Text = @"Need Help?"
@@ -137,7 +137,7 @@ namespace PriviRo
             imagePanel.Controls.Add(this.kofiPicture);
             var lnkGitHub = new LinkLabel();
             lnkGitHub.BorderStyle = System.Windows.Forms.BorderStyle.None;
-            lnkGitHub.Font = new System.Drawing.Font("Avenir Next", 30F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            lnkGitHub.Font = new System.Drawing.Font("Avenir Next", 30F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, 0);
             lnkGitHub.LinkColor = System.Drawing.Color.Black;
             lnkGitHub.ForeColor = System.Drawing.Color.Black;
             lnkGitHub.ActiveLinkColor = System.Drawing.Color.Gray;
