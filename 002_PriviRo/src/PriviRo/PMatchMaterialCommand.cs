@@ -235,10 +235,10 @@ namespace PriviRo
         /// <summary>
         /// 根据 Attachment 的 userData 关联的 Part 查 SearchIndex
         /// </summary>
-        private SearchIndex FindPartsSearchIndexFromAttachments(List<UserDataLink> AttachmentLinks)
+        private SearchIndex FindPartsSearchIndexFromAttachments(List<UserDataLink> attachmentLinks)
         {
             var database = runDatabase;
-            return AttachmentLinks
+            return attachmentLinks
                 .Select(link => database.SearchIndexes.FirstOrDefault(s => string.Equals(s.PartId, link.PartId, StringComparison.OrdinalIgnoreCase)))
                 .FirstOrDefault(s => s != null);
         }
