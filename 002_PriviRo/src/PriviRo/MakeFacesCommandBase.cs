@@ -204,8 +204,8 @@ namespace PriviRo
                     return Result.Failure;
             
                 // Generate the Breps
-                if (Generate(doc, workingCurves, out var breps) is var result2 && result2 != Result.Success)
-                    return result2;
+                if (Generate(doc, workingCurves, out var breps) is var generateResult && generateResult != Result.Success)
+                    return generateResult;
 
                 // Only interactive runs show the preview; scripted runs add the faces straight away.
                 if (mode == RunMode.Interactive && !ConfirmPreview(doc, breps))
